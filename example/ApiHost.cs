@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using BRARINO.Produce.BusinessLogic;
+using Cloud.Public;
+using Cloud.Public.Entity;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BRARINO.Produce.Example
+{
+    /// <summary>The host's part: finds the API by its name, calls it for one request and writes the result as JSON.</summary>
+    public static class ApiHost
+    {
+        public static string ConnectionString =
+            Environment.GetEnvironmentVariable("PRODUCE_DB")
+            ?? $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("PRODUCE_DB_PORT") ?? "55432"};Username=postgres;Database={Environment.GetEnvironmentVariable("PRODUCE_DB_NAME") ?? "produce"};Search Path=dbo";
+
+        /// <summary>
+        /// Calls the API named <paramref name="api"/> (or ClassName.Method) with the request parameters, the body
+        /// and the session; returns false with {"Success":false,"Code","MessageInfo"} when the request fails.
+        /// </summary>
+        public static bool Call(string api, string paramsJson, string bodyJson, DbObject session, out string output)
+        {
+            try
+            {
+                var method = FindMethod(api) ?? throw new ResultException("API不存在: " + api);
+                var business = (BaseBusiness)Activator.CreateInstance(method.DeclaringType);
+                business.self = new CloudContext { ConnectionString = ConnectionString, Session = session, Body = bodyJson };
+                foreach (var item in JsonHelper.JsonToDbObject(paramsJson))
+                {
+                    business.self.Params.Set(item.Key, item.Value);
+                }
+                business.self.Params.MenuId = session.GetString("menu_id");
+                var result = method.Invoke(business, null) as CloudDataEntity;
+                output = result == null ? "{\"Success\":true}" : ToJson(result);
+                return true;
+            }
+            catch (Exception e)
+            {
+                var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
+                var code = error is ResultException re ? re.Code : (int)CloudState.Error;
+                output = JsonConvert.SerializeObject(new { Success = false, Code = code, MessageInfo = error.Message });
+                return false;
+            }
+        }
+
+        static MethodInfo FindMethod(string api)
+        {
+            var types = typeof(BLRecheckedDeliver).Assembly.GetTypes().Where(t => typeof(BaseBusiness).IsAssignableFrom(t) && !t.IsAbstract);
+            var methods = types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly));
+            return methods.FirstOrDefault(m => m.GetCustomAttribute<ApiAttr>()?.Name == api)
+                ?? methods.FirstOrDefault(m => m.DeclaringType.Name + "." + m.Name == api);
+        }
+
+        /// <summary>Data that is JSON text goes into the output as JSON.</summary>
+        static string ToJson(CloudDataEntity result)
+        {
+            JToken data = result.Data;
+            try
+            {
+                data = result.Data == null ? null : JToken.Parse(result.Data);
+            }
+            catch (JsonReaderException)
+            {
+            }
+            return JsonConvert.SerializeObject(new { result.Success, Data = data, result.RecordCount, result.Fields, result.MessageInfo, result.Tag });
+        }
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.IO;
+using BRARINO.Produce.Example;
+using Cloud.Public;
+using Cloud.Public.Entity;
+using Newtonsoft.Json.Linq;
+using Npgsql;
+using Xunit;
+
+namespace BRARINO.Produce.Tests
+{
+    /// <summary>A fresh database for the run (produce_test), made from stubs/sql and src/sql/schema.sql; calls go through ApiHost.</summary>
+    public static class Db
+    {
+        static readonly object gate = new object();
+        static bool ready;
+
+        public static void Init()
+        {
+            lock (gate)
+            {
+                if (ready)
+                {
+                    return;
+                }
+                var port = Environment.GetEnvironmentVariable("PRODUCE_DB_PORT") ?? "55432";
+                var server = $"Host=127.0.0.1;Port={port};Username=postgres;Pooling=false;Database=";
+                using (var conn = new NpgsqlConnection(server + "postgres"))
+                {
+                    conn.Open();
+                    new NpgsqlCommand("DROP DATABASE IF EXISTS produce_test WITH (FORCE)", conn).ExecuteNonQuery();
+                    new NpgsqlCommand("CREATE DATABASE produce_test", conn).ExecuteNonQuery();
+                }
+                var root = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "src", "sql", "schema.sql")))
+                {
+                    root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+                }
+                using (var conn = new NpgsqlConnection(server + "produce_test"))
+                {
+                    conn.Open();
+                    foreach (var file in Directory.GetFiles(Path.Combine(root, "stubs", "sql"), "*.sql"))
+                    {
+                        new NpgsqlCommand(File.ReadAllText(file), conn).ExecuteNonQuery();
+                    }
+                    new NpgsqlCommand(File.ReadAllText(Path.Combine(root, "src", "sql", "schema.sql")), conn).ExecuteNonQuery();
+                }
+                ApiHost.ConnectionString = server + "produce_test;Search Path=dbo";
+                ready = true;
+            }
+        }
+
+        public static void Sql(string sql, object param = null)
+        {
+            Init();
+            using (var db = new DbBase(ApiHost.ConnectionString))
+            {
+                db.Execute(sql, param);
+            }
+        }
+
+        public static DbObject Row(string sql, object param = null)
+        {
+            Init();
+            using (var db = new DbBase(ApiHost.ConnectionString))
+            {
+                return db.QueryItem(sql, param);
+            }
+        }
+
+        public static DbObject Session()
+        {
+            return JsonHelper.JsonToDbObject(@"{""user_id"":""u001"",""user_name"":""admin"",""merchant_id"":""m001"",""depot_id"":""d001"",""menu_id"":""1001"",""byViewcost"":true,""byViewpirce"":true}");
+        }
+
+        /// <summary>Calls the API and returns its JSON; <paramref name="ok"/> is what the call must report.</summary>
+        public static JObject Call(string api, object param, string body = null, bool ok = true)
+        {
+            Init();
+            var success = ApiHost.Call(api, JObject.FromObject(param).ToString(), body, Session(), out var output);
+            Assert.True(success == ok, output);
+            return JObject.Parse(output);
+        }
+    }
+}
