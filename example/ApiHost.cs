@@ -53,16 +53,14 @@ namespace BRARINO.Produce.Example
                 ?? methods.FirstOrDefault(m => m.DeclaringType.Name + "." + m.Name == api);
         }
 
-        /// <summary>Data that is JSON text goes into the output as JSON.</summary>
+        /// <summary>Data that is a JSON object or array goes into the output as JSON.</summary>
         static string ToJson(CloudDataEntity result)
         {
             JToken data = result.Data;
-            try
+            var text = result.Data?.TrimStart() ?? "";
+            if (text.StartsWith("{") || text.StartsWith("["))
             {
-                data = result.Data == null ? null : JToken.Parse(result.Data);
-            }
-            catch (JsonReaderException)
-            {
+                data = JToken.Parse(result.Data);
             }
             return JsonConvert.SerializeObject(new { result.Success, Data = data, result.RecordCount, result.Fields, result.MessageInfo, result.Tag });
         }

@@ -15,6 +15,13 @@ namespace BRARINO.Produce.Tests
         static readonly object gate = new object();
         static bool ready;
 
+        /// <summary>Two styles (S1, S2), two colours (R, B) and two sizes (M, L): the SKU ids are style + colour + size.</summary>
+        const string Styles = @"SET search_path = dbo;
+INSERT INTO b_style(id, styleid, s_name, j_cost, j_price) VALUES ('S1', 'ST001', '衬衫', 40, 100), ('S2', 'ST002', '长裤', 30, 80);
+INSERT INTO b_color(id, colorid, c_name) VALUES ('R', '01', '红'), ('B', '02', '蓝');
+INSERT INTO b_size(id, sizeid, size_order) VALUES ('M', 'M', 1), ('L', 'L', 2);
+INSERT INTO b_clothing(id, style_id, color_id, size_id) SELECT CONCAT(s.id, c.id, z.id), s.id, c.id, z.id FROM b_style s, b_color c, b_size z;";
+
         public static void Init()
         {
             lock (gate)
@@ -44,6 +51,7 @@ namespace BRARINO.Produce.Tests
                         new NpgsqlCommand(File.ReadAllText(file), conn).ExecuteNonQuery();
                     }
                     new NpgsqlCommand(File.ReadAllText(Path.Combine(root, "src", "sql", "schema.sql")), conn).ExecuteNonQuery();
+                    new NpgsqlCommand(Styles, conn).ExecuteNonQuery();
                 }
                 ApiHost.ConnectionString = server + "produce_test;Search Path=dbo";
                 ready = true;

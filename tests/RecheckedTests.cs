@@ -11,8 +11,6 @@ namespace BRARINO.Produce.Tests
         static void Bills(string table, string flag, string p)
         {
             Db.Sql($@"DELETE FROM {table}sub WHERE code LIKE '{p}%'; DELETE FROM {table}style WHERE code LIKE '{p}%'; DELETE FROM {table} WHERE id LIKE '{p}%';
-DELETE FROM b_style WHERE id IN ('S1', 'S2');
-INSERT INTO b_style(id, styleid, s_name) VALUES ('S1', 'ST001', '衬衫'), ('S2', 'ST002', '长裤');
 INSERT INTO {table}(id, code, set_date, comment, {flag}) VALUES ('{p}1', '{p}-0001', '2026-12-01 09:30', '首批', 0), ('{p}2', '{p}-0002', '2026-12-10', '次品', 1);
 INSERT INTO {table}style(id, code, boxid, style_id, x_price, discount, s_price, nums) VALUES ('{p}L1', '{p}1', 'L00001', 'S1', 100, 1, 80, 2), ('{p}L2', '{p}1', 'L00002', 'S2', 50, 1, 40, 3);
 INSERT INTO {table}sub(id, code, style_code, clothing_id, nums, x_price, s_price) VALUES ('{p}B1', '{p}1', '{p}L1', 'C1', 2, 100, 80), ('{p}B2', '{p}1', '{p}L2', 'C2', 3, 50, 40);");

@@ -65,6 +65,16 @@ namespace Cloud.Public
             return rows;
         }
 
+        public DataTable QueryTable(string sql, object param = null)
+        {
+            var table = new DataTable();
+            using (var reader = connection.ExecuteReader(ToPostgres(sql), Bind(param), transaction))
+            {
+                table.Load(reader);
+            }
+            return table;
+        }
+
         public DbObject QueryItem(string sql, object param = null)
         {
             return Query(sql, param).FirstOrDefault() ?? new DbObject();

@@ -43,6 +43,23 @@ namespace Cloud.Public.Entity
             return (int)GetDecimal(key);
         }
 
+        public bool GetBoolean(string key)
+        {
+            var value = GetString(key);
+            return value == "1" || "true".Equals(value, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>DateTime.MinValue when not given.</summary>
+        public DateTime GetDateTime(string key)
+        {
+            var value = GetValue(key);
+            if (value is DateTime date)
+            {
+                return date;
+            }
+            return string.IsNullOrEmpty(value as string) ? DateTime.MinValue : DateTime.Parse((string)value, CultureInfo.InvariantCulture);
+        }
+
         public bool IsEmpty()
         {
             return Count == 0;

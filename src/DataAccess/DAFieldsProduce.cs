@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using Cloud.Public.Entity;
+
+namespace BRARINO.Produce.DataAccess
+{
+    /// <summary>
+    /// 生产模块查询界面的字段
+    /// </summary>
+    public class DAFieldsProduce
+    {
+        /// <summary>The filters that DABill.query reads.</summary>
+        static List<CloudFieldEntity> BillQueryFields()
+        {
+            return new List<CloudFieldEntity>
+            {
+                new CloudFieldEntity { FieldName = "code", Caption = "单据编号", FieldType = "text", Width = 120 },
+                new CloudFieldEntity { FieldName = "begdate", Caption = "开始日期", FieldType = "date", Width = 100 },
+                new CloudFieldEntity { FieldName = "enddate", Caption = "结束日期", FieldType = "date", Width = 100 },
+                new CloudFieldEntity { FieldName = "depot_id", Caption = "仓库", FieldType = "select", Width = 120 },
+                new CloudFieldEntity { FieldName = "supplier_id", Caption = "供应商", FieldType = "select", Width = 120 },
+                new CloudFieldEntity { FieldName = "chk_sure", Caption = "审核", FieldType = "select", Width = 80 },
+                new CloudFieldEntity { FieldName = "sure", Caption = "登账", FieldType = "select", Width = 80 }
+            };
+        }
+
+        public List<CloudFieldEntity> GetQueryIndepotPlanFields()
+        {
+            return BillQueryFields();
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in for the platform: the bill types and the state changes of a bill.
+namespace Cloud.Public.Entity
+{
+    public enum EnumFormType
+    {
+        生产入库 = 1001,
+        FWldEst = 1002
+    }
+
+    public enum EnumFormSureType
+    {
+        ChkSure = 1,
+        Sure = 2,
+        CancelChkSure = 3,
+        CancelSure = 4
+    }
+
+    public enum EnumChkSuere
+    {
+        NoSure = 0,
+        Sure = 1
+    }
+
+    public enum EnumSure
+    {
+        NoSure = 0,
+        Sure = 1
+    }
+}
