@@ -26,6 +26,7 @@ namespace BRARINO.Produce.Example
             {
                 var method = FindMethod(api) ?? throw new ResultException("API不存在: " + api);
                 var business = (BaseBusiness)Activator.CreateInstance(method.DeclaringType);
+                LogHelper2.ConnectionString = ConnectionString;
                 business.self = new CloudContext { ConnectionString = ConnectionString, Session = session, Body = bodyJson };
                 foreach (var item in JsonHelper.JsonToDbObject(paramsJson))
                 {

@@ -71,10 +71,7 @@ namespace BRARINO.Produce.BusinessLogic
                 groupFields.Add(new CustomReportFields(1014, 0, "tb.j_cost", "成本价",80, EnumFieldSummany.Other, "", false, false, true));
                 groupFields.Add(new CustomReportFields(1015, 0, "tb.jhsums", "成本金额",80, EnumFieldSummany.Sum, "", false, false, true));
             }
-            // This reuses id 1015, which is already taken by the cost amount when cost is visible.
-            // Both fields then share one id, so any lookup by 1015 depends on which entry is found
-            // first.
-            groupFields.AddRange(new CustomReportFields[]{new CustomReportFields(1015, 0, "tb.bill_style_comment", "单据款式备注",100, EnumFieldSummany.Other, "tb.bill_style_comment",true,true,false,true), });
+            groupFields.AddRange(new CustomReportFields[]{new CustomReportFields(1016, 0, "tb.bill_style_comment", "单据款式备注",100, EnumFieldSummany.Other, "tb.bill_style_comment",true,true,false,true), });
 
             // Style attribute columns and the supplier style code are added only when the caller
             // passes filter_styleattr_visible.

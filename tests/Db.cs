@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BRARINO.Produce.Example;
 using Cloud.Public;
 using Cloud.Public.Entity;
@@ -79,6 +80,14 @@ INSERT INTO b_clothing(id, style_id, color_id, size_id) SELECT CONCAT(s.id, c.id
         public static DbObject Session()
         {
             return JsonHelper.JsonToDbObject(@"{""user_id"":""u001"",""user_name"":""admin"",""merchant_id"":""m001"",""depot_id"":""d001"",""menu_id"":""1001"",""byViewcost"":true,""byViewpirce"":true}");
+        }
+
+        /// <summary>sub.save of a style line (prices x 100, s 90, j 100, cost 40) with its size lines.</summary>
+        public static void SaveSub(string api, string code, string line, string style, params (string sku, int nums)[] subs)
+        {
+            var data_style = new { id = line, boxid = "L0000" + line[line.Length - 1], style_id = style, x_price = 100, discount = 1, s_price = 90, nums = 0, j_price = 100, j_cost = 40, comment = "" };
+            var data_sub = new JArray(subs.Select(s => new JObject { ["clothing_id"] = s.sku, ["nums"] = s.nums }));
+            Call(api, new { code, data_style = JObject.FromObject(data_style).ToString(), data_sub = data_sub.ToString() });
         }
 
         /// <summary>Calls the API and returns its JSON; <paramref name="ok"/> is what the call must report.</summary>

@@ -20,9 +20,7 @@ namespace BRARINO.Produce.Tests
 
         static void SaveSub(string id, string line, string style, params (string sku, int nums)[] subs)
         {
-            var data_style = new { id = line, boxid = "L0000" + line.Last(), style_id = style, x_price = 100, discount = 1, s_price = 90, nums = 0, j_price = 100, j_cost = 40, comment = "" };
-            var data_sub = subs.Select(s => new { clothing_id = s.sku, nums = s.nums }).ToArray();
-            Call("sub.save", new { code = id, data_style = JObject.FromObject(data_style).ToString(), data_sub = JArray.FromObject(data_sub).ToString() });
+            Db.SaveSub("business.producerz.sub.save", id, line, style, subs);
         }
 
         /// <summary>A notice with two styles: S1 red 2 + 3, blue 0; S2 blue 4.</summary>

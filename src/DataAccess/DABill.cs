@@ -23,8 +23,14 @@ namespace BRARINO.Produce.DataAccess
         /// <summary>A page of headers by the query fields: code, begdate, enddate (set_date), depot_id, supplier_id, chk_sure, sure; an empty value does not filter.</summary>
         public DbPageTable query(DbBase db, DbPageTable page, DbObject param)
         {
+            return query(db, page, param, "");
+        }
+
+        /// <summary>The same, with a fixed condition on the header (alias a) added to the filter.</summary>
+        protected DbPageTable query(DbBase db, DbPageTable page, DbObject param, string filter)
+        {
             var values = new DbObject();
-            var where = new StringBuilder($" FROM {table} a WHERE 1=1");
+            var where = new StringBuilder($" FROM {table} a WHERE 1=1{filter}");
             foreach (var key in new[] { "code", "begdate", "enddate", "depot_id", "supplier_id", "chk_sure", "sure" })
             {
                 var value = param.GetString(key);

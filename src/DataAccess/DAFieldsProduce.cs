@@ -23,6 +23,18 @@ namespace BRARINO.Produce.DataAccess
             };
         }
 
+        /// <summary>The receipt's query fields; the price fields only when the user may view prices.</summary>
+        public List<CloudFieldEntity> GetQueryPowerIndepotFields(bool byViewpirce)
+        {
+            var fields = BillQueryFields();
+            if (byViewpirce)
+            {
+                fields.Add(new CloudFieldEntity { FieldName = "xpsums", Caption = "现价金额", FieldType = "number", Width = 100 });
+                fields.Add(new CloudFieldEntity { FieldName = "spsums", Caption = "结算金额", FieldType = "number", Width = 100 });
+            }
+            return fields;
+        }
+
         public List<CloudFieldEntity> GetQueryIndepotPlanFields()
         {
             return BillQueryFields();

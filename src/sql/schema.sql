@@ -18,6 +18,17 @@ CREATE TABLE s_formbill (
     PRIMARY KEY (bill_id, form_type)
 );
 
+CREATE TABLE s_log (
+    user_name varchar(50),
+    menu_id varchar(50),
+    log_type int,
+    bill_id varchar(50),
+    bill_code varchar(50),
+    log_date timestamp,
+    text1 varchar(500),
+    text2 varchar(500)
+);
+
 CREATE TABLE s_sysparam (
     id varchar(50) PRIMARY KEY,
     value varchar(200)
@@ -38,6 +49,12 @@ CREATE TABLE b_style (
     j_price numeric(18,2) DEFAULT 0
 );
 
+CREATE TABLE b_depot (
+    id varchar(50) PRIMARY KEY,
+    merchant_id varchar(50),
+    d_name varchar(100)
+);
+
 CREATE TABLE b_color (
     id varchar(50) PRIMARY KEY,
     colorid varchar(50) NOT NULL,
@@ -55,6 +72,26 @@ CREATE TABLE b_clothing (
     style_id varchar(50) NOT NULL,
     color_id varchar(50) NOT NULL,
     size_id varchar(50) NOT NULL
+);
+
+-- Stock: quantity per depot and SKU, changed only by posting; the date up to which a depot's books are locked
+CREATE TABLE b_stock (
+    depot_id varchar(50) NOT NULL,
+    clothing_id varchar(50) NOT NULL,
+    nums int DEFAULT 0,
+    PRIMARY KEY (depot_id, clothing_id)
+);
+
+CREATE TABLE b_depotlock (
+    depot_id varchar(50) PRIMARY KEY,
+    lock_date timestamp NOT NULL
+);
+
+-- Box codes of bills
+CREATE TABLE u_tmbox (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    boxcode varchar(50)
 );
 
 -- Arrival notice
@@ -114,10 +151,15 @@ CREATE TABLE u_indepot (
     chg_users varchar(50),
     comment varchar(500),
     chk_sure int DEFAULT 0,
+    chk_date timestamp,
+    chk_user varchar(50),
+    chk_comment varchar(500),
     chk_chksure int DEFAULT 0,
     sure int DEFAULT 0,
     is_zero int DEFAULT 0,
     sure_date timestamp,
+    sure_user varchar(50),
+    sure_comment varchar(500),
     users varchar(50),
     usertxt varchar(50),
     nums int DEFAULT 0,
@@ -251,3 +293,89 @@ CREATE TABLE u_outrecipient (
 
 CREATE TABLE u_outrecipientstyle (LIKE u_indepotstyle INCLUDING ALL);
 CREATE TABLE u_outrecipientsub (LIKE u_indepotsub INCLUDING ALL);
+-- Goods receipt module: tail-goods styles, sell prices, price-edit log, stock adjustment
+
+-- Styles made by the tail-goods flows (DAInDepot.GenerateStyle); st_sup_stycode is read by the receipt's cross report
+ALTER TABLE b_style ADD st_sup_stycode varchar(50);
+ALTER TABLE b_style ADD st_buyer varchar(50);
+ALTER TABLE b_style ADD st_dl varchar(50);
+ALTER TABLE b_style ADD is_branch int DEFAULT 0;
+ALTER TABLE b_style ADD comment varchar(500);
+ALTER TABLE b_style ADD cr_user varchar(50);
+ALTER TABLE b_style ADD cr_date timestamp;
+
+-- The sell price of a style (DAInDepot.UpdatePrice; BLInDepot.cs:742)
+CREATE TABLE b_style_sellprice (
+    style_id varchar(50) PRIMARY KEY,
+    s_price numeric(18,2) DEFAULT 0,
+    up_date timestamp,
+    up_user varchar(50)
+);
+
+-- Arrival notice: the columns InsertIndepotPlan / InsertIndepotPlanSty write (BLInDepot.cs:812-841).
+-- is_fh is a timestamp because the caller writes self.GetDate into it.
+ALTER TABLE u_indepotplan ADD date timestamp;
+ALTER TABLE u_indepotplan ADD chk_chksure int DEFAULT 0;
+ALTER TABLE u_indepotplan ADD is_zero int DEFAULT 0;
+ALTER TABLE u_indepotplan ADD is_fh timestamp;
+ALTER TABLE u_indepotplan ADD users varchar(50);
+ALTER TABLE u_indepotplan ADD usertxt varchar(50);
+ALTER TABLE u_indepotplanstyle ADD f_x_price numeric(18,2) DEFAULT 0;
+
+-- Price edits at review of a goods receipt (DAInDepot.insertEdit, update_u_finan_price); styleid = the style line's id
+CREATE TABLE u_indepot_finan_price (
+    id varchar(50) PRIMARY KEY,
+    log_id varchar(50) NOT NULL,
+    code varchar(50),
+    styleid varchar(50),
+    f_x_price numeric(18,2) DEFAULT 0,
+    f_discount numeric(18,4) DEFAULT 1,
+    f_s_price numeric(18,2) DEFAULT 0,
+    f_nums int DEFAULT 0,
+    f_log_x_price numeric(18,2) DEFAULT 0,
+    f_log_discount numeric(18,4) DEFAULT 1,
+    f_log_s_price numeric(18,2) DEFAULT 0,
+    u_date timestamp,
+    u_user varchar(50)
+);
+
+-- Stock adjustment (DAInDepot.GenerateInventoryChange, DAWH.AddInventoryMain; posted by DSInventory.Sure)
+CREATE TABLE u_inventory (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50),
+    states int DEFAULT 0,
+    set_text varchar(500),
+    d_type int DEFAULT 0,
+    flag int DEFAULT 0,
+    merchant_id varchar(50),
+    depot_id varchar(50),
+    set_date timestamp,
+    inv_date timestamp,
+    comment varchar(500),
+    chk_sure int DEFAULT 0,
+    chk_date timestamp,
+    chk_user varchar(50),
+    chk_name varchar(50),
+    chk_comment varchar(500),
+    sure int DEFAULT 0,
+    sure_date timestamp,
+    sure_user varchar(50),
+    sure_name varchar(50),
+    sure_comment varchar(500),
+    up_date timestamp,
+    up_user varchar(50),
+    up_name varchar(50),
+    cr_name varchar(50),
+    cr_date timestamp,
+    nums int DEFAULT 0,
+    xpsums numeric(18,2) DEFAULT 0,
+    spsums numeric(18,2) DEFAULT 0,
+    jpsums numeric(18,2) DEFAULT 0,
+    jcsums numeric(18,2) DEFAULT 0
+);
+
+CREATE TABLE u_inventorystyle (LIKE u_indepotstyle INCLUDING ALL);
+CREATE TABLE u_inventorysub (LIKE u_indepotsub INCLUDING ALL);
+
+-- Goods receipt: the seat of a style line (the cross report's seatid)
+ALTER TABLE u_indepotstyle ADD seatid varchar(50);

@@ -1,4 +1,4 @@
-// Stand-in for the platform: the bill-state check and the approve / post steps of a bill, on the tables of DAFormTables.
+// Stand-in for the platform: the bill-state and depot-lock checks, box codes and the approve / post steps of a bill.
 using System;
 using Cloud.Public;
 using Cloud.Public.DataAccess.system;
@@ -6,6 +6,24 @@ using Cloud.Public.Entity;
 
 namespace Cloud.Public.BusinessLogic.form
 {
+    /// <summary>The box codes (u_tmbox) of bills.</summary>
+    public class BLFormTmBoxPublic
+    {
+        public void Del(DbBase db, string billId)
+        {
+            db.Execute("DELETE FROM u_tmbox WHERE code = @id", new { id = billId });
+        }
+
+        /// <summary>ids: the bill ids joined by "','" with their quotes doubled.</summary>
+        public void BatchDel(DbBase db, string ids)
+        {
+            foreach (var id in ids.Split(new[] { "','" }, StringSplitOptions.None))
+            {
+                Del(db, id.Replace("''", "'"));
+            }
+        }
+    }
+
     public class BLFormCheckPublic
     {
         readonly CloudParams param;
@@ -29,6 +47,15 @@ namespace Cloud.Public.BusinessLogic.form
 
 namespace Cloud.Domain.BusinessLogic
 {
+    public class BLFormCheckDomain
+    {
+        /// <summary>True when the depot's books are locked on that date (b_depotlock.lock_date on or after it).</summary>
+        public bool CheckDepotLock(DbBase db, string depotId, DateTime date)
+        {
+            return db.ExistsSql("SELECT 1 FROM b_depotlock WHERE depot_id = @depot_id AND lock_date >= @date", new { depot_id = depotId, date });
+        }
+    }
+
     public class BLFormSureDomain
     {
         readonly CloudParams param;
@@ -50,10 +77,7 @@ namespace Cloud.Domain.BusinessLogic
         {
             var approve = type == EnumFormSureType.ChkSure || type == EnumFormSureType.CancelChkSure;
             var value = type == EnumFormSureType.ChkSure || type == EnumFormSureType.Sure ? 1 : 0;
-            var set = approve
-                ? "chk_sure = @value, chk_date = @date, chk_user = @user, chk_comment = @comment"
-                : "sure = @value, sure_date = @date, sure_user = @user, sure_comment = @comment";
-            db.Execute($"UPDATE {table} SET {set} WHERE id = @id", new { value, date, user = param.Context.UserName, comment, id });
+            DAFormTables.SetState(db, table, id, approve, value, date, param.Context.UserName, comment);
         }
     }
 }

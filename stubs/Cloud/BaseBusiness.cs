@@ -1,6 +1,7 @@
 // Stand-in for the platform: the base of every business class and the request context behind `self`.
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using Cloud.Public;
 
@@ -21,6 +22,21 @@ namespace Cloud.Public.Entity
         }
 
         public CloudContext self { get; set; }
+
+        public string UserName
+        {
+            get { return self.UserName; }
+        }
+
+        public string MenuId
+        {
+            get { return self.MenuId; }
+        }
+
+        public DateTime GetDate
+        {
+            get { return self.GetDate; }
+        }
     }
 
     /// <summary>The request parameters (the host adds MenuId).</summary>
@@ -137,6 +153,11 @@ namespace Cloud.Public.Entity
             get { return Session.GetString("depot_id"); }
         }
 
+        public string MenuId
+        {
+            get { return Params.MenuId; }
+        }
+
         public MenuPower GetMenuPower
         {
             get { return new MenuPower { byViewcost = Session.GetBoolean("byViewcost"), byViewpirce = Session.GetBoolean("byViewpirce") }; }
@@ -181,6 +202,16 @@ namespace Cloud.Public.Entity
             }
         }
 
+        /// <summary>UPDATE table SET the members of set WHERE the members of where.</summary>
+        public void TableUpdate(DbBase db, string table, object set, object where)
+        {
+            var values = new DbObject();
+            var sets = set.GetType().GetProperties().Select(p => { values.Set("set_" + p.Name, p.GetValue(set)); return p.Name + " = @set_" + p.Name; });
+            var wheres = where.GetType().GetProperties().Select(p => { values.Set("where_" + p.Name, p.GetValue(where)); return p.Name + " = @where_" + p.Name; });
+            var sql = $"UPDATE {table} SET {string.Join(", ", sets)} WHERE {string.Join(" AND ", wheres)}";
+            db.Execute(sql, values);
+        }
+
         public void ShowRaiseMessage(string message)
         {
             throw new ResultException(message);
@@ -199,7 +230,11 @@ namespace Cloud.Public.Entity
             CheckStringParams(name, value, required);
         }
 
-        /// <summary>An int always has a value once it is read, so the int check passes.</summary>
+        /// <summary>A number always has a value once it is read, so the number checks pass.</summary>
+        public void CheckDecimalParams(string name, decimal value, bool required = true, int code = (int)CloudState.InvalidParameter)
+        {
+        }
+
         public void CheckIntParams(string name, int value, bool required = true, int code = (int)CloudState.InvalidParameter)
         {
         }

@@ -31,12 +31,33 @@ namespace Cloud.Public.DataAccess.system
     /// </summary>
     public static class DAFormTables
     {
-        public static readonly string[] Headers = { "u_indepotplan", "u_indepot", "u_outdepot", "u_sell", "u_outrecipient" };
+        public static readonly string[] Headers = { "u_indepotplan", "u_indepot", "u_inventory", "u_outdepot", "u_sell", "u_outrecipient" };
 
         /// <summary>The header table that holds the bill, or null.</summary>
         public static string Find(DbBase db, string id)
         {
             return Headers.FirstOrDefault(t => db.ExistsSql($"SELECT 1 FROM {t} WHERE id = @id", new { id }));
+        }
+
+        /// <summary>Approve (chk_sure) or post (sure) with value 1, or undo with 0; with date, user and comment.</summary>
+        public static void SetState(DbBase db, string table, string id, bool approve, int value, DateTime date, string user, string comment)
+        {
+            var set = approve
+                ? "chk_sure = @value, chk_date = @date, chk_user = @user, chk_comment = @comment"
+                : "sure = @value, sure_date = @date, sure_user = @user, sure_comment = @comment";
+            db.Execute($"UPDATE {table} SET {set} WHERE id = @id", new { value, date, user, comment, id });
+        }
+
+        /// <summary>Adds (sign 1) or takes back (sign -1) the bill's size lines into the stock (b_stock) of its depot.</summary>
+        public static void AddStock(DbBase db, string table, string id, int sign)
+        {
+            db.Execute($@"UPDATE b_stock SET nums = b_stock.nums + @sign * s.nums
+FROM (SELECT b.clothing_id, SUM(b.nums) AS nums FROM {table}sub b WHERE b.code = @id GROUP BY b.clothing_id) s, {table} a
+WHERE a.id = @id AND b_stock.depot_id = a.depot_id AND b_stock.clothing_id = s.clothing_id;
+INSERT INTO b_stock(depot_id, clothing_id, nums)
+SELECT a.depot_id, b.clothing_id, @sign * SUM(b.nums) FROM {table}sub b JOIN {table} a ON a.id = b.code
+WHERE b.code = @id AND NOT EXISTS (SELECT 1 FROM b_stock c WHERE c.depot_id = a.depot_id AND c.clothing_id = b.clothing_id)
+GROUP BY a.depot_id, b.clothing_id", new { id, sign });
         }
 
         /// <summary>Style lines' nums from their size lines, and the header's totals from its size lines.</summary>

@@ -4,7 +4,9 @@ namespace Cloud.Public.Entity
     public enum EnumFormType
     {
         生产入库 = 1001,
-        FWldEst = 1002
+        FWldEst = 1002,
+        总公司尾货入库 = 1004,
+        数量调整 = 1005
     }
 
     public enum EnumFormSureType
@@ -12,7 +14,8 @@ namespace Cloud.Public.Entity
         ChkSure = 1,
         Sure = 2,
         CancelChkSure = 3,
-        CancelSure = 4
+        CancelSure = 4,
+        总公司尾货入库 = ChkSure
     }
 
     public enum EnumChkSuere

@@ -1,0 +1,103 @@
+// Stand-in for the platform: the posting services of the goods receipt and the stock adjustment, and the bill totals.
+using System;
+using Cloud.Public;
+using Cloud.Public.DataAccess.system;
+using Cloud.Public.Entity;
+
+namespace Cloud.DataService.BusinessLogic
+{
+    /// <summary>Goods receipt: review (chk_sure), post (sure, into the stock of its depot) and their undoing.</summary>
+    public class DSIndepot
+    {
+        readonly CloudParams param;
+
+        public DSIndepot(CloudParams param)
+        {
+            this.param = param;
+        }
+
+        public void Chksure(DbBase db, string id, DateTime date, string comment)
+        {
+            Change(db, id, true, 1, date, comment, "单据已复核，不允许再次复核！");
+        }
+
+        public void Sure(DbBase db, string id, DateTime date, string comment)
+        {
+            Change(db, id, false, 1, date, comment, "单据已登账，不允许再次登账！");
+            DAFormTables.AddStock(db, "u_indepot", id, 1);
+        }
+
+        public void UnChksure(DbBase db, string id)
+        {
+            Change(db, id, true, 0, DateTime.Now, "", "单据没有复核，不允许反复核！");
+        }
+
+        public void Unsure(DbBase db, string id)
+        {
+            Change(db, id, false, 0, DateTime.Now, "", "单据没有登账，不允许反登账！");
+            DAFormTables.AddStock(db, "u_indepot", id, -1);
+        }
+
+        /// <summary>Refuses a change to the state the bill already has.</summary>
+        void Change(DbBase db, string id, bool approve, int value, DateTime date, string comment, string refused)
+        {
+            var bill = db.QueryItem("SELECT chk_sure, sure FROM u_indepot WHERE id = @id", new { id });
+            if (bill.IsEmpty())
+            {
+                throw new ResultException("单据不存在，不允许此操作！");
+            }
+            if (bill.GetInt32(approve ? "chk_sure" : "sure") == value)
+            {
+                throw new ResultException(refused);
+            }
+            DAFormTables.SetState(db, "u_indepot", id, approve, value, date, param.Context.UserName, comment);
+        }
+    }
+
+    /// <summary>Stock adjustment (u_inventory): posting puts its lines into the stock of its depot.</summary>
+    public class DSInventory
+    {
+        readonly CloudParams param;
+
+        public DSInventory(CloudParams param)
+        {
+            this.param = param;
+        }
+
+        public void Sure(DbBase db, string id, DateTime date, string comment)
+        {
+            if (db.ExistsSql("SELECT 1 FROM u_inventory WHERE id = @id AND sure = 1", new { id }))
+            {
+                throw new ResultException("单据已登账，不允许再次登账！");
+            }
+            DAFormTables.SetState(db, "u_inventory", id, false, 1, date, param.Context.UserName, comment);
+            DAFormTables.AddStock(db, "u_inventory", id, 1);
+        }
+    }
+}
+
+namespace Cloud.Public.BusinessLogic.domain
+{
+    /// <summary>A bill's totals from its lines; the bill is found by its id.</summary>
+    public class BLRefreshSummary
+    {
+        public void RefreshIndepot(DbBase db, string id)
+        {
+            Refresh(db, id);
+        }
+
+        public void RefreshIndepotplan(DbBase db, string id)
+        {
+            Refresh(db, id);
+        }
+
+        static void Refresh(DbBase db, string id)
+        {
+            var table = DAFormTables.Find(db, id);
+            if (table != null)
+            {
+                DAFormTables.RefreshSummary(db, table, id);
+            }
+        }
+    }
+}
