@@ -102,6 +102,12 @@ DELETE FROM s_formbill WHERE bill_id = @id AND form_type = @formType", new { id,
         /// <summary>Style lines' nums from their size lines; the header's nums and amounts from its size lines.</summary>
         public void updatesummany(DbBase db, string id)
         {
+            Summary(db, table, id);
+        }
+
+        /// <summary>updatesummany of the bill id in another bill table.</summary>
+        protected static void Summary(DbBase db, string table, string id)
+        {
             db.Execute($@"UPDATE {table}style SET nums = COALESCE((SELECT SUM(b.nums) FROM {table}sub b WHERE b.style_code = {table}style.id), 0) WHERE code = @id;
 UPDATE {table} SET nums = COALESCE(b.nums, 0), xpsums = COALESCE(b.xpsums, 0), spsums = COALESCE(b.spsums, 0), jpsums = COALESCE(b.jpsums, 0), jcsums = COALESCE(b.jcsums, 0)
 FROM (SELECT SUM(nums) AS nums, SUM(nums * x_price) AS xpsums, SUM(nums * s_price) AS spsums, SUM(nums * j_price) AS jpsums, SUM(nums * j_cost) AS jcsums FROM {table}sub WHERE code = @id) b

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using Cloud.Public;
 using Cloud.Public.Entity;
@@ -15,15 +14,6 @@ namespace BRARINO.Produce.DataAccess
         public DAInDepot()
             : base("u_indepot")
         {
-        }
-
-        /// <summary>Another bill table, for its updatesummany.</summary>
-        sealed class OtherBill : DABill
-        {
-            public OtherBill(string table)
-                : base(table)
-            {
-            }
         }
 
         /// <summary>A page of receipts waiting for review: posted (sure = 1), not reviewed (chk_sure = 0).</summary>
@@ -155,7 +145,7 @@ VALUES (@style_code, @planId, @boxid, @style_id, @sell_price, @discount, @price,
                 db.Execute(@"INSERT INTO u_indepotplansub(id, code, style_code, clothing_id, nums, j_cost, j_price, x_price, discount, s_price, comment)
 VALUES (dbo.func_newid(), @planId, @style_code, @clothing_id, @nums, @price, @sell_price, @sell_price, @discount, @price, @comment)", values);
             }
-            new OtherBill("u_indepotplan").updatesummany(db, planId);
+            Summary(db, "u_indepotplan", planId);
         }
 
         /// <summary>
@@ -188,7 +178,7 @@ VALUES (@style_code, @billId, 'L00001', @style_id, @sell_price, 1, @sell_price, 
             db.Execute(@"INSERT INTO u_inventorysub(id, code, style_code, clothing_id, nums, j_cost, j_price, x_price, discount, s_price, comment)
 VALUES (dbo.func_newid(), @billId, @style_code, @clothing_id, @nums, @price, @price, @sell_price, 1, @sell_price, @comment)",
                 new { billId, style_code, clothing_id, nums, price, sell_price, comment });
-            new OtherBill("u_inventory").updatesummany(db, billId);
+            Summary(db, "u_inventory", billId);
         }
 
         /// <summary>The style's cost price (b_style.j_cost) and sell price (b_style_sellprice.s_price, the row added if missing).</summary>
