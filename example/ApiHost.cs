@@ -1,6 +1,4 @@
 using System;
-using System.Linq;
-using System.Reflection;
 using BRARINO.Produce.BusinessLogic;
 using Cloud.Public;
 using Cloud.Public.Entity;
@@ -12,6 +10,11 @@ namespace BRARINO.Produce.Example
     /// <summary>The host's part: finds the API by its name, calls it for one request and writes the result as JSON.</summary>
     public static class ApiHost
     {
+        static ApiHost()
+        {
+            ApiRegistry.Assemblies.Add(typeof(BLRecheckedDeliver).Assembly);
+        }
+
         public static string ConnectionString =
             Environment.GetEnvironmentVariable("PRODUCE_DB")
             ?? $"Host=127.0.0.1;Port={Environment.GetEnvironmentVariable("PRODUCE_DB_PORT") ?? "55432"};Username=postgres;Database={Environment.GetEnvironmentVariable("PRODUCE_DB_NAME") ?? "produce"};Search Path=dbo";
@@ -24,34 +27,23 @@ namespace BRARINO.Produce.Example
         {
             try
             {
-                var method = FindMethod(api) ?? throw new ResultException("API不存在: " + api);
-                var business = (BaseBusiness)Activator.CreateInstance(method.DeclaringType);
                 LogHelper2.ConnectionString = ConnectionString;
-                business.self = new CloudContext { ConnectionString = ConnectionString, Session = session, Body = bodyJson };
+                var context = new CloudContext { ConnectionString = ConnectionString, Session = session, Body = bodyJson };
                 foreach (var item in JsonHelper.JsonToDbObject(paramsJson))
                 {
-                    business.self.Params.Set(item.Key, item.Value);
+                    context.Params.Set(item.Key, item.Value);
                 }
-                business.self.Params.MenuId = session.GetString("menu_id");
-                var result = method.Invoke(business, null) as CloudDataEntity;
+                context.Params.MenuId = session.GetInt32("menu_id");
+                var result = ApiRegistry.Invoke(api, context);
                 output = result == null ? "{\"Success\":true}" : ToJson(result);
                 return true;
             }
-            catch (Exception e)
+            catch (Exception error)
             {
-                var error = e is TargetInvocationException && e.InnerException != null ? e.InnerException : e;
                 var code = error is ResultException re ? re.Code : (int)CloudState.Error;
                 output = JsonConvert.SerializeObject(new { Success = false, Code = code, MessageInfo = error.Message });
                 return false;
             }
-        }
-
-        static MethodInfo FindMethod(string api)
-        {
-            var types = typeof(BLRecheckedDeliver).Assembly.GetTypes().Where(t => typeof(BaseBusiness).IsAssignableFrom(t) && !t.IsAbstract);
-            var methods = types.SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly));
-            return methods.FirstOrDefault(m => m.GetCustomAttribute<ApiAttr>()?.Name == api)
-                ?? methods.FirstOrDefault(m => m.DeclaringType.Name + "." + m.Name == api);
         }
 
         /// <summary>Data that is a JSON object or array goes into the output as JSON.</summary>

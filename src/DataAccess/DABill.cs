@@ -152,9 +152,15 @@ WHERE {table}.id = @id", new { id });
         /// <summary>Rows for the size cross report: one per size line.</summary>
         public string insertCrossSubdata(DbBase db, string id)
         {
+            return CrossSubdata(db, id, "");
+        }
+
+        /// <summary>The same, with more columns of the style line (alias a).</summary>
+        protected string CrossSubdata(DbBase db, string id, string columns)
+        {
             return JsonHelper.ModelToJson(db.Query($@"SELECT s.styleid, s.s_name AS style_name, s.s_help AS style_help, d.colorid, d.c_name AS color_name, e.sizeid, e.size_order,
 b.nums, b.x_price, b.s_price, b.discount, b.nums * b.x_price AS xpsums, b.nums * b.s_price AS spsums, b.j_cost, b.nums * b.j_cost AS jhsums,
-a.comment AS bill_style_comment, a.boxid AS show_boxid, s.brand_id, s.year_id, s.season_id, s.xl_id
+a.comment AS bill_style_comment, a.boxid AS show_boxid{columns}, s.st_sup_stycode, s.st_sup_stycard, s.st_diamond, s.st_plating, s.brand_id, s.year_id, s.season_id, s.xl_id
 FROM {table}sub b JOIN {table}style a ON a.id = b.style_code LEFT JOIN b_style s ON s.id = a.style_id
 LEFT JOIN b_clothing c ON c.id = b.clothing_id LEFT JOIN b_color d ON d.id = c.color_id LEFT JOIN b_size e ON e.id = c.size_id
 WHERE b.code = @id ORDER BY a.boxid, d.colorid, e.size_order", new { id }));

@@ -39,5 +39,10 @@ namespace BRARINO.Produce.DataAccess
         {
             return BillQueryFields();
         }
+
+        public List<CloudFieldEntity> GetQueryMakeFields()
+        {
+            return BillQueryFields();
+        }
     }
 }

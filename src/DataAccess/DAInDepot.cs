@@ -59,15 +59,10 @@ FROM u_indepot_finan_price l WHERE l.log_id = @logId AND l.styleid = u_indepotsu
             updatesummany(db, billId);
         }
 
-        /// <summary>Rows for the size cross report: one per size line, with seat, supplier style code and box.</summary>
+        /// <summary>Rows for the size cross report: one per size line, with the seat of its style line.</summary>
         public new string insertCrossSubdata(DbBase db, string id)
         {
-            return JsonHelper.ModelToJson(db.Query(@"SELECT s.styleid, s.s_name AS style_name, s.s_help AS style_help, d.colorid, d.c_name AS color_name, e.sizeid, e.size_order,
-b.nums, b.x_price, b.s_price, b.discount, b.nums * b.x_price AS xpsums, b.nums * b.s_price AS spsums, b.j_cost, b.nums * b.j_cost AS jhsums,
-a.comment AS bill_style_comment, a.boxid AS show_boxid, a.seatid, s.st_sup_stycode, s.brand_id, s.year_id, s.season_id, s.xl_id
-FROM u_indepotsub b JOIN u_indepotstyle a ON a.id = b.style_code LEFT JOIN b_style s ON s.id = a.style_id
-LEFT JOIN b_clothing c ON c.id = b.clothing_id LEFT JOIN b_color d ON d.id = c.color_id LEFT JOIN b_size e ON e.id = c.size_id
-WHERE b.code = @id ORDER BY a.boxid, d.colorid, e.size_order", new { id }));
+            return CrossSubdata(db, id, ", a.seatid");
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ CREATE TABLE s_formbill (
 
 CREATE TABLE s_log (
     user_name varchar(50),
-    menu_id varchar(50),
+    menu_id int,
     log_type int,
     bill_id varchar(50),
     bill_code varchar(50),
@@ -379,3 +379,72 @@ CREATE TABLE u_inventorysub (LIKE u_indepotsub INCLUDING ALL);
 
 -- Goods receipt: the seat of a style line (the cross report's seatid)
 ALTER TABLE u_indepotstyle ADD seatid varchar(50);
+
+-- Production order; get_date of a style line is its arrival date (DAMake.edit_date)
+CREATE TABLE u_make (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50),
+    states int DEFAULT 0,
+    bill int DEFAULT 0,
+    cz_id varchar(50),
+    cz_code varchar(50),
+    selltype varchar(50),
+    salestype varchar(50),
+    d_type int DEFAULT 0,
+    merchant_id varchar(50),
+    depot_id varchar(50),
+    supplier_id varchar(50),
+    set_date timestamp,
+    get_date timestamp,
+    add_date timestamp,
+    edit_date timestamp,
+    edit_user varchar(50),
+    comment varchar(500),
+    "print" int DEFAULT 0,
+    chk_sure int DEFAULT 0,
+    chk_date timestamp,
+    chk_user varchar(50),
+    chk_comment varchar(500),
+    sure int DEFAULT 0,
+    sure_date timestamp,
+    sure_user varchar(50),
+    sure_username varchar(50),
+    sure_comment varchar(500),
+    nums int DEFAULT 0,
+    xpsums numeric(18,2) DEFAULT 0,
+    spsums numeric(18,2) DEFAULT 0,
+    jpsums numeric(18,2) DEFAULT 0,
+    jcsums numeric(18,2) DEFAULT 0
+);
+
+CREATE TABLE u_makestyle (LIKE u_indepotstyle INCLUDING ALL);
+CREATE TABLE u_makesub (LIKE u_indepotsub INCLUDING ALL);
+ALTER TABLE u_makestyle ADD get_date timestamp;
+-- Style attributes of the order's cross report (BLMakeFields.cs:74-77)
+ALTER TABLE b_style ADD st_sup_stycard varchar(50);
+ALTER TABLE b_style ADD st_diamond varchar(50);
+ALTER TABLE b_style ADD st_plating varchar(50);
+
+-- The bills that refer to an order by cz_id (BLMake.cs:436-444); their modules add their other columns
+CREATE TABLE u_plansked (
+    id varchar(50) PRIMARY KEY,
+    cz_id varchar(50)
+);
+
+CREATE TABLE u_outdepotplan (
+    id varchar(50) PRIMARY KEY,
+    cz_id varchar(50)
+);
+
+-- The colours and the sizes of a style (BLStyleMatching.dpSaveSub)
+CREATE TABLE b_stylesubc (
+    style_id varchar(50) NOT NULL,
+    color_id varchar(50) NOT NULL,
+    PRIMARY KEY (style_id, color_id)
+);
+
+CREATE TABLE b_stylesubs (
+    style_id varchar(50) NOT NULL,
+    size_id varchar(50) NOT NULL,
+    PRIMARY KEY (style_id, size_id)
+);

@@ -72,6 +72,11 @@ namespace Cloud.Domain.BusinessLogic
             Sure("u_indepotplan", type, id, date, comment);
         }
 
+        public void ChkSureMake(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Sure("u_make", type, id, date, comment);
+        }
+
         /// <summary>Approve (chk_sure) or post (sure), or undo them, with date, user and comment.</summary>
         void Sure(string table, EnumFormSureType type, string id, DateTime date, string comment)
         {

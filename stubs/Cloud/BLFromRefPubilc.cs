@@ -20,6 +20,19 @@ FROM u_indepotplan a WHERE a.id = @id", new { newid = newId, code, id = planId, 
             }
         }
 
+        /// <summary>Arrival notice newId from the production order makeId.</summary>
+        public void IndentplanRefMake(DbBase db, string newId, string makeId, CloudContext self)
+        {
+            var code = new DASystemFormBill().GetID(db, EnumFormType.FWldEst, self.UserId, newId);
+            db.Execute(@"INSERT INTO u_indepotplan(id, code, cz_id, cz_code, bill, selltype, salestype, d_type, merchant_id, depot_id, supplier_id, set_date, get_date, comment, check_id, sfver, sfuser, sfuser_name)
+SELECT @newid, @code, a.id, a.code, a.bill, a.selltype, a.salestype, a.d_type, a.merchant_id, a.depot_id, a.supplier_id, a.set_date, a.get_date, a.comment, @now, @now, @user_id, @user_name
+FROM u_make a WHERE a.id = @id", new { newid = newId, code, id = makeId, now = self.GetDate, user_id = self.UserId, user_name = self.UserName });
+            if (self.Params.CheckParameter("filter_ref_sub"))
+            {
+                CopyLines(db, "u_make", makeId, "u_indepotplan", newId, self);
+            }
+        }
+
         /// <summary>The style and size lines of bill id in table from, as new lines of bill newId in table to; then its totals.</summary>
         static void CopyLines(DbBase db, string from, string id, string to, string newId, CloudContext self)
         {

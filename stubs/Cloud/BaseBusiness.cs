@@ -28,7 +28,7 @@ namespace Cloud.Public.Entity
             get { return self.UserName; }
         }
 
-        public string MenuId
+        public int MenuId
         {
             get { return self.MenuId; }
         }
@@ -48,7 +48,12 @@ namespace Cloud.Public.Entity
         }
 
         public CloudContext Context { get; }
-        public string MenuId { get; set; }
+        public int MenuId { get; set; }
+
+        public void Set(string key, string value, CloudDataType type)
+        {
+            Set(key, value);
+        }
 
         /// <summary>True when the flag is given and is not empty, 0 or false.</summary>
         public bool CheckParameter(string key)
@@ -153,7 +158,7 @@ namespace Cloud.Public.Entity
             get { return Session.GetString("depot_id"); }
         }
 
-        public string MenuId
+        public int MenuId
         {
             get { return Params.MenuId; }
         }

@@ -91,6 +91,11 @@ namespace Cloud.Public.BusinessLogic.domain
             Refresh(db, id);
         }
 
+        public void RefreshMake(DbBase db, string id)
+        {
+            Refresh(db, id);
+        }
+
         static void Refresh(DbBase db, string id)
         {
             var table = DAFormTables.Find(db, id);

@@ -5,6 +5,7 @@ namespace Cloud.Public.Entity
     {
         生产入库 = 1001,
         FWldEst = 1002,
+        ft_make = 1003,
         总公司尾货入库 = 1004,
         数量调整 = 1005
     }
@@ -15,7 +16,17 @@ namespace Cloud.Public.Entity
         Sure = 2,
         CancelChkSure = 3,
         CancelSure = 4,
-        总公司尾货入库 = ChkSure
+        总公司尾货入库 = ChkSure,
+        FormSure = ChkSure,
+        FormAccount = Sure,
+        FormCancelSure = CancelChkSure,
+        FormCancelAccount = CancelSure
+    }
+
+    /// <summary>The type of a value set into the request parameters.</summary>
+    public enum CloudDataType
+    {
+        EditText
     }
 
     public enum EnumChkSuere

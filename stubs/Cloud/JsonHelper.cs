@@ -14,6 +14,11 @@ namespace Cloud.Public
             return JsonConvert.SerializeObject(model, settings);
         }
 
+        public static string ModelTofastJSON<T>(this T model)
+        {
+            return ModelToJson(model);
+        }
+
         public static DbObject JsonToDbObject(string json)
         {
             return ToDbObject(Parse(json) as JObject);

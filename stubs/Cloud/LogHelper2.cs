@@ -14,12 +14,12 @@ namespace Cloud.Public
 
     public static class LogHelper2
     {
-        public static void Add(string userName, string menuId, EnumLogType2 type, string billId, string billCode, string text1, string text2)
+        public static void Add(string userName, int menuId, EnumLogType2 type, string billId, string billCode, string text1, string text2)
         {
             Add(userName, menuId, type, billId, billCode, DateTime.Now, text1, text2);
         }
 
-        public static void Add(string userName, string menuId, EnumLogType2 type, string billId, string billCode, DateTime date, string text1, string text2)
+        public static void Add(string userName, int menuId, EnumLogType2 type, string billId, string billCode, DateTime date, string text1, string text2)
         {
             using (var db = new DbBase(ConnectionString))
             {

@@ -1,0 +1,39 @@
+using System;
+using Cloud.Public;
+using Cloud.Public.Entity;
+
+namespace BRARINO.Produce.DataAccess
+{
+    /// <summary>
+    /// 生产制造单: u_make, u_makestyle, u_makesub
+    /// </summary>
+    public class DAMake : DABill
+    {
+        public DAMake()
+            : base("u_make")
+        {
+        }
+
+        /// <summary>The order, or null.</summary>
+        public DbObject getMake(DbBase db, string id)
+        {
+            return check_status(db, id);
+        }
+
+        /// <summary>The order's style lines with their arrival date (get_date).</summary>
+        public DbArray edit_date(DbBase db, string id, DbObject param)
+        {
+            return db.Query(@"SELECT a.id, a.boxid, a.style_id, b.styleid, b.s_name AS style_name, a.nums, a.get_date
+FROM u_makestyle a LEFT JOIN b_style b ON b.id = a.style_id
+WHERE a.code = @id ORDER BY a.boxid", new { id });
+        }
+
+        /// <summary>The arrival date of every style line of the order when isall is true, else of the line boxid; in a transaction that the caller commits.</summary>
+        public void updateedit_date(DbBase db, string id, string date, string isall, string boxid, DbObject param)
+        {
+            db.BeginTransaction();
+            var all = "true".Equals(isall, StringComparison.OrdinalIgnoreCase);
+            db.Execute("UPDATE u_makestyle SET get_date = @date WHERE code = @id" + (all ? "" : " AND boxid = @boxid"), new { id, date, boxid });
+        }
+    }
+}
