@@ -44,5 +44,10 @@ namespace BRARINO.Produce.DataAccess
         {
             return BillQueryFields();
         }
+
+        public List<CloudFieldEntity> GetQueryPlanFields()
+        {
+            return BillQueryFields();
+        }
     }
 }

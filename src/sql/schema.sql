@@ -448,3 +448,44 @@ CREATE TABLE b_stylesubs (
     size_id varchar(50) NOT NULL,
     PRIMARY KEY (style_id, size_id)
 );
+
+-- Product plan (DSPlan.Add writes the header)
+CREATE TABLE u_plan (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50),
+    states int DEFAULT 0,
+    bill int DEFAULT 0,
+    cz_id varchar(50),
+    cz_code varchar(50),
+    selltype varchar(50),
+    salestype varchar(50),
+    d_type int DEFAULT 0,
+    merchant_id varchar(50),
+    depot_id varchar(50),
+    supplier_id varchar(50),
+    set_date timestamp,
+    get_date timestamp,
+    create_date timestamp,
+    comment varchar(500),
+    mod_time timestamp,
+    mod_user varchar(50),
+    mod_user_name varchar(50),
+    chk_sure int DEFAULT 0,
+    chk_date timestamp,
+    chk_user varchar(50),
+    chk_comment varchar(500),
+    sure int DEFAULT 0,
+    sure_date timestamp,
+    sure_user varchar(50),
+    sure_comment varchar(500),
+    nums int DEFAULT 0,
+    sums numeric(18,2) DEFAULT 0,
+    xpsums numeric(18,2) DEFAULT 0,
+    spsums numeric(18,2) DEFAULT 0,
+    jpsums numeric(18,2) DEFAULT 0,
+    jcsums numeric(18,2) DEFAULT 0
+);
+
+CREATE TABLE u_planstyle (LIKE u_indepotstyle INCLUDING ALL);
+CREATE TABLE u_plansub (LIKE u_indepotsub INCLUDING ALL);
+ALTER TABLE u_plansub ADD y_nums int DEFAULT 0;

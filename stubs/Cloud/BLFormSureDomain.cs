@@ -69,20 +69,35 @@ namespace Cloud.Domain.BusinessLogic
 
         public void ChkSureIndepotPlan(EnumFormSureType type, string id, DateTime date, string comment)
         {
-            Sure("u_indepotplan", type, id, date, comment);
+            Sure("u_indepotplan", type == EnumFormSureType.ChkSure || type == EnumFormSureType.CancelChkSure, type == EnumFormSureType.ChkSure || type == EnumFormSureType.Sure, id, date, comment);
         }
 
         public void ChkSureMake(EnumFormSureType type, string id, DateTime date, string comment)
         {
-            Sure("u_make", type, id, date, comment);
+            Sure("u_make", Approves(type), Sets(type), id, date, comment);
         }
 
-        /// <summary>Approve (chk_sure) or post (sure), or undo them, with date, user and comment.</summary>
-        void Sure(string table, EnumFormSureType type, string id, DateTime date, string comment)
+        public void ChkSureProducePlan(EnumFormSureType type, string id, DateTime date, string comment)
         {
-            var approve = type == EnumFormSureType.ChkSure || type == EnumFormSureType.CancelChkSure;
-            var value = type == EnumFormSureType.ChkSure || type == EnumFormSureType.Sure ? 1 : 0;
-            DAFormTables.SetState(db, table, id, approve, value, date, param.Context.UserName, comment);
+            Sure("u_plan", Approves(type), Sets(type), id, date, comment);
+        }
+
+        // The production bills name their steps so: Sure / FormSure approve, Makeing / FormAccount post,
+        // UnSure / FormCancelSure and UnMake / FormCancelAccount undo them.
+        static bool Approves(EnumFormSureType type)
+        {
+            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.UnSure || type == EnumFormSureType.FormCancelSure;
+        }
+
+        static bool Sets(EnumFormSureType type)
+        {
+            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.Makeing || type == EnumFormSureType.FormAccount;
+        }
+
+        /// <summary>Approve (chk_sure) or post (sure) with value 1, or undo them, with date, user and comment.</summary>
+        void Sure(string table, bool approve, bool set, string id, DateTime date, string comment)
+        {
+            DAFormTables.SetState(db, table, id, approve, set ? 1 : 0, date, param.Context.UserName, comment);
         }
     }
 }

@@ -10,26 +10,36 @@ namespace Cloud.Public.BusinessLogic.refbill
         /// <summary>Goods receipt newId from the arrival notice planId.</summary>
         public void IndepotRefIndepotPlan(DbBase db, string newId, string planId, CloudContext self)
         {
-            var code = new DASystemFormBill().GetID(db, EnumFormType.生产入库, self.UserId, newId);
-            db.Execute(@"INSERT INTO u_indepot(id, code, cz_id, cz_code, bill, selltype, salestype, d_type, merchant_id, depot_id, supplier_id, set_date, get_date, comment, chg_date, sure_date, users, usertxt)
-SELECT @newid, @code, a.id, a.code, a.bill, a.selltype, a.salestype, a.d_type, a.merchant_id, a.depot_id, a.supplier_id, a.set_date, a.get_date, a.comment, @now, @now, @user_id, @user_name
-FROM u_indepotplan a WHERE a.id = @id", new { newid = newId, code, id = planId, now = self.GetDate, user_id = self.UserId, user_name = self.UserName });
-            if (self.Params.CheckParameter("filter_ref_sub"))
-            {
-                CopyLines(db, "u_indepotplan", planId, "u_indepot", newId, self);
-            }
+            Write(db, "u_indepotplan", planId, "u_indepot", newId, EnumFormType.生产入库, "chg_date, sure_date, users, usertxt", self);
         }
 
         /// <summary>Arrival notice newId from the production order makeId.</summary>
         public void IndentplanRefMake(DbBase db, string newId, string makeId, CloudContext self)
         {
-            var code = new DASystemFormBill().GetID(db, EnumFormType.FWldEst, self.UserId, newId);
-            db.Execute(@"INSERT INTO u_indepotplan(id, code, cz_id, cz_code, bill, selltype, salestype, d_type, merchant_id, depot_id, supplier_id, set_date, get_date, comment, check_id, sfver, sfuser, sfuser_name)
+            Write(db, "u_make", makeId, "u_indepotplan", newId, EnumFormType.FWldEst, "check_id, sfver, sfuser, sfuser_name", self);
+        }
+
+        /// <summary>A new production order from the product plan planId; returns its id.</summary>
+        public string MakeRefPlan(DbBase db, string planId, CloudContext self)
+        {
+            var newId = self.NewId;
+            Write(db, "u_plan", planId, "u_make", newId, EnumFormType.ft_make, "add_date, sure_date, sure_user, sure_username", self);
+            return newId;
+        }
+
+        /// <summary>
+        /// Bill newId in table to, with a new bill number of formType, from bill id in table from (cz_id, cz_code); the four
+        /// columns of stamp take now, now, the user id and the user name. Its lines follow when filter_ref_sub is set.
+        /// </summary>
+        static void Write(DbBase db, string from, string id, string to, string newId, EnumFormType formType, string stamp, CloudContext self)
+        {
+            var code = new DASystemFormBill().GetID(db, formType, self.UserId, newId);
+            db.Execute($@"INSERT INTO {to}(id, code, cz_id, cz_code, bill, selltype, salestype, d_type, merchant_id, depot_id, supplier_id, set_date, get_date, comment, {stamp})
 SELECT @newid, @code, a.id, a.code, a.bill, a.selltype, a.salestype, a.d_type, a.merchant_id, a.depot_id, a.supplier_id, a.set_date, a.get_date, a.comment, @now, @now, @user_id, @user_name
-FROM u_make a WHERE a.id = @id", new { newid = newId, code, id = makeId, now = self.GetDate, user_id = self.UserId, user_name = self.UserName });
+FROM {from} a WHERE a.id = @id", new { newid = newId, code, id, now = self.GetDate, user_id = self.UserId, user_name = self.UserName });
             if (self.Params.CheckParameter("filter_ref_sub"))
             {
-                CopyLines(db, "u_make", makeId, "u_indepotplan", newId, self);
+                CopyLines(db, from, id, to, newId, self);
             }
         }
 

@@ -31,7 +31,7 @@ namespace Cloud.Public.DataAccess.system
     /// </summary>
     public static class DAFormTables
     {
-        public static readonly string[] Headers = { "u_indepotplan", "u_indepot", "u_make", "u_inventory", "u_outdepot", "u_sell", "u_outrecipient" };
+        public static readonly string[] Headers = { "u_indepotplan", "u_indepot", "u_make", "u_plan", "u_inventory", "u_outdepot", "u_sell", "u_outrecipient" };
 
         /// <summary>The header table that holds the bill, or null.</summary>
         public static string Find(DbBase db, string id)

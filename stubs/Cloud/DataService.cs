@@ -1,5 +1,6 @@
-// Stand-in for the platform: the posting services of the goods receipt and the stock adjustment, and the bill totals.
+// Stand-in for the platform: the posting services of the goods receipt and the stock adjustment, the plan's header, and the bill totals.
 using System;
+using System.Linq;
 using Cloud.Public;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.Entity;
@@ -76,6 +77,31 @@ namespace Cloud.DataService.BusinessLogic
     }
 }
 
+namespace Cloud.DataService.BusinessLogic
+{
+    /// <summary>The product plan's header (u_plan).</summary>
+    public class DSPlan
+    {
+        readonly CloudParams param;
+
+        public DSPlan(CloudParams param)
+        {
+            this.param = param;
+        }
+
+        /// <summary>Inserts the plan with the fields of model as its columns.</summary>
+        public void Add(DbBase db, DbObject model)
+        {
+            db.Execute($"INSERT INTO u_plan({string.Join(", ", model.Keys)}) VALUES ({string.Join(", ", model.Keys.Select(k => "@" + k))})", model);
+        }
+
+        public void Edit(DbBase db, object set, object where)
+        {
+            param.Context.TableUpdate(db, "u_plan", set, where);
+        }
+    }
+}
+
 namespace Cloud.Public.BusinessLogic.domain
 {
     /// <summary>A bill's totals from its lines; the bill is found by its id.</summary>
@@ -94,6 +120,13 @@ namespace Cloud.Public.BusinessLogic.domain
         public void RefreshMake(DbBase db, string id)
         {
             Refresh(db, id);
+        }
+
+        /// <summary>The plan's sums is its amount at settlement price.</summary>
+        public void RefreshPlan(DbBase db, string id)
+        {
+            Refresh(db, id);
+            db.Execute("UPDATE u_plan SET sums = spsums WHERE id = @id", new { id });
         }
 
         static void Refresh(DbBase db, string id)

@@ -7,7 +7,8 @@ namespace Cloud.Public.Entity
         FWldEst = 1002,
         ft_make = 1003,
         总公司尾货入库 = 1004,
-        数量调整 = 1005
+        数量调整 = 1005,
+        frmProducePlan = 1006
     }
 
     public enum EnumFormSureType
@@ -17,10 +18,13 @@ namespace Cloud.Public.Entity
         CancelChkSure = 3,
         CancelSure = 4,
         总公司尾货入库 = ChkSure,
-        FormSure = ChkSure,
-        FormAccount = Sure,
-        FormCancelSure = CancelChkSure,
-        FormCancelAccount = CancelSure
+        FormSure = 5,
+        FormAccount = 6,
+        FormCancelSure = 7,
+        FormCancelAccount = 8,
+        Makeing = 9,
+        UnSure = 10,
+        UnMake = 11
     }
 
     /// <summary>The type of a value set into the request parameters.</summary>

@@ -14,6 +14,11 @@ namespace Cloud.Public
             return JsonConvert.SerializeObject(model, settings);
         }
 
+        public static string AsJson(object model)
+        {
+            return ModelToJson(model);
+        }
+
         public static string ModelTofastJSON<T>(this T model)
         {
             return ModelToJson(model);
