@@ -66,9 +66,15 @@ WHERE a.code = @id ORDER BY a.boxid", new { id });
         /// <summary>The size lines of a style line, with colour and size.</summary>
         public DbArray querysub(DbBase db, string id)
         {
-            return db.Query($@"SELECT a.*, c.color_id, d.colorid, d.c_name AS color_name, c.size_id, e.sizeid
+            return db.Query(SubSql(), new { id });
+        }
+
+        /// <summary>The query of querysub, by the style line's id @id.</summary>
+        protected string SubSql()
+        {
+            return $@"SELECT a.*, c.color_id, d.colorid, d.c_name AS color_name, c.size_id, e.sizeid
 FROM {table}sub a LEFT JOIN b_clothing c ON c.id = a.clothing_id LEFT JOIN b_color d ON d.id = c.color_id LEFT JOIN b_size e ON e.id = c.size_id
-WHERE a.style_code = @id ORDER BY d.colorid, e.size_order", new { id });
+WHERE a.style_code = @id ORDER BY d.colorid, e.size_order";
         }
 
         public void add(DbBase db, object fields)
@@ -105,11 +111,11 @@ DELETE FROM s_formbill WHERE bill_id = @id AND form_type = @formType", new { id,
             Summary(db, table, id);
         }
 
-        /// <summary>updatesummany of the bill id in another bill table.</summary>
-        protected static void Summary(DbBase db, string table, string id)
+        /// <summary>updatesummany of the bill id in another bill table; the header's quantity is in column nums.</summary>
+        protected static void Summary(DbBase db, string table, string id, string nums = "nums")
         {
             db.Execute($@"UPDATE {table}style SET nums = COALESCE((SELECT SUM(b.nums) FROM {table}sub b WHERE b.style_code = {table}style.id), 0) WHERE code = @id;
-UPDATE {table} SET nums = COALESCE(b.nums, 0), xpsums = COALESCE(b.xpsums, 0), spsums = COALESCE(b.spsums, 0), jpsums = COALESCE(b.jpsums, 0), jcsums = COALESCE(b.jcsums, 0)
+UPDATE {table} SET {nums} = COALESCE(b.nums, 0), xpsums = COALESCE(b.xpsums, 0), spsums = COALESCE(b.spsums, 0), jpsums = COALESCE(b.jpsums, 0), jcsums = COALESCE(b.jcsums, 0)
 FROM (SELECT SUM(nums) AS nums, SUM(nums * x_price) AS xpsums, SUM(nums * s_price) AS spsums, SUM(nums * j_price) AS jpsums, SUM(nums * j_cost) AS jcsums FROM {table}sub WHERE code = @id) b
 WHERE {table}.id = @id", new { id });
         }

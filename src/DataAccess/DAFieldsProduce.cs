@@ -49,5 +49,10 @@ namespace BRARINO.Produce.DataAccess
         {
             return BillQueryFields();
         }
+
+        public List<CloudFieldEntity> GetQueryPlanskedFields()
+        {
+            return BillQueryFields();
+        }
     }
 }

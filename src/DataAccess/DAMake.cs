@@ -20,6 +20,12 @@ namespace BRARINO.Produce.DataAccess
             return check_status(db, id);
         }
 
+        /// <summary>The production orders (form type formType) that a bill can be made from: approved and posted.</summary>
+        public DbPageTable QueryMakeData(DbBase db, DbPageTable page, DbObject param, int formType)
+        {
+            return query(db, page, param, " AND a.chk_sure = 1 AND a.sure = 1");
+        }
+
         /// <summary>The order's style lines with their arrival date (get_date).</summary>
         public DbArray edit_date(DbBase db, string id, DbObject param)
         {

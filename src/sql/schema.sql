@@ -425,12 +425,7 @@ ALTER TABLE b_style ADD st_sup_stycard varchar(50);
 ALTER TABLE b_style ADD st_diamond varchar(50);
 ALTER TABLE b_style ADD st_plating varchar(50);
 
--- The bills that refer to an order by cz_id (BLMake.cs:436-444); their modules add their other columns
-CREATE TABLE u_plansked (
-    id varchar(50) PRIMARY KEY,
-    cz_id varchar(50)
-);
-
+-- The return notice refers to an order by cz_id (BLMake.cs:444); its module adds its other columns
 CREATE TABLE u_outdepotplan (
     id varchar(50) PRIMARY KEY,
     cz_id varchar(50)
@@ -489,3 +484,56 @@ CREATE TABLE u_plan (
 CREATE TABLE u_planstyle (LIKE u_indepotstyle INCLUDING ALL);
 CREATE TABLE u_plansub (LIKE u_indepotsub INCLUDING ALL);
 ALTER TABLE u_plansub ADD y_nums int DEFAULT 0;
+
+-- Cutting order: its quantity is znums; cz_id is the production order it was made from
+CREATE TABLE u_plansked (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50),
+    states int DEFAULT 0,
+    bill int DEFAULT 0,
+    cz_id varchar(50),
+    cz_code varchar(50),
+    selltype varchar(50),
+    salestype varchar(50),
+    d_type int DEFAULT 0,
+    merchant_id varchar(50),
+    depot_id varchar(50),
+    supplier_id varchar(50),
+    set_date timestamp,
+    get_date timestamp,
+    b_date timestamp,
+    comment varchar(500),
+    create_date timestamp,
+    create_userid varchar(50),
+    create_user varchar(50),
+    upt_date timestamp,
+    upt_user varchar(50),
+    assess_type int DEFAULT 0,
+    bi_type int DEFAULT 0,
+    chk_sure int DEFAULT 0,
+    chk_date timestamp,
+    chk_user varchar(50),
+    chk_comment varchar(500),
+    sure int DEFAULT 0,
+    sure_date timestamp,
+    sure_user varchar(50),
+    sure_comment varchar(500),
+    znums int DEFAULT 0,
+    xpsums numeric(18,2) DEFAULT 0,
+    spsums numeric(18,2) DEFAULT 0,
+    jpsums numeric(18,2) DEFAULT 0,
+    jcsums numeric(18,2) DEFAULT 0
+);
+
+CREATE TABLE u_planskedstyle (LIKE u_indepotstyle INCLUDING ALL);
+CREATE TABLE u_planskedsub (LIKE u_indepotsub INCLUDING ALL);
+
+-- Links from a bill (bill_id, from_type) to the bills of to_type made from it; nums counts them
+CREATE TABLE s_formref (
+    id varchar(50) PRIMARY KEY,
+    ref_type int DEFAULT 0,
+    bill_id varchar(50) NOT NULL,
+    from_type int NOT NULL,
+    to_type int NOT NULL,
+    nums int DEFAULT 0
+);

@@ -82,16 +82,23 @@ namespace Cloud.Domain.BusinessLogic
             Sure("u_plan", Approves(type), Sets(type), id, date, comment);
         }
 
-        // The production bills name their steps so: Sure / FormSure approve, Makeing / FormAccount post,
-        // UnSure / FormCancelSure and UnMake / FormCancelAccount undo them.
+        public void ChkSureProducePlanSked(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Sure("u_plansked", Approves(type), Sets(type), id, date, comment);
+        }
+
+        // The production bills name their steps so: Sure / FormSure / CHECK approve, Makeing / FormAccount / SURE post,
+        // UnSure / FormCancelSure / UNCHK and UnMake / FormCancelAccount / UNSAVE undo them.
         static bool Approves(EnumFormSureType type)
         {
-            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.UnSure || type == EnumFormSureType.FormCancelSure;
+            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.CHECK
+                || type == EnumFormSureType.UnSure || type == EnumFormSureType.FormCancelSure || type == EnumFormSureType.UNCHK;
         }
 
         static bool Sets(EnumFormSureType type)
         {
-            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.Makeing || type == EnumFormSureType.FormAccount;
+            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.CHECK
+                || type == EnumFormSureType.Makeing || type == EnumFormSureType.FormAccount || type == EnumFormSureType.SURE;
         }
 
         /// <summary>Approve (chk_sure) or post (sure) with value 1, or undo them, with date, user and comment.</summary>

@@ -23,6 +23,12 @@ namespace Cloud.Public.DataAccess.fields
         {
             return DAMemTableFields.Fields(("code", "商品计划单号"), ("set_date", "日期"), ("get_date", "到货日期"), ("depot_id", "仓库"), ("supplier_id", "供应商"), ("nums", "数量"), ("comment", "备注"));
         }
+
+        /// <summary>The header fields of the production orders a cutting order is made from.</summary>
+        public List<CloudFieldEntity> GetPlanSkedFromMake()
+        {
+            return GetInDepotPlanFromMake();
+        }
     }
 
     public class DAMemTableFields

@@ -129,6 +129,11 @@ namespace Cloud.Public.BusinessLogic.domain
             db.Execute("UPDATE u_plan SET sums = spsums WHERE id = @id", new { id });
         }
 
+        public void RefreshPlansked(DbBase db, string id)
+        {
+            Refresh(db, id);
+        }
+
         static void Refresh(DbBase db, string id)
         {
             var table = DAFormTables.Find(db, id);

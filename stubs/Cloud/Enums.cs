@@ -6,9 +6,17 @@ namespace Cloud.Public.Entity
         生产入库 = 1001,
         FWldEst = 1002,
         ft_make = 1003,
+        NS_MAKE = ft_make,
         总公司尾货入库 = 1004,
         数量调整 = 1005,
-        frmProducePlan = 1006
+        frmProducePlan = 1006,
+        NS_PLANSKED = 1007
+    }
+
+    /// <summary>The kind of link between a bill and the bills made from it.</summary>
+    public enum EnumFormRefType
+    {
+        FORM = 1
     }
 
     public enum EnumFormSureType
@@ -24,7 +32,11 @@ namespace Cloud.Public.Entity
         FormCancelAccount = 8,
         Makeing = 9,
         UnSure = 10,
-        UnMake = 11
+        UnMake = 11,
+        CHECK = 12,
+        SURE = 13,
+        UNCHK = 14,
+        UNSAVE = 15
     }
 
     /// <summary>The type of a value set into the request parameters.</summary>
