@@ -6,6 +6,7 @@ using Xunit;
 namespace BRARINO.Produce.Tests
 {
     /// <summary>The arrival notice (到货通知单).</summary>
+    [Collection("SystemParams")]
     public class InDepotPlanTests
     {
         static JObject Call(string job, object param, bool ok = true)

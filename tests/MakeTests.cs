@@ -6,6 +6,7 @@ using Xunit;
 namespace BRARINO.Produce.Tests
 {
     /// <summary>The production order (生产制造单) and the arrival notice made from it.</summary>
+    [Collection("SystemParams")]
     public class MakeTests
     {
         static JObject Call(string job, object param, bool ok = true)

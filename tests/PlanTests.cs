@@ -6,6 +6,7 @@ using Xunit;
 namespace BRARINO.Produce.Tests
 {
     /// <summary>The product plan (商品计划单) and the production order made from it.</summary>
+    [Collection("SystemParams")]
     public class PlanTests
     {
         static JObject Call(string job, object param, bool ok = true)

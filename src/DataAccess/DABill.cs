@@ -120,6 +120,22 @@ FROM (SELECT SUM(nums) AS nums, SUM(nums * x_price) AS xpsums, SUM(nums * s_pric
 WHERE {table}.id = @id", new { id });
         }
 
+        /// <summary>One row per style line (style_code) of the size lines of bill id in table + "sub": the style from the SKU, boxid its row number, nums summed.</summary>
+        protected static DbArray StyleRows(DbBase db, string table, string id)
+        {
+            return db.Query($@"SELECT b.style_code AS id, CAST(ROW_NUMBER() OVER (ORDER BY MIN(b.id)) AS varchar(10)) AS boxid, MAX(c.style_id) AS style_id,
+SUM(b.nums) AS nums, MAX(b.j_cost) AS j_cost, MAX(b.j_price) AS j_price, MAX(b.x_price) AS x_price, MAX(b.discount) AS discount, MAX(b.s_price) AS s_price, MAX(b.comment) AS comment
+FROM {table}sub b JOIN b_clothing c ON c.id = b.clothing_id
+WHERE b.code = @id GROUP BY b.style_code", new { id });
+        }
+
+        /// <summary>The totals (znums and amounts) of the size lines of bill id in table + "sub".</summary>
+        protected static DbObject Totals(DbBase db, string table, string id)
+        {
+            return db.QueryItem($@"SELECT COALESCE(SUM(nums), 0) AS znums, COALESCE(SUM(nums * s_price), 0) AS spsums, COALESCE(SUM(nums * j_cost), 0) AS jcsums,
+COALESCE(SUM(nums * x_price), 0) AS xpsums, COALESCE(SUM(nums * j_price), 0) AS jpsums FROM {table}sub WHERE code = @id", new { id });
+        }
+
         /// <summary>The size lines of the style line id in the bill code.</summary>
         public void delformlist(DbBase db, string id, string code)
         {

@@ -54,5 +54,10 @@ namespace BRARINO.Produce.DataAccess
         {
             return BillQueryFields();
         }
+
+        public List<CloudFieldEntity> GetQueryOutdepotPlanFields()
+        {
+            return BillQueryFields();
+        }
     }
 }

@@ -425,12 +425,6 @@ ALTER TABLE b_style ADD st_sup_stycard varchar(50);
 ALTER TABLE b_style ADD st_diamond varchar(50);
 ALTER TABLE b_style ADD st_plating varchar(50);
 
--- The return notice refers to an order by cz_id (BLMake.cs:444); its module adds its other columns
-CREATE TABLE u_outdepotplan (
-    id varchar(50) PRIMARY KEY,
-    cz_id varchar(50)
-);
-
 -- The colours and the sizes of a style (BLStyleMatching.dpSaveSub)
 CREATE TABLE b_stylesubc (
     style_id varchar(50) NOT NULL,
@@ -537,3 +531,41 @@ CREATE TABLE s_formref (
     to_type int NOT NULL,
     nums int DEFAULT 0
 );
+
+-- Return notice: its quantity is znums; cz_id is the production order it was made from
+CREATE TABLE u_outdepotplan (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50),
+    states int DEFAULT 0,
+    bill int DEFAULT 0,
+    cz_id varchar(50),
+    cz_code varchar(50),
+    selltype varchar(50),
+    salestype varchar(50),
+    d_type int DEFAULT 0,
+    merchant_id varchar(50),
+    depot_id varchar(50),
+    supplier_id varchar(50),
+    set_date timestamp,
+    get_date timestamp,
+    make_date timestamp,
+    make_user_name varchar(50),
+    comment varchar(500),
+    chk_sure int DEFAULT 0,
+    chk_date timestamp,
+    chk_user varchar(50),
+    chk_comment varchar(500),
+    sure int DEFAULT 0,
+    sure_date timestamp,
+    sure_user varchar(50),
+    sure_user_name varchar(50),
+    sure_comment varchar(500),
+    znums int DEFAULT 0,
+    xpsums numeric(18,2) DEFAULT 0,
+    spsums numeric(18,2) DEFAULT 0,
+    jpsums numeric(18,2) DEFAULT 0,
+    jcsums numeric(18,2) DEFAULT 0
+);
+
+CREATE TABLE u_outdepotplanstyle (LIKE u_indepotstyle INCLUDING ALL);
+CREATE TABLE u_outdepotplansub (LIKE u_indepotsub INCLUDING ALL);

@@ -87,18 +87,23 @@ namespace Cloud.Domain.BusinessLogic
             Sure("u_plansked", Approves(type), Sets(type), id, date, comment);
         }
 
-        // The production bills name their steps so: Sure / FormSure / CHECK approve, Makeing / FormAccount / SURE post,
-        // UnSure / FormCancelSure / UNCHK and UnMake / FormCancelAccount / UNSAVE undo them.
+        public void ChkSureOutdepotPlan(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            Sure("u_outdepotplan", Approves(type), Sets(type), id, date, comment);
+        }
+
+        // The production bills name their steps so: Sure / FormSure / CHECK / stChkSure approve, Makeing / FormAccount / SURE /
+        // stSure post, UnSure / FormCancelSure / UNCHK / st_ReChkSure and UnMake / FormCancelAccount / UNSAVE / st_ReSure undo them.
         static bool Approves(EnumFormSureType type)
         {
-            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.CHECK
-                || type == EnumFormSureType.UnSure || type == EnumFormSureType.FormCancelSure || type == EnumFormSureType.UNCHK;
+            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.CHECK || type == EnumFormSureType.stChkSure
+                || type == EnumFormSureType.UnSure || type == EnumFormSureType.FormCancelSure || type == EnumFormSureType.UNCHK || type == EnumFormSureType.st_ReChkSure;
         }
 
         static bool Sets(EnumFormSureType type)
         {
-            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.CHECK
-                || type == EnumFormSureType.Makeing || type == EnumFormSureType.FormAccount || type == EnumFormSureType.SURE;
+            return type == EnumFormSureType.Sure || type == EnumFormSureType.FormSure || type == EnumFormSureType.CHECK || type == EnumFormSureType.stChkSure
+                || type == EnumFormSureType.Makeing || type == EnumFormSureType.FormAccount || type == EnumFormSureType.SURE || type == EnumFormSureType.stSure;
         }
 
         /// <summary>Approve (chk_sure) or post (sure) with value 1, or undo them, with date, user and comment.</summary>

@@ -19,6 +19,12 @@ namespace Cloud.Public.BusinessLogic.refbill
             Write(db, "u_make", makeId, "u_indepotplan", newId, EnumFormType.FWldEst, "check_id, sfver, sfuser, sfuser_name", self);
         }
 
+        /// <summary>Return slip newId from the return notice planId.</summary>
+        public void OutdepotRefOutdepotPlan(DbBase db, string newId, string planId, CloudContext self)
+        {
+            Write(db, "u_outdepotplan", planId, "u_outdepot", newId, EnumFormType.退厂单, "make, mdate, with_guid, with_name", self);
+        }
+
         /// <summary>A new production order from the product plan planId; returns its id.</summary>
         public string MakeRefPlan(DbBase db, string planId, CloudContext self)
         {

@@ -29,6 +29,12 @@ namespace Cloud.Public.DataAccess.fields
         {
             return GetInDepotPlanFromMake();
         }
+
+        /// <summary>The header fields of the production orders a return notice is made from.</summary>
+        public List<CloudFieldEntity> GetOutDepotPlanFromMake()
+        {
+            return GetInDepotPlanFromMake();
+        }
     }
 
     public class DAMemTableFields

@@ -31,7 +31,7 @@ namespace Cloud.Public.DataAccess.system
     /// </summary>
     public static class DAFormTables
     {
-        public static readonly string[] Headers = { "u_indepotplan", "u_indepot", "u_make", "u_plan", "u_plansked", "u_inventory", "u_outdepot", "u_sell", "u_outrecipient" };
+        public static readonly string[] Headers = { "u_indepotplan", "u_indepot", "u_make", "u_plan", "u_plansked", "u_outdepotplan", "u_inventory", "u_outdepot", "u_sell", "u_outrecipient" };
 
         /// <summary>The header table that holds the bill, or null.</summary>
         public static string Find(DbBase db, string id)
@@ -60,10 +60,10 @@ WHERE b.code = @id AND NOT EXISTS (SELECT 1 FROM b_stock c WHERE c.depot_id = a.
 GROUP BY a.depot_id, b.clothing_id", new { id, sign });
         }
 
-        /// <summary>Style lines' nums from their size lines, and the header's totals from its size lines (the cutting order's quantity is znums).</summary>
+        /// <summary>Style lines' nums from their size lines, and the header's totals from its size lines (the cutting order's and the return notice's quantity is znums).</summary>
         public static void RefreshSummary(DbBase db, string table, string id)
         {
-            var nums = table == "u_plansked" ? "znums" : "nums";
+            var nums = table == "u_plansked" || table == "u_outdepotplan" ? "znums" : "nums";
             db.Execute($@"UPDATE {table}style SET nums = COALESCE((SELECT SUM(b.nums) FROM {table}sub b WHERE b.style_code = {table}style.id), 0) WHERE code = @id;
 UPDATE {table} SET {nums} = COALESCE(b.nums, 0), xpsums = COALESCE(b.xpsums, 0), spsums = COALESCE(b.spsums, 0), jpsums = COALESCE(b.jpsums, 0), jcsums = COALESCE(b.jcsums, 0)
 FROM (SELECT SUM(nums) AS nums, SUM(nums * x_price) AS xpsums, SUM(nums * s_price) AS spsums, SUM(nums * j_price) AS jpsums, SUM(nums * j_cost) AS jcsums FROM {table}sub WHERE code = @id) b

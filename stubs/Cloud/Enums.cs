@@ -7,10 +7,24 @@ namespace Cloud.Public.Entity
         FWldEst = 1002,
         ft_make = 1003,
         NS_MAKE = ft_make,
+        POrderMake = ft_make,
         总公司尾货入库 = 1004,
         数量调整 = 1005,
         frmProducePlan = 1006,
-        NS_PLANSKED = 1007
+        NS_PLANSKED = 1007,
+        ftStylePlanRef = 1008,
+        POutdepotPlan = ftStylePlanRef,
+        退厂单 = 1009
+    }
+
+    /// <summary>The states a request moves a bill to.</summary>
+    public enum EnumCheckState
+    {
+        EditState = 0,
+        ChkSure = 1,
+        Sure = 2,
+        ReChkSure = 3,
+        ReSure = 4
     }
 
     /// <summary>The kind of link between a bill and the bills made from it.</summary>
@@ -36,13 +50,18 @@ namespace Cloud.Public.Entity
         CHECK = 12,
         SURE = 13,
         UNCHK = 14,
-        UNSAVE = 15
+        UNSAVE = 15,
+        stChkSure = 16,
+        stSure = 17,
+        st_ReChkSure = 18,
+        st_ReSure = 19
     }
 
     /// <summary>The type of a value set into the request parameters.</summary>
     public enum CloudDataType
     {
-        EditText
+        EditText,
+        DB_Bool
     }
 
     public enum EnumChkSuere

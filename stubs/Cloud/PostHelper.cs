@@ -65,7 +65,7 @@ namespace Cloud.Public.BusinessLogic.tools
         }
     }
 
-    /// <summary>The purchase system's side of the order sync: it records each call (s_datasync).</summary>
+    /// <summary>The purchase system's side of the order and return-notice sync: it records each call (s_datasync).</summary>
     public class BLPurchaseSync : BaseBusiness
     {
         [ApiAttr("business.make.datasync.purchase", "同步采购单")]
@@ -78,6 +78,12 @@ namespace Cloud.Public.BusinessLogic.tools
         public void PurchaseCancel()
         {
             Record("business.make.datasync.purchase.cancel");
+        }
+
+        [ApiAttr("business.outdepotplan.datasync.purchaseout", "同步采购退货单")]
+        public void PurchaseOut()
+        {
+            Record("business.outdepotplan.datasync.purchaseout");
         }
 
         void Record(string api)
