@@ -332,7 +332,7 @@ namespace BRARINO.Produce.BusinessLogic
                 BLFormCheckPublic blStatesCheck = new BLFormCheckPublic(self.Params);
                 blStatesCheck.CheckBillStates(conn, id);
                 DAOutDepot dao = new DAOutDepot();
-                DbObject main_data = dao.getItems(conn, id);
+                DbObject main_data = dao.getItem(conn, id);
                 conn.BeginTransaction();
 
                 dao.del(conn, id, (int)EnumFormType.退厂单);

@@ -1,5 +1,6 @@
 using Cloud.Public;
 using Cloud.Public.Entity;
+using BRARINO.Produce.DataAccess;
 
 namespace BRARINO.Produce.BusinessLogic
 {

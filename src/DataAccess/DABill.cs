@@ -155,6 +155,27 @@ COALESCE(SUM(nums * x_price), 0) AS xpsums, COALESCE(SUM(nums * j_price), 0) AS 
             Update(db, table + "sub", fields, "style_code", id);
         }
 
+        /// <summary>The header; empty when missing.</summary>
+        public DbObject getItem(DbBase db, string id)
+        {
+            return db.QueryItem($"SELECT * FROM {table} WHERE id = @id", new { id });
+        }
+
+        /// <summary>UPDATE of the header: the members of set as columns, where the id is where's id.</summary>
+        public void updateItem(DbBase db, object set, object where)
+        {
+            Update(db, table, set, "id", (string)where.GetType().GetProperty("id").GetValue(where));
+        }
+
+        /// <summary>The style lines for the review screen; the log_ prices are the current ones.</summary>
+        protected DbArray ReviewLines(DbBase db, string id)
+        {
+            return db.Query($@"SELECT a.code, a.id, a.boxid, a.style_id, b.styleid, b.s_name AS style_name,
+a.x_price, a.discount, a.s_price, a.nums, a.x_price AS log_x_price, a.discount AS log_discount, a.s_price AS log_s_price
+FROM {table}style a LEFT JOIN b_style b ON b.id = a.style_id
+WHERE a.code = @id ORDER BY a.boxid", new { id });
+        }
+
         /// <summary>The header, or null.</summary>
         public DbObject check_status(DbBase db, string id)
         {

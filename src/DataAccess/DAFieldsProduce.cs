@@ -59,5 +59,10 @@ namespace BRARINO.Produce.DataAccess
         {
             return BillQueryFields();
         }
+
+        public List<CloudFieldEntity> GetQueryOutdepotFields()
+        {
+            return BillQueryFields();
+        }
     }
 }

@@ -22,25 +22,9 @@ namespace BRARINO.Produce.DataAccess
             return query(db, page, param, " AND a.sure = 1 AND a.chk_sure = 0");
         }
 
-        /// <summary>The header; empty when missing.</summary>
-        public DbObject getItem(DbBase db, string id)
-        {
-            return db.QueryItem("SELECT * FROM u_indepot WHERE id = @id", new { id });
-        }
-
-        /// <summary>UPDATE u_indepot: the members of set as columns, where the id is where's id.</summary>
-        public void updateItem(DbBase db, object set, object where)
-        {
-            Update(db, table, set, "id", (string)where.GetType().GetProperty("id").GetValue(where));
-        }
-
-        /// <summary>The style lines for the review screen; the log_ prices are the current ones.</summary>
         public DbArray getIndepotSub(DbBase db, string id)
         {
-            return db.Query(@"SELECT a.code, a.id, a.boxid, a.style_id, b.styleid, b.s_name AS style_name,
-a.x_price, a.discount, a.s_price, a.nums, a.x_price AS log_x_price, a.discount AS log_discount, a.s_price AS log_s_price
-FROM u_indepotstyle a LEFT JOIN b_style b ON b.id = a.style_id
-WHERE a.code = @id ORDER BY a.boxid", new { id });
+            return ReviewLines(db, id);
         }
 
         /// <summary>One price-edit log row (u_indepot_finan_price).</summary>

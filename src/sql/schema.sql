@@ -220,8 +220,13 @@ CREATE TABLE u_outdepot (
     mdate timestamp,
     comment varchar(500),
     chk_sure int DEFAULT 0,
+    chk_date timestamp,
+    chk_user varchar(50),
+    chk_comment varchar(500),
     sure int DEFAULT 0,
     sure_date timestamp,
+    sure_user varchar(50),
+    sure_comment varchar(500),
     fh int DEFAULT 0,
     fhdate timestamp,
     fh_with varchar(50),
@@ -569,3 +574,20 @@ CREATE TABLE u_outdepotplan (
 
 CREATE TABLE u_outdepotplanstyle (LIKE u_indepotstyle INCLUDING ALL);
 CREATE TABLE u_outdepotplansub (LIKE u_indepotsub INCLUDING ALL);
+
+-- Price edits at review of a return slip (DAOutDepot.insertEdit, update_u_finan_price); x_price … are the new prices, log_ the old
+CREATE TABLE u_outdepot_finan_price (
+    id varchar(50) PRIMARY KEY,
+    self_guid varchar(50) NOT NULL,
+    code varchar(50),
+    outdepotstyle_id varchar(50),
+    x_price numeric(18,2) DEFAULT 0,
+    discount numeric(18,4) DEFAULT 1,
+    s_price numeric(18,2) DEFAULT 0,
+    nums int DEFAULT 0,
+    log_x_price numeric(18,2) DEFAULT 0,
+    log_discount numeric(18,4) DEFAULT 1,
+    log_s_price numeric(18,2) DEFAULT 0,
+    fydate timestamp,
+    fy_with varchar(50)
+);

@@ -30,6 +30,12 @@ namespace Cloud.Public.DataAccess.fields
             return GetInDepotPlanFromMake();
         }
 
+        /// <summary>The header fields of the return notices a return slip is made from.</summary>
+        public List<CloudFieldEntity> GetOutDepotFromPlan()
+        {
+            return DAMemTableFields.Fields(("code", "退厂通知单号"), ("set_date", "日期"), ("depot_id", "仓库"), ("supplier_id", "供应商"), ("znums", "数量"), ("comment", "备注"));
+        }
+
         /// <summary>The header fields of the production orders a return notice is made from.</summary>
         public List<CloudFieldEntity> GetOutDepotPlanFromMake()
         {

@@ -1,4 +1,4 @@
-// Stand-in for the platform: the posting services of the goods receipt and the stock adjustment, the plan's header, and the bill totals.
+// Stand-in for the platform: the posting services of the goods receipt, the return to factory and the stock adjustment, the plan's header, and the bill totals.
 using System;
 using System.Linq;
 using Cloud.Public;
@@ -8,13 +8,35 @@ using Cloud.Public.Entity;
 namespace Cloud.DataService.BusinessLogic
 {
     /// <summary>Goods receipt: review (chk_sure), post (sure, into the stock of its depot) and their undoing.</summary>
-    public class DSIndepot
+    public class DSIndepot : DSStockBill
+    {
+        public DSIndepot(CloudParams param)
+            : base(param, "u_indepot", 1)
+        {
+        }
+    }
+
+    /// <summary>Return to factory: as the goods receipt, but posting takes its lines out of the stock of its depot.</summary>
+    public class DSOutdepot : DSStockBill
+    {
+        public DSOutdepot(CloudParams param)
+            : base(param, "u_outdepot", -1)
+        {
+        }
+    }
+
+    /// <summary>A bill whose posting moves stock: sign 1 adds its lines to the stock of its depot, -1 takes them out.</summary>
+    public class DSStockBill
     {
         readonly CloudParams param;
+        readonly string table;
+        readonly int sign;
 
-        public DSIndepot(CloudParams param)
+        protected DSStockBill(CloudParams param, string table, int sign)
         {
             this.param = param;
+            this.table = table;
+            this.sign = sign;
         }
 
         public void Chksure(DbBase db, string id, DateTime date, string comment)
@@ -25,7 +47,7 @@ namespace Cloud.DataService.BusinessLogic
         public void Sure(DbBase db, string id, DateTime date, string comment)
         {
             Change(db, id, false, 1, date, comment, "单据已登账，不允许再次登账！");
-            DAFormTables.AddStock(db, "u_indepot", id, 1);
+            DAFormTables.AddStock(db, table, id, sign);
         }
 
         public void UnChksure(DbBase db, string id)
@@ -36,13 +58,13 @@ namespace Cloud.DataService.BusinessLogic
         public void Unsure(DbBase db, string id)
         {
             Change(db, id, false, 0, DateTime.Now, "", "单据没有登账，不允许反登账！");
-            DAFormTables.AddStock(db, "u_indepot", id, -1);
+            DAFormTables.AddStock(db, table, id, -sign);
         }
 
         /// <summary>Refuses a change to the state the bill already has.</summary>
         void Change(DbBase db, string id, bool approve, int value, DateTime date, string comment, string refused)
         {
-            var bill = db.QueryItem("SELECT chk_sure, sure FROM u_indepot WHERE id = @id", new { id });
+            var bill = db.QueryItem($"SELECT chk_sure, sure FROM {table} WHERE id = @id", new { id });
             if (bill.IsEmpty())
             {
                 throw new ResultException("单据不存在，不允许此操作！");
@@ -51,7 +73,7 @@ namespace Cloud.DataService.BusinessLogic
             {
                 throw new ResultException(refused);
             }
-            DAFormTables.SetState(db, "u_indepot", id, approve, value, date, param.Context.UserName, comment);
+            DAFormTables.SetState(db, table, id, approve, value, date, param.Context.UserName, comment);
         }
     }
 
@@ -108,6 +130,11 @@ namespace Cloud.Public.BusinessLogic.domain
     public class BLRefreshSummary
     {
         public void RefreshIndepot(DbBase db, string id)
+        {
+            Refresh(db, id);
+        }
+
+        public void RefreshOutdepot(DbBase db, string id)
         {
             Refresh(db, id);
         }

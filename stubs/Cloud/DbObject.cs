@@ -68,5 +68,9 @@ namespace Cloud.Public.Entity
 
     public class DbArray : List<DbObject>
     {
+        public bool IsEmpty()
+        {
+            return Count == 0;
+        }
     }
 }
