@@ -774,8 +774,7 @@ namespace BRARINO.Produce.BusinessLogic
             
             using(DbBase db = self.GetDbBase()) {
                 DAWH dawh = new DAWH();
-                DbArray dba = new DbArray();
-                // This always returns an empty list. The database is opened but never queried.
+                DbArray dba = dawh.GetZJSty(db, depot_id);
                 data.Success = true;
                 data.Data = JsonHelper.ModelToJson(dba);
             }

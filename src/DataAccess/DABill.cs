@@ -112,7 +112,7 @@ DELETE FROM s_formbill WHERE bill_id = @id AND form_type = @formType", new { id,
         }
 
         /// <summary>updatesummany of the bill id in another bill table; the header's quantity is in column nums.</summary>
-        protected static void Summary(DbBase db, string table, string id, string nums = "nums")
+        protected internal static void Summary(DbBase db, string table, string id, string nums = "nums")
         {
             db.Execute($@"UPDATE {table}style SET nums = COALESCE((SELECT SUM(b.nums) FROM {table}sub b WHERE b.style_code = {table}style.id), 0) WHERE code = @id;
 UPDATE {table} SET {nums} = COALESCE(b.nums, 0), xpsums = COALESCE(b.xpsums, 0), spsums = COALESCE(b.spsums, 0), jpsums = COALESCE(b.jpsums, 0), jcsums = COALESCE(b.jcsums, 0)
@@ -210,7 +210,7 @@ WHERE b.code = @id ORDER BY a.boxid, d.colorid, e.size_order", new { id }));
         }
 
         /// <summary>INSERT of the members of fields as columns.</summary>
-        protected static void Insert(DbBase db, string table, object fields)
+        protected internal static void Insert(DbBase db, string table, object fields)
         {
             var names = fields.GetType().GetProperties().Select(p => p.Name).ToArray();
             db.Execute($"INSERT INTO {table}({string.Join(", ", names)}) VALUES ({string.Join(", ", names.Select(n => "@" + n))})", fields);

@@ -591,3 +591,136 @@ CREATE TABLE u_outdepot_finan_price (
     fydate timestamp,
     fy_with varchar(50)
 );
+
+-- Tail goods (DAWH): the depot's code (depotid) and type (d_type 1: a branch company's depot, GetAllFGS);
+-- oldflag 1 once a branch has priced the style (BLSellstyPricetj.AddSellPricefixSty)
+ALTER TABLE b_depot ADD depotid varchar(50);
+ALTER TABLE b_depot ADD d_type int DEFAULT 0;
+ALTER TABLE b_style ADD oldflag int DEFAULT 0;
+
+-- Boxes of an HQ shipment; d_type: 0 to send, 1 sent, 2 received
+CREATE TABLE u_stylebox (
+    id varchar(50) PRIMARY KEY,
+    states int DEFAULT 0,
+    boxid varchar(50),
+    d_type int DEFAULT 0,
+    comment varchar(500),
+    suppliername varchar(100),
+    setdepot_id varchar(50),
+    depot_id varchar(50),
+    send_date timestamp,
+    recv_date timestamp,
+    cr_name varchar(50),
+    cr_date timestamp
+);
+
+CREATE TABLE u_styleboxsub (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    style_id varchar(50),
+    clothing_id varchar(50),
+    nums int DEFAULT 0
+);
+
+-- A branch's follow-price bill (BLWH.BranchZJDJ, DAWH.BranchDJ): its depots and its style × colour prices
+CREATE TABLE u_retailpricefollow (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50),
+    states int DEFAULT 0,
+    d_type int DEFAULT 0,
+    set_date timestamp,
+    set_text varchar(500),
+    merchant_id varchar(50),
+    cr_name varchar(50),
+    cr_date timestamp,
+    chk_sure int DEFAULT 0,
+    chk_user varchar(50),
+    chk_name varchar(50),
+    chk_date timestamp,
+    sure int DEFAULT 0,
+    sure_user varchar(50),
+    sure_name varchar(50),
+    sure_date timestamp
+);
+
+CREATE TABLE u_retailpricefollowdpt (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    depot_id varchar(50)
+);
+
+-- style_id is text: BLWH.cs:1088-1091 inserts the parameter @style_id into it and compares it with a column, which
+-- PostgreSQL does as text; the two agree only when the column is text too.
+CREATE TABLE u_retailpricefollowsub (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    style_id text,
+    color_id varchar(50),
+    j_price numeric(18,2) DEFAULT 0,
+    x_price numeric(18,2) DEFAULT 0,
+    discount numeric(18,4) DEFAULT 1,
+    s_price numeric(18,2) DEFAULT 0
+);
+
+-- The price of a style's colour at a depot (d_type 1: the branch's retail price)
+CREATE TABLE s_followpricestyc (
+    d_type int NOT NULL,
+    depot_id varchar(50) NOT NULL,
+    style_id varchar(50) NOT NULL,
+    color_id varchar(50) NOT NULL,
+    begdate timestamp,
+    enddate timestamp,
+    j_price numeric(18,2) DEFAULT 0,
+    x_price numeric(18,2) DEFAULT 0,
+    discount numeric(18,4) DEFAULT 1,
+    s_price numeric(18,2) DEFAULT 0,
+    code varchar(50),
+    cr_date timestamp,
+    cr_name varchar(50),
+    update_date timestamp,
+    PRIMARY KEY (d_type, depot_id, style_id, color_id)
+);
+
+-- A branch's colour-split bill (DAWH.BranchDJ) and its style × colour lines
+CREATE TABLE u_pricebreak (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50),
+    merchant_id varchar(50),
+    set_date timestamp,
+    cr_user varchar(50),
+    cr_name varchar(50)
+);
+
+CREATE TABLE u_pricebreaksub (
+    id varchar(50) PRIMARY KEY,
+    code varchar(50) NOT NULL,
+    style_id varchar(50),
+    color_id varchar(50),
+    x_price numeric(18,2) DEFAULT 0
+);
+
+-- A branch's current price of a style's colour (from its newest follow-price bill, code) and their history
+CREATE TABLE b_price (
+    merchant_id varchar(50) NOT NULL,
+    style_id varchar(50) NOT NULL,
+    color_id varchar(50) NOT NULL,
+    j_price numeric(18,2) DEFAULT 0,
+    x_price numeric(18,2) DEFAULT 0,
+    discount numeric(18,4) DEFAULT 1,
+    s_price numeric(18,2) DEFAULT 0,
+    code varchar(50),
+    up_date timestamp,
+    PRIMARY KEY (merchant_id, style_id, color_id)
+);
+
+CREATE TABLE b_price_his (
+    merchant_id varchar(50),
+    style_id varchar(50),
+    color_id varchar(50),
+    j_price numeric(18,2) DEFAULT 0,
+    x_price numeric(18,2) DEFAULT 0,
+    discount numeric(18,4) DEFAULT 1,
+    s_price numeric(18,2) DEFAULT 0,
+    code varchar(50),
+    his_date timestamp
+);

@@ -87,6 +87,13 @@ namespace Cloud.Domain.BusinessLogic
             Sure("u_plansked", Approves(type), Sets(type), id, date, comment);
         }
 
+        /// <summary>Confirms the shipment: sent (send_sure), and its lines leave the stock of the sending depot.</summary>
+        public void ChkSureSell(EnumFormSureType type, string id, DateTime date, string comment)
+        {
+            db.Execute("UPDATE u_sell SET send_sure = 1, send_date = @date WHERE id = @id", new { date, id });
+            DAFormTables.AddStock(db, "u_sell", id, -1, "setdepot_id");
+        }
+
         public void ChkSureOutdepotPlan(EnumFormSureType type, string id, DateTime date, string comment)
         {
             Sure("u_outdepotplan", Approves(type), Sets(type), id, date, comment);

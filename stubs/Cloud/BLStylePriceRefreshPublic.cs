@@ -16,8 +16,8 @@ namespace Cloud.Public.BusinessLogic.system
 
         /// <summary>
         /// The prices a style line has not got (0): cost and purchase price from b_style, current price from the sell
-        /// price (b_style_sellprice) and the settlement price from it by the line's discount; the size lines take their
-        /// style line's prices, and the bill's totals follow.
+        /// price (b_style_sellprice) and the settlement price from it by the line's discount; a size line takes the prices it
+        /// has not got from its style line, and the bill's totals follow.
         /// </summary>
         public void RefreshPricePublic(DbBase db, string id, int menuId)
         {
@@ -26,16 +26,19 @@ namespace Cloud.Public.BusinessLogic.system
             {
                 return;
             }
-            db.Execute($@"UPDATE {table}style SET
-j_cost = CASE WHEN COALESCE({table}style.j_cost, 0) = 0 THEN COALESCE(s.j_cost, 0) ELSE {table}style.j_cost END,
-j_price = CASE WHEN COALESCE({table}style.j_price, 0) = 0 THEN COALESCE(s.j_price, 0) ELSE {table}style.j_price END,
-x_price = CASE WHEN COALESCE({table}style.x_price, 0) = 0 THEN COALESCE(p.s_price, 0) ELSE {table}style.x_price END,
-s_price = CASE WHEN COALESCE({table}style.s_price, 0) = 0 THEN COALESCE(p.s_price, 0) * COALESCE({table}style.discount, 1) ELSE {table}style.s_price END
+            db.Execute($@"UPDATE {table}style SET {Missing(table + "style", "s.j_cost", "j_cost")}, {Missing(table + "style", "s.j_price", "j_price")},
+{Missing(table + "style", "p.s_price", "x_price")}, {Missing(table + "style", $"p.s_price * COALESCE({table}style.discount, 1)", "s_price")}
 FROM b_style s LEFT JOIN b_style_sellprice p ON p.style_id = s.id
 WHERE {table}style.code = @id AND s.id = {table}style.style_id;
-UPDATE {table}sub SET j_cost = a.j_cost, j_price = a.j_price, x_price = a.x_price, s_price = a.s_price
+UPDATE {table}sub SET {Missing(table + "sub", "a.j_cost", "j_cost")}, {Missing(table + "sub", "a.j_price", "j_price")}, {Missing(table + "sub", "a.x_price", "x_price")}, {Missing(table + "sub", "a.s_price", "s_price")}
 FROM {table}style a WHERE {table}sub.code = @id AND a.id = {table}sub.style_code", new { id });
             DAFormTables.RefreshSummary(db, table, id);
+        }
+
+        /// <summary>column = price where the line's column has none (0).</summary>
+        static string Missing(string table, string price, string column)
+        {
+            return $"{column} = CASE WHEN COALESCE({table}.{column}, 0) = 0 THEN COALESCE({price}, 0) ELSE {table}.{column} END";
         }
     }
 }

@@ -184,6 +184,11 @@ namespace Cloud.Public.Entity
             return new DbBase(ConnectionString);
         }
 
+        public DbPower GetDbPower()
+        {
+            return new DbPower(ConnectionString);
+        }
+
         public CloudParam Get(string name)
         {
             return new CloudParam(Params.GetString(name));

@@ -48,24 +48,30 @@ namespace Cloud.Public.DataAccess.system
             db.Execute($"UPDATE {table} SET {set} WHERE id = @id", new { value, date, user, comment, id });
         }
 
-        /// <summary>Adds (sign 1) or takes back (sign -1) the bill's size lines into the stock (b_stock) of its depot.</summary>
-        public static void AddStock(DbBase db, string table, string id, int sign)
+        /// <summary>Adds (sign 1) or takes back (sign -1) the bill's size lines into the stock (b_stock) of its depot (the header's column depot).</summary>
+        public static void AddStock(DbBase db, string table, string id, int sign, string depot = "depot_id")
         {
             db.Execute($@"UPDATE b_stock SET nums = b_stock.nums + @sign * s.nums
 FROM (SELECT b.clothing_id, SUM(b.nums) AS nums FROM {table}sub b WHERE b.code = @id GROUP BY b.clothing_id) s, {table} a
-WHERE a.id = @id AND b_stock.depot_id = a.depot_id AND b_stock.clothing_id = s.clothing_id;
+WHERE a.id = @id AND b_stock.depot_id = a.{depot} AND b_stock.clothing_id = s.clothing_id;
 INSERT INTO b_stock(depot_id, clothing_id, nums)
-SELECT a.depot_id, b.clothing_id, @sign * SUM(b.nums) FROM {table}sub b JOIN {table} a ON a.id = b.code
-WHERE b.code = @id AND NOT EXISTS (SELECT 1 FROM b_stock c WHERE c.depot_id = a.depot_id AND c.clothing_id = b.clothing_id)
-GROUP BY a.depot_id, b.clothing_id", new { id, sign });
+SELECT a.{depot}, b.clothing_id, @sign * SUM(b.nums) FROM {table}sub b JOIN {table} a ON a.id = b.code
+WHERE b.code = @id AND NOT EXISTS (SELECT 1 FROM b_stock c WHERE c.depot_id = a.{depot} AND c.clothing_id = b.clothing_id)
+GROUP BY a.{depot}, b.clothing_id", new { id, sign });
         }
 
-        /// <summary>Style lines' nums from their size lines, and the header's totals from its size lines (the cutting order's and the return notice's quantity is znums).</summary>
+        /// <summary>
+        /// Style lines' nums from their size lines, and the header's totals from its size lines (the cutting order's and the
+        /// return notice's quantity is znums; the shipment's amounts are j_amount, x_amount, s_amount and its boxes its style lines).
+        /// </summary>
         public static void RefreshSummary(DbBase db, string table, string id)
         {
             var nums = table == "u_plansked" || table == "u_outdepotplan" ? "znums" : "nums";
+            var set = table == "u_sell"
+                ? "nums = COALESCE(b.nums, 0), j_amount = COALESCE(b.jpsums, 0), x_amount = COALESCE(b.xpsums, 0), s_amount = COALESCE(b.spsums, 0), spsums = COALESCE(b.spsums, 0), boxes = (SELECT COUNT(*) FROM u_sellstyle c WHERE c.code = @id)"
+                : $"{nums} = COALESCE(b.nums, 0), xpsums = COALESCE(b.xpsums, 0), spsums = COALESCE(b.spsums, 0), jpsums = COALESCE(b.jpsums, 0), jcsums = COALESCE(b.jcsums, 0)";
             db.Execute($@"UPDATE {table}style SET nums = COALESCE((SELECT SUM(b.nums) FROM {table}sub b WHERE b.style_code = {table}style.id), 0) WHERE code = @id;
-UPDATE {table} SET {nums} = COALESCE(b.nums, 0), xpsums = COALESCE(b.xpsums, 0), spsums = COALESCE(b.spsums, 0), jpsums = COALESCE(b.jpsums, 0), jcsums = COALESCE(b.jcsums, 0)
+UPDATE {table} SET {set}
 FROM (SELECT SUM(nums) AS nums, SUM(nums * x_price) AS xpsums, SUM(nums * s_price) AS spsums, SUM(nums * j_price) AS jpsums, SUM(nums * j_cost) AS jcsums FROM {table}sub WHERE code = @id) b
 WHERE {table}.id = @id", new { id });
         }

@@ -134,6 +134,11 @@ namespace Cloud.Public.BusinessLogic.domain
             Refresh(db, id);
         }
 
+        public void RefreshSell(DbBase db, string id)
+        {
+            Refresh(db, id);
+        }
+
         public void RefreshOutdepot(DbBase db, string id)
         {
             Refresh(db, id);

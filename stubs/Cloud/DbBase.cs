@@ -163,3 +163,15 @@ namespace Cloud.Public
         }
     }
 }
+
+namespace Cloud.Public
+{
+    /// <summary>The power database (users, their picked styles and depots); in the stand-in the same database as DbBase.</summary>
+    public class DbPower : DbBase
+    {
+        public DbPower(string connectionString)
+            : base(connectionString)
+        {
+        }
+    }
+}

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using Cloud.Public;
 
 namespace Cloud.Public.Entity
 {
@@ -10,6 +11,12 @@ namespace Cloud.Public.Entity
         public DbObject()
             : base(StringComparer.OrdinalIgnoreCase)
         {
+        }
+
+        public DbObject(string key, object value)
+            : this()
+        {
+            Set(key, value);
         }
 
         public void Set(string key, object value)
@@ -63,6 +70,13 @@ namespace Cloud.Public.Entity
         public bool IsEmpty()
         {
             return Count == 0;
+        }
+
+        /// <summary>A nested array (kept as its JSON text); null when not given.</summary>
+        public DbArray GetArray(string key)
+        {
+            var value = GetString(key);
+            return value == null ? null : JsonHelper.JsonToDbArray(value);
         }
     }
 

@@ -14,7 +14,11 @@ namespace Cloud.Public.Entity
         NS_PLANSKED = 1007,
         ftStylePlanRef = 1008,
         POutdepotPlan = ftStylePlanRef,
-        退厂单 = 1009
+        退厂单 = 1009,
+        SELL = 1010,
+        PRICEFOLLOW = 1011,
+        PRICEBREADTO = 1012,
+        PRICESTOCK = 1013
     }
 
     /// <summary>The states a request moves a bill to.</summary>
@@ -54,7 +58,8 @@ namespace Cloud.Public.Entity
         stChkSure = 16,
         stSure = 17,
         st_ReChkSure = 18,
-        st_ReSure = 19
+        st_ReSure = 19,
+        STANDARD = 20
     }
 
     /// <summary>The type of a value set into the request parameters.</summary>
