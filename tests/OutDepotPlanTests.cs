@@ -1,5 +1,4 @@
 using System.Linq;
-using Cloud.Public.Entity;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -9,32 +8,7 @@ namespace BRARINO.Produce.Tests
     [Collection("SystemParams")]
     public class OutDepotPlanTests
     {
-        static JObject Call(string job, object param, bool ok = true)
-        {
-            return Db.Call("business.producetz." + job, param, ok: ok);
-        }
-
-        static string Add(string id)
-        {
-            return (string)Call("item.add", new { id, depot_id = "d001", supplier_id = "sup1", merchant_id = "m001", set_date = "2026-12-13", get_date = "2026-12-20", comment = "退厂" })["Data"];
-        }
-
-        /// <summary>A notice with two styles: S1 red M 2, blue L 3, blue M 0; S2 blue L 4.</summary>
-        static void Notice(string id)
-        {
-            Add(id);
-            Db.SaveSub("business.producetz.sub.save", id, id + "L1", "S1", ("S1RM", 2), ("S1BL", 3), ("S1BM", 0));
-            Db.SaveSub("business.producetz.sub.save", id, id + "L2", "S2", ("S2BL", 4));
-        }
-
-        static void States(string id, int states, bool ok = true, string message = null)
-        {
-            var result = Call("states.edit", new { id, states, date = "2026-12-13", comment = "" }, ok);
-            if (message != null)
-            {
-                Assert.Equal(message, (string)result["MessageInfo"]);
-            }
-        }
+        static readonly Bill bill = new Bill("business.producetz.", "u_outdepotplan");
 
         /// <summary>P1003010 (a return slip at posting) and P1022055 (purchase sync): both on or both off.</summary>
         static void Flags(bool on)
@@ -46,53 +20,48 @@ namespace BRARINO.Produce.Tests
             }
         }
 
-        static DbObject Header(string id)
-        {
-            return Db.Row("SELECT * FROM u_outdepotplan WHERE id = @id", new { id });
-        }
-
         [Fact]
         public void QueryFields()
         {
-            var fields = (JArray)Call("qfields.get", new { })["Data"];
+            var fields = (JArray)bill.Call("qfields.get", new { })["Data"];
             Assert.Contains(fields, f => (string)f["FieldName"] == "code");
         }
 
         [Fact]
         public void AddPageAndEdit()
         {
-            var code = Add("TA");
-            Assert.Equal("admin", Header("TA").GetString("sure_user_name"));
-            var page = Call("page.get", new { pageindex = 1, code });
+            var code = bill.Add("TA");
+            Assert.Equal("admin", bill.Header("TA").GetString("sure_user_name"));
+            var page = bill.Call("page.get", new { pageindex = 1, code });
             Assert.Equal("TA", (string)page["Data"][0]["id"]);
-            Call("item.edit", new { id = "TA", depot_id = "d002", supplier_id = "sup2", comment = "改" });
-            Assert.Equal("sup2", Header("TA").GetString("supplier_id"));
-            Assert.Equal(301, (int)Call("item.add", new { id = "TB", depot_id = "", supplier_id = "sup1" }, ok: false)["Code"]);
+            bill.Call("item.edit", new { id = "TA", depot_id = "d002", supplier_id = "sup2", comment = "改" });
+            Assert.Equal("sup2", bill.Header("TA").GetString("supplier_id"));
+            Assert.Equal(301, (int)bill.Call("item.add", new { id = "TB", depot_id = "", supplier_id = "sup1" }, ok: false)["Code"]);
         }
 
         [Fact]
         public void LinesAndTotals()
         {
-            Notice("TS");
-            var styles = (JArray)Call("style.get", new { id = "TS" })["Data"];
+            bill.Fill("TS");
+            var styles = (JArray)bill.Call("style.get", new { id = "TS" })["Data"];
             Assert.Equal(new[] { "ST001", "ST002" }, styles.Select(s => (string)s["styleid"]));
-            Assert.Equal(3, ((JArray)Call("sub.get", new { id = "TSL1" })["Data"]).Count);
-            Assert.Equal(9, Header("TS").GetInt32("znums"));
-            Call("sub.edit", new { id = "TSL2", code = "TS", x_price = 100, discount = 0.5, s_price = 50, j_price = 100, j_cost = 40 });
-            Assert.Equal(5 * 90m + 4 * 50m, Header("TS").GetDecimal("spsums"));
-            Call("sub.del", new { id = "TSL1", code = "TS" });
-            Assert.Equal(4, Header("TS").GetInt32("znums"));
+            Assert.Equal(2, ((JArray)bill.Call("sub.get", new { id = "TSL1" })["Data"]).Count);
+            Assert.Equal(9, bill.Header("TS").GetInt32("znums"));
+            bill.Call("sub.edit", new { id = "TSL2", code = "TS", x_price = 100, discount = 0.5, s_price = 50, j_price = 100, j_cost = 40 });
+            Assert.Equal(5 * 90m + 4 * 50m, bill.Header("TS").GetDecimal("spsums"));
+            bill.Call("sub.del", new { id = "TSL1", code = "TS" });
+            Assert.Equal(4, bill.Header("TS").GetInt32("znums"));
         }
 
         [Fact]
         public void DelAndBatchDel()
         {
-            Notice("TX");
-            Call("item.del", new { id = "TX" });
+            bill.Fill("TX");
+            bill.Call("item.del", new { id = "TX" });
             Assert.True(Db.Row("SELECT * FROM u_outdepotplansub WHERE code = 'TX'").IsEmpty());
-            Notice("TY1");
-            Notice("TY2");
-            Call("batch.item.del", new { id = "[{\"id\":\"TY1\"},{\"id\":\"TY2\"}]" });
+            bill.Fill("TY1");
+            bill.Fill("TY2");
+            bill.Call("batch.item.del", new { id = "[{\"id\":\"TY1\"},{\"id\":\"TY2\"}]" });
             Assert.True(Db.Row("SELECT * FROM u_outdepotplan WHERE id IN ('TY1', 'TY2')").IsEmpty());
         }
 
@@ -100,38 +69,39 @@ namespace BRARINO.Produce.Tests
         public void ApproveDropsZeroLinesThenPostWritesAReturnSlip()
         {
             Flags(true);
-            Notice("TT");
-            States("TT", 1);
-            Assert.Equal(2, ((JArray)Call("sub.get", new { id = "TTL1" })["Data"]).Count);
-            States("TT", 2);
+            bill.Fill("TT");
+            Db.SaveSub("business.producetz.sub.save", "TT", "TTL1", "S1", ("S1RM", 2), ("S1BL", 3), ("S1BM", 0));
+            bill.States("TT", 1);
+            Assert.Equal(2, ((JArray)bill.Call("sub.get", new { id = "TTL1" })["Data"]).Count);
+            bill.States("TT", 2);
             Flags(false);
             var slip = Db.Row("SELECT * FROM u_outdepot WHERE cz_id = 'TT'");
-            Assert.Equal(Header("TT").GetString("code"), slip.GetString("cz_code"));
+            Assert.Equal(bill.Header("TT").GetString("code"), slip.GetString("cz_code"));
             Assert.Equal(9, slip.GetInt32("nums"));
             Assert.False(Db.Row("SELECT * FROM s_datasync WHERE bill_id = 'TT' AND api = 'business.outdepotplan.datasync.purchaseout'").IsEmpty());
-            States("TT", 4, false, "单据已被参照，不允许反登账！");
+            bill.States("TT", 4, false, "单据已被参照，不允许反登账！");
         }
 
         [Fact]
         public void StateRules()
         {
             Flags(false);
-            Notice("TQ");
-            States("TQ", 2, false, "此单据没有审核，不允许登账！");
-            States("TQ", 3, false, "此单据没有审核，不允许反审核！");
-            States("TQ", 1);
-            States("TQ", 1, false, "此单据已审核，不允许再次审核！");
-            Assert.Equal("单据已审核或已登账，不允许此操作！", (string)Call("item.edit", new { id = "TQ", depot_id = "d001", supplier_id = "sup1" }, ok: false)["MessageInfo"]);
-            States("TQ", 2);
-            States("TQ", 2, false, "此单据已登账，不允许再次登账！");
-            States("TQ", 3, false, "此单据已登帐，不允许反审核！");
-            States("TQ", 4);
-            States("TQ", 3);
-            Assert.Equal(0, Header("TQ").GetInt32("chk_sure"));
-            States("TQ", 4, false, "此单据没有登账，不允许反登账！");
-            Add("TQ2");
-            States("TQ2", 1, false, "单据没有明细，不允许审核！");
-            States("none", 4, false, "此单不存在，不允许审核！");
+            bill.Fill("TQ");
+            bill.States("TQ", 2, false, "此单据没有审核，不允许登账！");
+            bill.States("TQ", 3, false, "此单据没有审核，不允许反审核！");
+            bill.States("TQ", 1);
+            bill.States("TQ", 1, false, "此单据已审核，不允许再次审核！");
+            Assert.Equal("单据已审核或已登账，不允许此操作！", (string)bill.Call("item.edit", new { id = "TQ", depot_id = "d001", supplier_id = "sup1" }, ok: false)["MessageInfo"]);
+            bill.States("TQ", 2);
+            bill.States("TQ", 2, false, "此单据已登账，不允许再次登账！");
+            bill.States("TQ", 3, false, "此单据已登帐，不允许反审核！");
+            bill.States("TQ", 4);
+            bill.States("TQ", 3);
+            Assert.Equal(0, bill.Header("TQ").GetInt32("chk_sure"));
+            bill.States("TQ", 4, false, "此单据没有登账，不允许反登账！");
+            bill.Add("TQ2");
+            bill.States("TQ2", 1, false, "单据没有明细，不允许审核！");
+            bill.States("none", 4, false, "此单不存在，不允许审核！");
         }
 
         [Fact]
@@ -148,10 +118,10 @@ namespace BRARINO.Produce.Tests
             Assert.Equal("TM", (string)notice["cz_id"]);
             Assert.Equal(9, (int)notice["znums"]);
             Assert.Equal(9 * 90m, (decimal)notice["spsums"]);
-            var styles = (JArray)Call("style.get", new { id = (string)notice["id"] })["Data"];
+            var styles = (JArray)bill.Call("style.get", new { id = (string)notice["id"] })["Data"];
             Assert.Equal(new[] { "L00001", "L00002" }, styles.Select(s => (string)s["boxid"]));
             Assert.Equal(new[] { 5, 4 }, styles.Select(s => (int)s["nums"]));
-            Assert.Equal(2, ((JArray)Call("sub.get", new { id = (string)styles[0]["id"] })["Data"]).Count);
+            Assert.Equal(2, ((JArray)bill.Call("sub.get", new { id = (string)styles[0]["id"] })["Data"]).Count);
             Assert.Equal("单据已被参照，不允许反登账！", (string)Db.Call("business.produce.make.states.edit", new { id = "TM", states = 4 }, ok: false)["MessageInfo"]);
         }
 
@@ -161,9 +131,9 @@ namespace BRARINO.Produce.Tests
             var layout = Db.Call("business.produce.sub.outdepotplanfields.get", new { })["Data"];
             Assert.Equal("Query", (string)layout["report_query"]);
             Assert.Equal("tb.sizeid", (string)layout["cross_fields"][0]["FieldName"]);
-            Notice("TC");
+            bill.Fill("TC");
             var rows = (JArray)Db.Call("BLOutdepotplanFields.Query", new { id = "TC" })["Data"];
-            Assert.Equal(4, rows.Count);
+            Assert.Equal(3, rows.Count);
             Assert.Equal(4 * 90m, (decimal)rows.First(r => (string)r["styleid"] == "ST002")["spsums"]);
         }
     }

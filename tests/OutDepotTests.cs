@@ -1,5 +1,4 @@
 using System.Linq;
-using Cloud.Public.Entity;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -8,37 +7,7 @@ namespace BRARINO.Produce.Tests
     /// <summary>The return-to-factory slip (次品退厂单), its review, and the slip made from a return notice.</summary>
     public class OutDepotTests
     {
-        static JObject Call(string job, object param, bool ok = true, string body = null)
-        {
-            return Db.Call("business.producetc." + job, param, body, ok);
-        }
-
-        static string Add(string id, string depot = "d001")
-        {
-            return (string)Call("item.add", new { id, depot_id = depot, supplier_id = "sup1", merchant_id = "m001", set_date = "2026-12-13", comment = "退厂" })["Data"];
-        }
-
-        /// <summary>A slip with two styles: S1 red M 2, blue L 3; S2 blue L 4.</summary>
-        static void Slip(string id, string depot = "d001")
-        {
-            Add(id, depot);
-            Db.SaveSub("business.producetc.sub.save", id, id + "L1", "S1", ("S1RM", 2), ("S1BL", 3));
-            Db.SaveSub("business.producetc.sub.save", id, id + "L2", "S2", ("S2BL", 4));
-        }
-
-        static void States(string id, int states, bool ok = true, string message = null)
-        {
-            var result = Call("states.edit", new { id, states, date = "2026-12-13", comment = "" }, ok);
-            if (message != null)
-            {
-                Assert.Equal(message, (string)result["MessageInfo"]);
-            }
-        }
-
-        static DbObject Header(string id)
-        {
-            return Db.Row("SELECT * FROM u_outdepot WHERE id = @id", new { id });
-        }
+        static readonly Bill bill = new Bill("business.producetc.", "u_outdepot");
 
         static int Stock(string depot, string sku)
         {
@@ -48,46 +17,46 @@ namespace BRARINO.Produce.Tests
         [Fact]
         public void QueryFields()
         {
-            var fields = (JArray)Call("qfields.get", new { })["Data"];
+            var fields = (JArray)bill.Call("qfields.get", new { })["Data"];
             Assert.Contains(fields, f => (string)f["FieldName"] == "code");
         }
 
         [Fact]
         public void AddPageAndEdit()
         {
-            var code = Add("OA");
-            Assert.Equal("admin", Header("OA").GetString("with_name"));
-            var page = Call("page.get", new { pageindex = 1, code });
+            var code = bill.Add("OA");
+            Assert.Equal("admin", bill.Header("OA").GetString("with_name"));
+            var page = bill.Call("page.get", new { pageindex = 1, code });
             Assert.Equal("OA", (string)page["Data"][0]["id"]);
-            Call("item.edit", new { id = "OA", depot_id = "d002", supplier_id = "sup2", comment = "改" });
-            Assert.Equal("sup2", Header("OA").GetString("supplier_id"));
+            bill.Call("item.edit", new { id = "OA", depot_id = "d002", supplier_id = "sup2", comment = "改" });
+            Assert.Equal("sup2", bill.Header("OA").GetString("supplier_id"));
         }
 
         [Fact]
         public void LinesAndTotals()
         {
-            Slip("OS");
-            var styles = (JArray)Call("style.get", new { id = "OS" })["Data"];
+            bill.Fill("OS");
+            var styles = (JArray)bill.Call("style.get", new { id = "OS" })["Data"];
             Assert.Equal(new[] { "ST001", "ST002" }, styles.Select(s => (string)s["styleid"]));
-            Assert.Equal(2, ((JArray)Call("sub.get", new { id = "OSL1" })["Data"]).Count);
-            Call("sub.edit", new { id = "OSL2", code = "OS", x_price = 100, discount = 0.5, s_price = 50, j_price = 100, j_cost = 40 });
-            Assert.Equal(5 * 90m + 4 * 50m, Header("OS").GetDecimal("spsums"));
-            Call("sub.del", new { id = "OSL1", code = "OS" });
-            Assert.Equal(4, Header("OS").GetInt32("nums"));
-            var saved = Call("sub.save", new { code = "OS", data_style = "{\"id\":\"OSL3\",\"style_id\":\"S1\"}", data_sub = "[{\"clothing_id\":\"0\",\"nums\":1}]" }, ok: false);
+            Assert.Equal(2, ((JArray)bill.Call("sub.get", new { id = "OSL1" })["Data"]).Count);
+            bill.Call("sub.edit", new { id = "OSL2", code = "OS", x_price = 100, discount = 0.5, s_price = 50, j_price = 100, j_cost = 40 });
+            Assert.Equal(5 * 90m + 4 * 50m, bill.Header("OS").GetDecimal("spsums"));
+            bill.Call("sub.del", new { id = "OSL1", code = "OS" });
+            Assert.Equal(4, bill.Header("OS").GetInt32("nums"));
+            var saved = bill.Call("sub.save", new { code = "OS", data_style = "{\"id\":\"OSL3\",\"style_id\":\"S1\"}", data_sub = "[{\"clothing_id\":\"0\",\"nums\":1}]" }, ok: false);
             Assert.Equal("未找到此货号，请重新输入！", (string)saved["MessageInfo"]);
         }
 
         [Fact]
         public void DelAndBatchDelLogAndRemove()
         {
-            var code = Add("OX");
-            Call("item.del", new { id = "OX" });
-            Assert.True(Header("OX").IsEmpty());
+            var code = bill.Add("OX");
+            bill.Call("item.del", new { id = "OX" });
+            Assert.True(bill.Header("OX").IsEmpty());
             Assert.Equal(code, Db.Row("SELECT bill_code FROM s_log WHERE bill_id = 'OX'").GetString("bill_code"));
-            Slip("OY1");
-            Slip("OY2");
-            Call("batch.item.del", new { id = "[{\"id\":\"OY1\"},{\"id\":\"OY2\"}]" });
+            bill.Fill("OY1");
+            bill.Fill("OY2");
+            bill.Call("batch.item.del", new { id = "[{\"id\":\"OY1\"},{\"id\":\"OY2\"}]" });
             Assert.True(Db.Row("SELECT * FROM u_outdepotsub WHERE code IN ('OY1', 'OY2')").IsEmpty());
         }
 
@@ -95,55 +64,55 @@ namespace BRARINO.Produce.Tests
         public void PostTakesStockOutAndUnpostPutsItBack()
         {
             Db.Sql("INSERT INTO b_stock(depot_id, clothing_id, nums) VALUES ('dOT', 'S1RM', 10)");
-            Slip("OT", "dOT");
-            States("OT", 1);
-            States("OT", 1, false, "单据已复核，不允许再次复核！");
-            States("OT", 2);
+            bill.Fill("OT", "dOT");
+            bill.States("OT", 1);
+            bill.States("OT", 1, false, "单据已复核，不允许再次复核！");
+            bill.States("OT", 2);
             Assert.Equal(8, Stock("dOT", "S1RM"));
             Assert.Equal(-3, Stock("dOT", "S1BL"));
-            States("OT", 2, false, "单据已登账，不允许再次登账！");
-            States("OT", 4);
+            bill.States("OT", 2, false, "单据已登账，不允许再次登账！");
+            bill.States("OT", 4);
             Assert.Equal(10, Stock("dOT", "S1RM"));
-            States("OT", 4, false, "单据没有登账，不允许反登账！");
-            States("OT", 3);
-            Assert.Equal(0, Header("OT").GetInt32("chk_sure"));
+            bill.States("OT", 4, false, "单据没有登账，不允许反登账！");
+            bill.States("OT", 3);
+            Assert.Equal(0, bill.Header("OT").GetInt32("chk_sure"));
         }
 
         [Fact]
         public void ReviewListPriceEditAndLock()
         {
-            Slip("OR", "dOR");
-            Assert.Equal("单据没有登帐，不允许此操作！", (string)Call("fhdata.states.edit", new { id = "OR", states = 1 }, ok: false)["MessageInfo"]);
-            States("OR", 1);
-            States("OR", 2);
-            var waiting = (JArray)Call("fhdata.page.get", new { pageindex = 1, pagesize = 100 })["Data"];
+            bill.Fill("OR", "dOR");
+            Assert.Equal("单据没有登帐，不允许此操作！", (string)bill.Call("fhdata.states.edit", new { id = "OR", states = 1 }, ok: false)["MessageInfo"]);
+            bill.States("OR", 1);
+            bill.States("OR", 2);
+            var waiting = (JArray)bill.Call("fhdata.page.get", new { pageindex = 1, pagesize = 100 })["Data"];
             Assert.Contains(waiting, s => (string)s["id"] == "OR");
-            var lines = (JArray)Call("fhdata.sub.get", new { id = "OR" })["Data"];
+            var lines = (JArray)bill.Call("fhdata.sub.get", new { id = "OR" })["Data"];
             Assert.Equal(new[] { "ORL1", "ORL2" }, lines.Select(l => (string)l["id"]));
             var edit = "[{\"code\":\"OR\",\"id\":\"ORL1\",\"x_price\":120,\"discount\":0.5,\"s_price\":60,\"nums\":5,\"log_x_price\":100,\"log_discount\":1,\"log_s_price\":90}]";
-            var header = Call("fhdata.price.edit", new { id = "OR", main_data = "{\"selltype\":\"正价\"}" }, body: edit)["Data"];
+            var header = bill.Call("fhdata.price.edit", new { id = "OR", main_data = "{\"selltype\":\"正价\"}" }, body: edit)["Data"];
             Assert.Equal(5 * 60m + 4 * 90m, (decimal)header["spsums"]);
             Assert.Equal("正价", (string)header["selltype"]);
-            Assert.Equal(60m, (decimal)Call("sub.get", new { id = "ORL1" })["Data"][0]["s_price"]);
-            Call("fhdata.states.edit", new { id = "OR", states = 1 });
-            Assert.Equal(1, Header("OR").GetInt32("fh"));
-            waiting = (JArray)Call("fhdata.page.get", new { pageindex = 1, pagesize = 100 })["Data"];
+            Assert.Equal(60m, (decimal)bill.Call("sub.get", new { id = "ORL1" })["Data"][0]["s_price"]);
+            bill.Call("fhdata.states.edit", new { id = "OR", states = 1 });
+            Assert.Equal(1, bill.Header("OR").GetInt32("fh"));
+            waiting = (JArray)bill.Call("fhdata.page.get", new { pageindex = 1, pagesize = 100 })["Data"];
             Assert.DoesNotContain(waiting, s => (string)s["id"] == "OR");
             Db.Sql("INSERT INTO b_depotlock(depot_id, lock_date) VALUES ('dOR', '2099-01-01')");
-            Assert.Equal("收货地已锁帐，不允许此操作！", (string)Call("fhdata.states.edit", new { id = "OR", states = 0 }, ok: false)["MessageInfo"]);
-            Assert.Equal("单据不存在，不允许此操作！", (string)Call("fhdata.sub.get", new { id = "none" }, ok: false)["MessageInfo"]);
+            Assert.Equal("收货地已锁帐，不允许此操作！", (string)bill.Call("fhdata.states.edit", new { id = "OR", states = 0 }, ok: false)["MessageInfo"]);
+            Assert.Equal("单据不存在，不允许此操作！", (string)bill.Call("fhdata.sub.get", new { id = "none" }, ok: false)["MessageInfo"]);
         }
 
         [Fact]
         public void StyleSupplierCheck()
         {
             Db.Sql("UPDATE b_style SET supplier_id = 'sup1' WHERE id = 'S1'");
-            Add("OC");
+            bill.Add("OC");
             Db.SaveSub("business.producetc.sub.save", "OC", "OCL1", "S1", ("S1RM", 1));
-            var clean = Call("stylesupp.sub.check", new { id = "OC" });
+            var clean = bill.Call("stylesupp.sub.check", new { id = "OC" });
             Assert.Null((string)clean["Tag"]);
             Db.SaveSub("business.producetc.sub.save", "OC", "OCL2", "S2", ("S2RM", 1));
-            var odd = Call("stylesupp.sub.check", new { id = "OC" });
+            var odd = bill.Call("stylesupp.sub.check", new { id = "OC" });
             Assert.Equal(-1, (int)odd["Tag"]);
             Assert.Equal(new[] { "ST002" }, ((JArray)odd["Data"]).Select(s => (string)s["styleid"]));
         }
@@ -170,7 +139,7 @@ namespace BRARINO.Produce.Tests
             var layout = Db.Call("business.produce.sub.outdepotfields.get", new { })["Data"];
             Assert.Equal("Query", (string)layout["report_query"]);
             Assert.Equal("tb.sizeid", (string)layout["cross_fields"][0]["FieldName"]);
-            Slip("OQ");
+            bill.Fill("OQ");
             var rows = (JArray)Db.Call("BLOutdepotFields.Query", new { id = "OQ" })["Data"];
             Assert.Equal(3, rows.Count);
             Assert.Equal(4 * 90m, (decimal)rows.First(r => (string)r["styleid"] == "ST002")["spsums"]);
