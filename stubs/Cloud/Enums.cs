@@ -8,7 +8,7 @@ namespace Cloud.Public.Entity
         ft_make = 1003,
         NS_MAKE = ft_make,
         POrderMake = ft_make,
-        总公司尾货入库 = 1004,
+        总公司尾货入库 = FWldEst,
         数量调整 = 1005,
         frmProducePlan = 1006,
         NS_PLANSKED = 1007,
@@ -18,7 +18,7 @@ namespace Cloud.Public.Entity
         SELL = 1010,
         PRICEFOLLOW = 1011,
         PRICEBREADTO = 1012,
-        PRICESTOCK = 1013
+        PRICESTOCK = 数量调整
     }
 
     /// <summary>The states a request moves a bill to.</summary>
