@@ -11,7 +11,7 @@ namespace BRARINO.Produce.DataAccess
         /// <summary>The new arrival notice.</summary>
         public DbObject GetIndepotplanItem(DbBase db, string id)
         {
-            return db.QueryItem("SELECT * FROM u_indepotplan WHERE id = @id", new { id });
+            return new DAInDepotPlan().getItem(db, id);
         }
     }
 }

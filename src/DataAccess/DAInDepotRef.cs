@@ -22,7 +22,7 @@ namespace BRARINO.Produce.DataAccess
         /// <summary>The new goods receipt.</summary>
         public DbObject getIndepotItem(DbBase db, string id)
         {
-            return db.QueryItem("SELECT * FROM u_indepot WHERE id = @id", new { id });
+            return new DAInDepot().getItem(db, id);
         }
     }
 }

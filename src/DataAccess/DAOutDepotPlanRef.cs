@@ -59,7 +59,7 @@ VALUES (@id, @pid, @boxid, @style_id, @nums, @j_cost, @j_price, @x_price, @disco
         /// <summary>The new notice.</summary>
         public DbObject GetOutDepotPlanItem(DbBase db, string id)
         {
-            return db.QueryItem("SELECT * FROM u_outdepotplan WHERE id = @id", new { id });
+            return new DAOutDepotPlan().getItem(db, id);
         }
     }
 }
