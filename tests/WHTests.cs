@@ -129,6 +129,7 @@ INSERT INTO u_indepotsub(id, code, style_code, clothing_id, nums) VALUES ('WIS1'
         public void FullPriceForEveryDepotAndColour()
         {
             Style("WZ", ("WZRM", 2));
+            Assert.Contains(Rows(Call("stock.nodjsty.query", new { })), s => (string)s["style_id"] == "WZ");
             Call("branchzjdj.save", new { style_id = "WZ", s_price = 199 });
             Assert.Equal(12, Db.Row("SELECT COUNT(*) AS n FROM s_followpricestyc WHERE style_id = 'WZ' AND d_type = 1 AND s_price = 199 AND discount = 1").GetInt32("n"));
             Call("branchzjdj.save", new { style_id = "WZ", s_price = 188 });
@@ -137,6 +138,7 @@ INSERT INTO u_indepotsub(id, code, style_code, clothing_id, nums) VALUES ('WIS1'
             Assert.Equal(188m, rows.GetDecimal("price"));
             Assert.Equal(12, rows.GetInt32("updated"));
             Assert.Contains(Rows(Call("zj.query", new { })), s => (string)s["style_id"] == "WZ");
+            Assert.DoesNotContain(Rows(Call("stock.nodjsty.query", new { })), s => (string)s["style_id"] == "WZ");
             Assert.Equal(301, (int)Call("branchzjdj.save", new { style_id = "", s_price = 1 }, ok: false)["Code"]);
         }
 
@@ -145,10 +147,9 @@ INSERT INTO u_indepotsub(id, code, style_code, clothing_id, nums) VALUES ('WIS1'
         {
             Style("WD", ("WDRM", 5));
             Assert.Contains(Rows(Call("stock.nodjsty.query", new { })), s => (string)s["style_id"] == "WD");
-            Call("branchdj.save", new { style_id = "WD", subs = "[{\"style_id\":\"WD\",\"colorid\":\"R\",\"size_id\":\"M\",\"x_price\":150,\"nums\":2},{\"style_id\":\"WD\",\"colorid\":\"B\",\"size_id\":\"L\",\"x_price\":120,\"nums\":1}]" });
-            var prices = Db.Row("SELECT COUNT(*) AS n, SUM(s_price) AS total FROM b_price WHERE merchant_id = 'm001' AND style_id = 'WD'");
-            Assert.Equal(2, prices.GetInt32("n"));
-            Assert.Equal(270m, prices.GetDecimal("total"));
+            Call("branchdj.save", new { style_id = "WD", subs = "[{\"style_id\":\"WD\",\"colorid\":\"01\",\"size_id\":\"M\",\"x_price\":150,\"nums\":2},{\"style_id\":\"WD\",\"colorid\":\"02\",\"size_id\":\"L\",\"x_price\":120,\"nums\":1}]" });
+            var prices = Db.Row("SELECT STRING_AGG(CONCAT(color_id, ':', s_price), ',' ORDER BY color_id) AS prices FROM b_price WHERE merchant_id = 'm001' AND style_id = 'WD'");
+            Assert.Equal("B:120.00,R:150.00", prices.GetString("prices"));
             Assert.Equal(8, Db.Row("SELECT COUNT(*) AS n FROM s_followpricestyc WHERE style_id = 'WD'").GetInt32("n"));
             var adjustment = Db.Row("SELECT a.* FROM u_inventory a JOIN u_inventorystyle b ON b.code = a.id WHERE b.style_id = 'WD'");
             Assert.Equal(1, adjustment.GetInt32("sure"));
@@ -156,6 +157,7 @@ INSERT INTO u_indepotsub(id, code, style_code, clothing_id, nums) VALUES ('WIS1'
             Assert.Equal(7, Db.Row("SELECT nums FROM b_stock WHERE depot_id = 'd001' AND clothing_id = 'WDRM'").GetInt32("nums"));
             Assert.Equal(1, Db.Row("SELECT oldflag FROM b_style WHERE id = 'WD'").GetInt32("oldflag"));
             Assert.DoesNotContain(Rows(Call("stock.nodjsty.query", new { })), s => (string)s["style_id"] == "WD");
+            Assert.DoesNotContain(Rows(Call("zj.query", new { })), s => (string)s["style_id"] == "WD");
             Assert.Contains(Rows(Call("history.pricesty.query", new { price = 150, flag = "nodisplay0" })), s => (string)s["style_id"] == "WD");
 
             var grid = JArray.Parse((string)Call("stydetail8.query", new { style_id = "WD" })["Data"]["datas2"]);
@@ -170,7 +172,7 @@ INSERT INTO u_indepotsub(id, code, style_code, clothing_id, nums) VALUES ('WIS1'
         public void RefreshAndApplyTheBranchPrices()
         {
             Style("WR");
-            Call("branchdj.save", new { style_id = "WR", subs = "[{\"style_id\":\"WR\",\"colorid\":\"R\",\"size_id\":\"M\",\"x_price\":150,\"nums\":0}]" });
+            Call("branchdj.save", new { style_id = "WR", subs = "[{\"style_id\":\"WR\",\"colorid\":\"01\",\"size_id\":\"M\",\"x_price\":150,\"nums\":0}]" });
             Db.Sql("UPDATE u_retailpricefollowsub SET x_price = 111, s_price = 111 WHERE style_id = 'WR'; DELETE FROM s_followpricestyc WHERE style_id = 'WR'");
             Call("branch.styleprice.refresh", new { style_id = "WR" });
             Assert.Equal(111m, Db.Row("SELECT s_price FROM b_price WHERE style_id = 'WR'").GetDecimal("s_price"));

@@ -150,16 +150,16 @@ WHERE c.style_id = @style_id ORDER BY d.colorid, e.size_order", new { style_id, 
             return StockStyles(db, "", "EXISTS (SELECT 1 FROM b_price_his h WHERE h.merchant_id = @merchant_id AND h.style_id = s.id AND h.s_price = @price)", new { depot_id, merchant_id, price }, false);
         }
 
-        /// <summary>The styles in stock at the depot priced at full price there (discount 1).</summary>
+        /// <summary>The styles in stock at the depot priced there by the full-price pricing (its bill's set_text 收货定价-正价定价).</summary>
         public DbArray GetZJSty(DbBase db, string depot_id)
         {
-            return StockStyles(db, "", "EXISTS (SELECT 1 FROM s_followpricestyc f WHERE f.d_type = 1 AND f.depot_id = @depot_id AND f.style_id = s.id AND f.discount = 1)", new { depot_id }, true);
+            return StockStyles(db, "", "EXISTS (SELECT 1 FROM s_followpricestyc f JOIN u_retailpricefollow r ON r.id = f.code WHERE f.d_type = 1 AND f.depot_id = @depot_id AND f.style_id = s.id AND r.set_text = '收货定价-正价定价')", new { depot_id }, true);
         }
 
-        /// <summary>The styles in stock at the depot that the branch has not priced.</summary>
+        /// <summary>The styles in stock at the depot that have no price there (s_followpricestyc, d_type 1).</summary>
         public DbArray GetHasStockNoDJSty(DbBase db, string depot_id, string merchant_id)
         {
-            return StockStyles(db, "", "NOT EXISTS (SELECT 1 FROM b_price p WHERE p.merchant_id = @merchant_id AND p.style_id = s.id)", new { depot_id, merchant_id }, true);
+            return StockStyles(db, "", "NOT EXISTS (SELECT 1 FROM s_followpricestyc f WHERE f.d_type = 1 AND f.depot_id = @depot_id AND f.style_id = s.id)", new { depot_id }, true);
         }
 
         /// <summary>The size lines of the shipment.</summary>
@@ -224,24 +224,30 @@ LEFT JOIN b_price p ON p.merchant_id = @merchant_id AND p.style_id = c.style_id 
 WHERE c.style_id = @style_id ORDER BY d.colorid, e.size_order", new { depot_id, style_id, merchant_id });
         }
 
+        /// <summary>The id of the colour of the colour code (b_color.colorid), as the pricing lines name it.</summary>
+        string ColorId(DbBase db, string colorid)
+        {
+            return GetColorInfo(db, colorid)?.GetString("id");
+        }
+
         /// <summary>The branch's current price of the style's colour, into its history.</summary>
         public void insertDJHistory(DbBase db, string merchant_id, string style_id, string colorid)
         {
             db.Execute(@"INSERT INTO b_price_his(merchant_id, style_id, color_id, j_price, x_price, discount, s_price, code, his_date)
 SELECT merchant_id, style_id, color_id, j_price, x_price, discount, s_price, code, GETDATE() FROM b_price
-WHERE merchant_id = @merchant_id AND style_id = @style_id AND color_id = @colorid", new { merchant_id, style_id, colorid });
+WHERE merchant_id = @merchant_id AND style_id = @style_id AND color_id = @colorid", new { merchant_id, style_id, colorid = ColorId(db, colorid) });
         }
 
         /// <summary>True when the style's colour has been split (priced by colour) before.</summary>
         public bool ExistsBreakColor(DbBase db, string style_id, string colorid)
         {
-            return db.ExistsSql("SELECT 1 FROM u_pricebreaksub WHERE style_id = @style_id AND color_id = @colorid", new { style_id, colorid });
+            return db.ExistsSql("SELECT 1 FROM u_pricebreaksub WHERE style_id = @style_id AND color_id = @colorid", new { style_id, colorid = ColorId(db, colorid) });
         }
 
         /// <summary>True when the style has the SKU of that size and colour.</summary>
         public bool ExistsClothing(DbBase db, string style_id, string size_id, string colorid)
         {
-            return db.ExistsSql("SELECT 1 FROM b_clothing WHERE style_id = @style_id AND size_id = @size_id AND color_id = @colorid", new { style_id, size_id, colorid });
+            return db.ExistsSql("SELECT 1 FROM b_clothing WHERE style_id = @style_id AND size_id = @size_id AND color_id = @colorid", new { style_id, size_id, colorid = ColorId(db, colorid) });
         }
 
         /// <summary>
@@ -265,7 +271,7 @@ INSERT INTO u_pricebreak(id, code, merchant_id, set_date, cr_user, cr_name)
 SELECT CAST(@guid_retail AS varchar(50)), CAST(@code_retail AS varchar(50)), CAST(@merchant_id AS varchar(50)), GETDATE(), CAST(@userId AS varchar(50)), CAST(@userName AS varchar(50))
 WHERE NOT EXISTS (SELECT 1 FROM u_pricebreak WHERE id = @guid_retail);
 INSERT INTO u_pricebreaksub(id, code, style_id, color_id, x_price) VALUES (dbo.func_newid(), @guid_retail, @style_id, @colorid, @x_price)",
-                new { chk_sure, sure, style_id, colorid, x_price, userId, userName, merchant_id, guid, guid_retail, code, code_retail });
+                new { chk_sure, sure, style_id, colorid = ColorId(db, colorid), x_price, userId, userName, merchant_id, guid, guid_retail, code, code_retail });
         }
 
         public void AddInventoryMain(DbBase db, object fields)
@@ -285,13 +291,13 @@ INSERT INTO u_pricebreaksub(id, code, style_id, color_id, x_price) VALUES (dbo.f
 SELECT CAST(@id AS varchar(50)), CAST(@code AS varchar(50)), CAST(@style_code AS varchar(50)), c.id, @nums, @x_price, @x_price FROM b_clothing c
 WHERE c.style_id = @style_id AND c.color_id = @colorid AND c.size_id = @size_id",
                 new { id = item.GetString("id"), code = item.GetString("code"), style_code = item.GetString("style_code"), nums = item.GetInt32("nums"), x_price = item.GetDecimal("x_price"),
-                    style_id = item.GetString("style_id"), colorid = item.GetString("colorid"), size_id = item.GetString("size_id") });
+                    style_id = item.GetString("style_id"), colorid = ColorId(db, item.GetString("colorid")), size_id = item.GetString("size_id") });
         }
 
         /// <summary>The branch's price of the style's colour (b_price), from its newest follow-price bill.</summary>
         public void updateStyleColorRetailPrice(DbBase db, string style_id, string colorid, string merchant_id)
         {
-            Price(db, merchant_id, style_id, colorid);
+            Price(db, merchant_id, style_id, ColorId(db, colorid));
         }
 
         /// <summary>The stock adjustment's totals; bill: {code: its id}.</summary>
@@ -314,7 +320,7 @@ WHERE c.style_id = @style_id AND c.color_id = @colorid AND c.size_id = @size_id"
             db.Execute($@"DELETE FROM b_price WHERE merchant_id = @merchant_id AND style_id = @style_id{color};
 INSERT INTO b_price(merchant_id, style_id, color_id, j_price, x_price, discount, s_price, code, up_date)
 SELECT merchant_id, style_id, color_id, j_price, x_price, discount, s_price, code, GETDATE() FROM (
-SELECT a.merchant_id, b.style_id, b.color_id, b.j_price, b.x_price, b.discount, b.s_price, a.code,
+SELECT a.merchant_id, b.style_id, b.color_id, b.j_price, b.x_price, b.discount, b.s_price, a.id AS code,
 ROW_NUMBER() OVER (PARTITION BY b.color_id ORDER BY a.set_date DESC, a.code DESC) AS n
 FROM u_retailpricefollowsub b JOIN u_retailpricefollow a ON a.id = b.code
 WHERE a.merchant_id = @merchant_id AND b.style_id = @style_id{(color_id == null ? "" : " AND b.color_id = @color_id")}) p WHERE p.n = 1", new { merchant_id, style_id, color_id });

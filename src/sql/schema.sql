@@ -699,7 +699,7 @@ CREATE TABLE u_pricebreaksub (
     x_price numeric(18,2) DEFAULT 0
 );
 
--- A branch's current price of a style's colour (from its newest follow-price bill, code) and their history
+-- A branch's current price of a style's colour (from its newest follow-price bill, code: the bill's id) and their history
 CREATE TABLE b_price (
     merchant_id varchar(50) NOT NULL,
     style_id varchar(50) NOT NULL,
