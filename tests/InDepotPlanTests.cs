@@ -62,10 +62,13 @@ namespace BRARINO.Produce.Tests
         }
 
         [Fact]
-        public void AddWithoutDepotIsRefused()
+        public void AddWithoutIdOrDepotIsRefused()
         {
             var result = Call("item.add", new { id = "ZB", depot_id = "", supplier_id = "sup1" }, ok: false);
             Assert.Equal(301, (int)result["Code"]);
+            result = Call("item.add", new { depot_id = "D1", supplier_id = "SUP1" }, ok: false);
+            Assert.Equal(301, (int)result["Code"]);
+            Assert.Equal("id不能为空！", (string)result["MessageInfo"]);
         }
 
         [Fact]
@@ -165,6 +168,9 @@ namespace BRARINO.Produce.Tests
         public void StateRules()
         {
             Notice("ZQ");
+            var missing = Call("states.edit", new { id = "ZQ", date = "2026-12-13" }, ok: false);
+            Assert.Equal(301, (int)missing["Code"]);
+            Assert.Equal("状态不能为空！", (string)missing["MessageInfo"]);
             States("ZQ", 2, false, "此单据没有审核，不允许登账！");
             States("ZQ", 3, false, "此单据没有审核，不允许反审核！");
             States("ZQ", 1);

@@ -133,6 +133,7 @@ INSERT INTO u_indepotsub(id, code, style_code, clothing_id, nums) VALUES ('WIS1'
             Call("branchzjdj.save", new { style_id = "WZ", s_price = 199 });
             Assert.Equal(12, Db.Row("SELECT COUNT(*) AS n FROM s_followpricestyc WHERE style_id = 'WZ' AND d_type = 1 AND s_price = 199 AND discount = 1").GetInt32("n"));
             Call("branchzjdj.save", new { style_id = "WZ", s_price = 188 });
+            Assert.Equal("定价价格不能为空！", (string)Call("branchzjdj.save", new { style_id = "WZ" }, ok: false)["MessageInfo"]);
             var rows = Db.Row("SELECT COUNT(*) AS n, MAX(s_price) AS price, COUNT(update_date) AS updated FROM s_followpricestyc WHERE style_id = 'WZ'");
             Assert.Equal(12, rows.GetInt32("n"));
             Assert.Equal(188m, rows.GetDecimal("price"));

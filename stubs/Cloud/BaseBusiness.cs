@@ -240,17 +240,23 @@ namespace Cloud.Public.Entity
             CheckStringParams(name, value, required);
         }
 
-        /// <summary>A number always has a value once it is read, so the number checks pass.</summary>
+        /// <summary>A number that was not given reads as 0.</summary>
         public void CheckDecimalParams(string name, decimal value, bool required = true, int code = (int)CloudState.InvalidParameter)
         {
+            if (required && value == 0)
+            {
+                throw new ResultException(name + "不能为空！", code);
+            }
         }
 
         public void CheckIntParams(string name, int value, bool required = true, int code = (int)CloudState.InvalidParameter)
         {
+            CheckDecimalParams(name, value, required, code);
         }
 
         public void CheckIntParams(string name, int value, bool required, ExceptionLevel level)
         {
+            CheckIntParams(name, value, required);
         }
 
         /// <summary>A date that was not given reads as DateTime.MinValue.</summary>

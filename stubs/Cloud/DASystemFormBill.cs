@@ -8,7 +8,7 @@ namespace Cloud.Public.DataAccess.system
 {
     public class DASystemFormBill
     {
-        /// <summary>The bill number of billId: the one it has, else the next of that form type and day (yyyyMMdd and 4 digits).</summary>
+        /// <summary>The bill number of billId: the one it has, else the next of that form type and day (yyyyMMdd and 4 digits), recorded for a billId that is given.</summary>
         public string GetID(DbBase db, EnumFormType formType, string userId, string billId)
         {
             var code = db.QueryItem("SELECT code FROM s_formbill WHERE bill_id = @bill_id AND form_type = @form_type", new { bill_id = billId, form_type = (int)formType }).GetString("code");
@@ -19,6 +19,10 @@ namespace Cloud.Public.DataAccess.system
             var day = DateTime.Now.ToString("yyyyMMdd");
             var last = db.QueryItem("SELECT MAX(code) AS code FROM s_formbill WHERE form_type = @form_type AND code LIKE @day", new { form_type = (int)formType, day = day + "%" }).GetString("code");
             code = day + ((last == null ? 0 : int.Parse(last.Substring(8))) + 1).ToString("D4");
+            if (string.IsNullOrEmpty(billId))
+            {
+                return code;
+            }
             db.Execute("INSERT INTO s_formbill(bill_id, form_type, code, user_id, cr_date) VALUES (@bill_id, @form_type, @code, @user_id, @cr_date)",
                 new { bill_id = billId, form_type = (int)formType, code, user_id = userId, cr_date = DateTime.Now });
             return code;
