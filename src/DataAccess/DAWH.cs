@@ -153,7 +153,7 @@ WHERE c.style_id = @style_id ORDER BY d.colorid, e.size_order", new { style_id, 
         /// <summary>The styles in stock at the depot priced there by the full-price pricing (its bill's set_text 收货定价-正价定价).</summary>
         public DbArray GetZJSty(DbBase db, string depot_id)
         {
-            return StockStyles(db, "", "EXISTS (SELECT 1 FROM s_followpricestyc f JOIN u_retailpricefollow r ON r.id = f.code WHERE f.d_type = 1 AND f.depot_id = @depot_id AND f.style_id = s.id AND r.set_text = '收货定价-正价定价')", new { depot_id }, true);
+            return StockStyles(db, "", "EXISTS (SELECT 1 FROM s_followpricestyc f JOIN u_retailpricefollow r ON r.id = f.code WHERE f.d_type = 1 AND f.depot_id = @depot_id AND f.style_id = s.id AND r.set_text = @set_text)", new { depot_id, set_text = "收货定价-正价定价" }, true);
         }
 
         /// <summary>The styles in stock at the depot that have no price there (s_followpricestyc, d_type 1).</summary>
