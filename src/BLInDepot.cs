@@ -284,7 +284,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 db.BeginTransaction();
                 da.delformlist(db, id, code);
-                da.delsub(db, id);
+                da.delsub(db, id, code);
                 //更新单据数量与金额
                 da.updatesummany(db, code);
                 db.Commit();
@@ -316,7 +316,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 self.CheckStringParams("单据编号", code);
 
                 db.BeginTransaction();
-                da.editsub(db, filed, id);
+                da.editsub(db, filed, id, code);
                 //更新单据数量与金额
                 da.updatesummany(db, code);
                 db.Commit();
@@ -836,8 +836,8 @@ where a.styleid=@styleid;
                     nums = znums,
                     j_price = in_price,
                     x_price = out_price,
-                    discount = out_price,
-                    s_price = price,
+                    discount = price,
+                    s_price = in_price,
                     f_x_price = in_price
                 };
                 foreach (var item in subs)
@@ -846,7 +846,7 @@ where a.styleid=@styleid;
                     var nums = item.GetInt32("nums");
                     sql.Append($@"
 INSERT INTO u_indepotplansub(id,code,style_code,clothing_id,nums,j_cost,j_price,x_price,discount,s_price)
-VALUES(dbo.func_newid(),{uuid},{uuid1},'{sizeid.Replace("'", "''")}',{nums},{in_price},{out_price},{out_price},{price},{in_price})
+VALUES(dbo.func_newid(),'{uuid}','{uuid1}','{sizeid.Replace("'", "''")}',{nums},{in_price},{out_price},{out_price},{price},{in_price})
 ");
                 }
                 var _BLRefreshSummary = new BLRefreshSummary();

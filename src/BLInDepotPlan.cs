@@ -254,7 +254,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 db.BeginTransaction();
                 da.delformlist(db, id, code);
-                da.delsub(db, id);
+                da.delsub(db, id, code);
                 da.updatesummany(db, code);
                 db.Commit();
 
@@ -271,6 +271,9 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 string id = obj.GetString("id");
                 string code = self.Get("code").Value;
 
+                var blform = new BLFormCheckPublic(self.Params);
+                blform.CheckBillStates(dbase, code);
+
                 var model = new
                 {
                     x_price = obj.GetValue("x_price"),
@@ -286,7 +289,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 dbase.BeginTransaction();
 
-                da.editsub(dbase, model, id);
+                da.editsub(dbase, model, id, code);
                 da.updatesummany(dbase, code);
 
                 dbase.Commit();

@@ -265,7 +265,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 blCheckBill.CheckBillStates(dbBase, code);
                 this.self.CheckStringParams("id", id, true, ExceptionLevel.Throw);
                 dbBase.BeginTransaction();
-                dbMake.delsub(dbBase, id);
+                dbMake.delsub(dbBase, id, code);
                 dbMake.updatesummany(dbBase, code);
                 dbBase.Commit();
             }
@@ -299,7 +299,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 this.self.CheckStringParams("单据编号", code, true, ExceptionLevel.Throw);
                 dbBase.BeginTransaction();
 
-                dbMake.editsub(dbBase, mtqMakstyle, id);
+                dbMake.editsub(dbBase, mtqMakstyle, id, code);
                 dbMake.updatesummany(dbBase, code);
                 dbBase.Commit();
             }

@@ -437,7 +437,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 conn.BeginTransaction();
                 dao.delformlist(conn, id, code);
-                dao.delsub(conn, id);
+                dao.delsub(conn, id, code);
                 dao.updatesummany(conn, code);
                 conn.Commit();
             }
@@ -473,7 +473,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 self.CheckStringParams("单据编号", code);
 
                 conn.BeginTransaction();
-                dao.editsub(conn, item, id);
+                dao.editsub(conn, item, id, code);
                 dao.updatesummany(conn, code);
                 conn.Commit();
             }

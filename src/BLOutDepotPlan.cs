@@ -318,7 +318,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 dataFactory.BeginTransaction();
 
-                da.delsub(dataFactory, id);
+                da.delsub(dataFactory, id, code);
 
                 da.updatesummany(dataFactory, code);
 
@@ -360,7 +360,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 dataFactory.BeginTransaction();
 
-                da.editsub(dataFactory, ns, id);
+                da.editsub(dataFactory, ns, id, code);
 
                 da.updatesummany(dataFactory, code);
 
@@ -434,6 +434,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
                         if (daSty.GetInt32("sure") == 1) { throw new ResultException("此单据已登账，不允许再次登账！"); }
                         if (daSty.GetInt32("chk_sure") == 0) { throw new ResultException("此单据没有审核，不允许登账！"); }
+
+                        dataFactory.BeginTransaction();
 
                         BLFormSureDomain blfd = new BLFormSureDomain(self.Params, dataFactory);
                         blfd.ChkSureOutdepotPlan(EnumFormSureType.stSure, id, date, comment);

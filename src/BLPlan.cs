@@ -253,7 +253,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 checkBillStates.CheckBillStates(dbbase, id);
                 self.CheckStringParams("id", styleId, true, (int)CloudState.InvalidParameter);
                 dbbase.BeginTransaction();
-                da.delsub(dbbase, styleId);
+                da.delsub(dbbase, styleId, id);
                 // Header totals are recomputed after the line delete so they never include the
                 // removed line.
                 da.updatesummany(dbbase, id);
@@ -286,7 +286,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 dbbase.BeginTransaction();
                 // Only prices, discount and comment are edited here; quantities stay as saved by
                 // SaveSub.
-                da.editsub(dbbase, tableObj, styleId);
+                da.editsub(dbbase, tableObj, styleId, id);
                 da.updatesummany(dbbase, id);
                 dbbase.Commit();
             }

@@ -143,7 +143,7 @@ namespace BRARINO.Produce.BusinessLogic
                 {
                     id = id,
                     states = dbCat.GetValue("states"),
-                    code = billDal.GetID(db, EnumFormType.NS_MAKE, self.UserId, id),
+                    code = billDal.GetID(db, EnumFormType.NS_PLANSKED, self.UserId, id),
                     bill = dbCat.GetValue("bill"),
                     cz_id = dbCat.GetValue("cz_id"),
                     cz_code = dbCat.GetValue("cz_code"),
@@ -254,7 +254,7 @@ namespace BRARINO.Produce.BusinessLogic
                 db.BeginTransaction();
 
                 // Removing an order and its related data happens in one transaction.
-                dal.del(db, id, (int)EnumFormType.NS_MAKE);
+                dal.del(db, id, (int)EnumFormType.NS_PLANSKED);
 
                 db.Commit();
 
@@ -380,7 +380,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 // The line is deleted and the totals are refreshed together, so the header never
                 // shows a removed quantity.
-                dal.delsub(db, id);
+                dal.delsub(db, id, code);
                 dal.updatesummany(db, code);
 
                 db.Commit();
@@ -428,7 +428,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 db.BeginTransaction();
 
-                dal.editsub(db, plan, id);
+                dal.editsub(db, plan, id, code);
                 // Totals are recomputed because price changes alter the amount sums.
                 dal.updatesummany(db, code);
 
@@ -628,7 +628,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 // All orders in the list are deleted in one transaction. Unlike Del, this path
                 // does no per-order state check.
-                dal.batchdel(db, idLst, (int)EnumFormType.NS_MAKE);
+                dal.batchdel(db, idLst, (int)EnumFormType.NS_PLANSKED);
 
                 db.Commit();
 

@@ -111,9 +111,9 @@ namespace BRARINO.Produce.BusinessLogic
                 // below.
                 DbObject dbMake = dal.GetMake(db, id);
 
-                // The bill number is taken from the manufacturing-order form type, the same type
+                // The bill number is taken from the cutting-order form type, the same type
                 // Add uses.
-                string boxId = BillDal.GetID(db, EnumFormType.NS_MAKE, self.UserId, plan);
+                string boxId = BillDal.GetID(db, EnumFormType.NS_PLANSKED, self.UserId, plan);
 
                 #region 商品裁床单主表
                 // The header starts unchecked and unposted (chk_sure = 0, sure = 0). Merchant,

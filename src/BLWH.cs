@@ -400,7 +400,7 @@ namespace BRARINO.Produce.BusinessLogic
                     // The lock covers only box-number generation and the insert, so concurrent
                     // requests in this process cannot take the same yyMMdd box number. It does not
                     // cover other server processes.
-                    lock (this.lockobj)
+                    lock (lockobj)
                     {
                         DbObject mast = self.GetDbObject;
 
@@ -1116,7 +1116,7 @@ VALUES(1,s.depot_id,s.style_id,s.color_id,'1990-01-01','2099-01-01',s.j_price,s.
         }
         #endregion
 
-        private object lockobj = new object();
+        private static object lockobj = new object();
 
         public BLWH()
         {

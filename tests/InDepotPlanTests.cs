@@ -178,6 +178,7 @@ namespace BRARINO.Produce.Tests
             var edit = Call("item.edit", new { id = "ZQ", depot_id = "d001", supplier_id = "sup1" }, ok: false);
             Assert.Equal("单据已审核或已登账，不允许此操作！", (string)edit["MessageInfo"]);
             Call("sub.save", new { code = "ZQ", data_style = "{\"id\":\"ZQL1\"}", data_sub = "[]" }, ok: false);
+            Assert.Equal("单据已审核或已登账，不允许此操作！", (string)Call("sub.edit", new { id = "ZQL1", code = "ZQ", s_price = 50 }, ok: false)["MessageInfo"]);
             States("ZQ", 3);
             Assert.Equal(0, Header("ZQ").GetInt32("chk_sure"));
             Add("ZQ2");

@@ -170,6 +170,9 @@ namespace BRARINO.Produce.Tests
             var plan = Db.Row("SELECT * FROM u_indepotplan WHERE depot_id = 'dkw'");
             Assert.Equal(3, plan.GetInt32("nums"));
             Assert.Equal("m009", plan.GetString("merchant_id"));
+            var style = Db.Row("SELECT * FROM u_indepotplanstyle WHERE code = @id", new { id = plan.GetString("id") });
+            Assert.Equal(0.5m, style.GetDecimal("discount"));
+            Assert.Equal(50m, style.GetDecimal("s_price"));
             var found = Db.Call("business.wh.indepotplan.get", new { styleid = "ST001" })["Data"];
             Assert.Contains(JArray.Parse((string)found["data"]), r => (string)r["id"] == plan.GetString("id"));
             var sub = Db.Call("business.wh.indepotplansub.get", new { id = plan.GetString("id"), style_id = "S1" })["Data"];

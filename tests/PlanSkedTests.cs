@@ -1,4 +1,5 @@
 using System.Linq;
+using Cloud.Public.Entity;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -21,6 +22,7 @@ namespace BRARINO.Produce.Tests
         {
             var code = bill.Add("CA");
             Assert.Equal("admin", bill.Header("CA").GetString("create_user"));
+            Assert.Equal((int)EnumFormType.NS_PLANSKED, Db.Row("SELECT form_type FROM s_formbill WHERE bill_id = 'CA'").GetInt32("form_type"));
             var page = bill.Call("page.get", new { pageindex = 1, code });
             Assert.Equal("CA", (string)page["Data"][0]["id"]);
             bill.Call("item.edit", new { id = "CA", depot_id = "d002", supplier_id = "sup2", comment = "改" });
@@ -92,6 +94,7 @@ namespace BRARINO.Produce.Tests
             Assert.Contains(page, o => (string)o["id"] == "CM");
             var sked = Db.Call("business.produce.sked.tomake.ref", new { id = "CM", filter_ref_sub = "True" })["Data"][0];
             Assert.Equal("CM", (string)sked["cz_id"]);
+            Assert.Equal((int)EnumFormType.NS_PLANSKED, Db.Row("SELECT form_type FROM s_formbill WHERE bill_id = @id", new { id = (string)sked["id"] }).GetInt32("form_type"));
             Assert.Equal(9, (int)sked["znums"]);
             Assert.Equal(9 * 90m, (decimal)sked["spsums"]);
             var styles = (JArray)bill.Call("style.get", new { id = (string)sked["id"] })["Data"];

@@ -92,6 +92,10 @@ namespace BRARINO.Produce.Tests
             bill.States("PQ", 1);
             bill.States("PQ", 1, false, "此单据已审核，不允许再次审核！");
             Assert.Equal("单据已审核或已登账，不允许此操作！", (string)bill.Call("item.del", new { id = "PQ" }, ok: false)["MessageInfo"]);
+            bill.Add("PQ3");
+            bill.Call("sub.edit", new { id = "PQL1", code = "PQ3", x_price = 100, discount = 0.5, s_price = 50, j_price = 100, j_cost = 40 });
+            bill.Call("sub.del", new { id = "PQL2", code = "PQ3" });
+            Assert.Equal(2 * 90m, Db.Row("SELECT SUM(s_price) AS s FROM u_planstyle WHERE code = 'PQ'").GetDecimal("s"));
             Db.Sql("UPDATE u_plan SET sure = 1 WHERE id = 'PQ'");
             bill.States("PQ", 2, false, "此单据已登账，不允许再次登账！");
             bill.States("PQ", 3, false, "此单据已登帐，不允许反审核！");

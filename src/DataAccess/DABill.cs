@@ -142,17 +142,20 @@ COALESCE(SUM(nums * x_price), 0) AS xpsums, COALESCE(SUM(nums * j_price), 0) AS 
             db.Execute($"DELETE FROM {table}sub WHERE style_code = @id AND code = @code", new { id, code });
         }
 
-        /// <summary>The style line and its size lines.</summary>
-        public void delsub(DbBase db, string id)
+        /// <summary>The style line id of the bill code and its size lines.</summary>
+        public void delsub(DbBase db, string id, string code)
         {
-            db.Execute($"DELETE FROM {table}sub WHERE style_code = @id; DELETE FROM {table}style WHERE id = @id", new { id });
+            db.Execute($"DELETE FROM {table}sub WHERE style_code = @id AND code = @code; DELETE FROM {table}style WHERE id = @id AND code = @code", new { id, code });
         }
 
-        /// <summary>The prices and comment of the style line and of its size lines.</summary>
-        public void editsub(DbBase db, object fields, string id)
+        /// <summary>The prices and comment of the style line id of the bill code and of its size lines; a line of another bill stays as it is.</summary>
+        public void editsub(DbBase db, object fields, string id, string code)
         {
-            Update(db, table + "style", fields, "id", id);
-            Update(db, table + "sub", fields, "style_code", id);
+            if (db.ExistsSql($"SELECT 1 FROM {table}style WHERE id = @id AND code = @code", new { id, code }))
+            {
+                Update(db, table + "style", fields, "id", id);
+                Update(db, table + "sub", fields, "style_code", id);
+            }
         }
 
         /// <summary>The header; empty when missing.</summary>
