@@ -198,7 +198,7 @@ namespace BRARINO.Produce.BusinessLogic
                 db.BeginTransaction();
 
                 //删除数据库
-                da.del(db, id, 1001);
+                da.del(db, id, (int)EnumFormType.生产入库);
 
                 //删除盒码
                 var _BLFormTmBoxPublic = new BLFormTmBoxPublic();
@@ -339,22 +339,22 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 var _DSIndepot = new DSIndepot(self.Params);
                 switch (states)
                 {
-                    case 0:
+                    case (int)EnumCheckState.EditState:
                         //新建
                         break;
-                    case 1:
+                    case (int)EnumCheckState.ChkSure:
                         //复核
                         _DSIndepot.Chksure(db, code, date, comment);
                         break;
-                    case 2:
+                    case (int)EnumCheckState.Sure:
                         //审核
                         _DSIndepot.Sure(db, code, date, comment);
                         break;
-                    case 3:
+                    case (int)EnumCheckState.ReChkSure:
                         //反复核
                         _DSIndepot.UnChksure(db, code);
                         break;
-                    case 4:
+                    case (int)EnumCheckState.ReSure:
                         //反审核
                         _DSIndepot.Unsure(db, code);
                         break;
@@ -384,7 +384,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 db.BeginTransaction();
 
                 //删除数据库
-                da.batchdel(db, id, 1001);
+                da.batchdel(db, id, (int)EnumFormType.生产入库);
                 //删除盒码
                 var _BLFormTmBoxPublic = new BLFormTmBoxPublic();
                 _BLFormTmBoxPublic.BatchDel(db, id);

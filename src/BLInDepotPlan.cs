@@ -319,10 +319,10 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 switch (state)
                 {
-                    case 0://未审核 / 未登账 / 未参照 
+                    case (int)EnumCheckState.EditState://未审核 / 未登账 / 未参照 
 
                         break;
-                    case 1://审核  
+                    case (int)EnumCheckState.ChkSure://审核  
                         self.CheckDateTimeParams("日期", date);
                         da.check_chksure(db, id);
                         if (bil == null)
@@ -339,7 +339,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         var bl = new BLFormSureDomain(self.Params, db);
                         bl.ChkSureIndepotPlan(EnumFormSureType.ChkSure, id, date, comment);
                         break;
-                    case 2://登账
+                    case (int)EnumCheckState.Sure://登账
                         self.CheckDateTimeParams("日期", date);
                         if (bil == null)
                         {
@@ -367,7 +367,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         }
                         #endregion
                         break;
-                    case 3://反审核
+                    case (int)EnumCheckState.ReChkSure://反审核
                         if (bil == null)
                         {
                             throw new ResultException("此单不存在，不允许审核！");
@@ -384,7 +384,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         var cancel_sure = new BLFormSureDomain(self.Params, db);
                         cancel_sure.ChkSureIndepotPlan(EnumFormSureType.CancelChkSure, id, date, comment);
                         break;
-                    case 4://反登账                      
+                    case (int)EnumCheckState.ReSure://反登账                      
                         if (bil == null)
                         {
                             throw new ResultException("此单不存在，不允许审核！");

@@ -63,7 +63,7 @@ namespace BRARINO.Produce.BusinessLogic
                 string id = this.self.Get("id").Value;  //前台传递到货通知单的id
                 // The arrival notice id from the caller is required; an empty value fails with
                 // code 301 before anything is written.
-                this.self.CheckStringParams("单据id", id, true, 301);
+                this.self.CheckStringParams("单据id", id, true, (int)Cloud.Public.CloudState.InvalidParameter);
                 string newid = this.self.NewId;
                 //获取单据的生成方式类
                 var bllpu = new Cloud.Public.BusinessLogic.refbill.BLFromRefPubilc();

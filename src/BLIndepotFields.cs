@@ -24,7 +24,7 @@ namespace BRARINO.Produce.BusinessLogic
             var id = self.Get("id").Value;
             // The bill id is required; an empty id is rejected here with code 301 before any
             // database connection is opened.
-            self.CheckStringParams("单据编号", id, true, 301);
+            self.CheckStringParams("单据编号", id, true, (int)Cloud.Public.CloudState.InvalidParameter);
             using (var db = self.GetDbBase())
             {
                 var da = new DAInDepot();

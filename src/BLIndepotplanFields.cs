@@ -23,7 +23,7 @@ namespace BRARINO.Produce.BusinessLogic
             var ret = new Cloud.Public.CloudDataEntity();
             var id = self.Get("id").Value;
             // An empty bill id is rejected with code 301 before the database is touched.
-            self.CheckStringParams("单据编号", id, true, 301);
+            self.CheckStringParams("单据编号", id, true, (int)Cloud.Public.CloudState.InvalidParameter);
             using (var db = self.GetDbBase())
             {
                 var da = new DAInDepotPlan();

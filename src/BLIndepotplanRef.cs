@@ -42,9 +42,9 @@ namespace BRARINO.Produce.BusinessLogic
                 var da = new DAInDepotPlanRef();
                 Cloud.Public.Entity.DbPageTable page_table = new Cloud.Public.Entity.DbPageTable();
                 page_table.PageIndex = this.self.Get("pageindex").ToInt32();
-                // The value 1003 is passed through to the data layer unchanged. The page index
+                // The production order's form type is passed through to the data layer. The page index
                 // comes from the request, and the other request parameters act as filters.
-                page_table = da.QueryMakeData(db, page_table, this.self.Params, 1003);
+                page_table = da.QueryMakeData(db, page_table, this.self.Params, (int)Cloud.Public.Entity.EnumFormType.NS_MAKE);
                 ret.Data = page_table.ToJson();
                 ret.RecordCount = page_table.RecordCount;
             }
@@ -69,7 +69,7 @@ namespace BRARINO.Produce.BusinessLogic
                 string id = this.self.Get("id").Value;
                 // The id of the source manufacturing order is required and is rejected with code
                 // 301 when empty.
-                this.self.CheckStringParams("单据id", id, true, 301);
+                this.self.CheckStringParams("单据id", id, true, (int)Cloud.Public.CloudState.InvalidParameter);
                 string newid = this.self.NewId;
                 var bllpu = new Cloud.Public.BusinessLogic.refbill.BLFromRefPubilc();
                 // The new notice is written under newid, which is then used to read its lines back

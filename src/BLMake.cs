@@ -327,9 +327,9 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 // of 0 does nothing, and any other value falls through with no effect.
                 switch (states)
                 {
-                    case 0:
+                    case (int)EnumCheckState.EditState:
                         break;
-                    case 1:
+                    case (int)EnumCheckState.ChkSure:
 
                         this.self.CheckDateTimeParams("日期", date, true, ExceptionLevel.Throw);
 
@@ -362,7 +362,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                         dbBase.Commit();
                         break;
-                    case 2:
+                    case (int)EnumCheckState.Sure:
 
                         this.self.CheckDateTimeParams("日期", date, true, ExceptionLevel.Throw);
 
@@ -406,7 +406,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                             posthelper.Invoke(this.self, "business.make.datasync.purchase");
                         }
                         break;
-                    case 3:
+                    case (int)EnumCheckState.ReChkSure:
                         if (make == null)
                         {
                             throw new ResultException("此单不存在，不允许审核！");
@@ -424,7 +424,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         BLFormSureDomain.ChkSureMake(EnumFormSureType.FormCancelSure, id, date, comment);
                         dbBase.Commit();
                         break;
-                    case 4:
+                    case (int)EnumCheckState.ReSure:
                         if (make == null)
                         {
                             throw new ResultException("此单不存在，不允许审核！");

@@ -73,7 +73,7 @@ namespace BRARINO.Produce.BusinessLogic
                 //获取参数集合
                 string _id = self.Get("id").Value;
                 // Rejects a missing id with code 301 before any bill is built from it.
-                self.CheckStringParams("单据id", _id, true, 301);
+                self.CheckStringParams("单据id", _id, true, (int)CloudState.InvalidParameter);
 
                 Cloud.Public.BusinessLogic.refbill.BLFromRefPubilc _datahelp = new Cloud.Public.BusinessLogic.refbill.BLFromRefPubilc();
                 // The new production order's id is returned by the helper and used to load its

@@ -499,18 +499,18 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 DSOutdepot ds = new DSOutdepot(self.Params);
                 switch (states)
                 {
-                    case 0:
+                    case (int)EnumCheckState.EditState:
                         break;
-                    case 1:
+                    case (int)EnumCheckState.ChkSure:
                         ds.Chksure(conn, id, date, comment);
                         break;
-                    case 2:
+                    case (int)EnumCheckState.Sure:
                         ds.Sure(conn, id, date, comment);
                         break;
-                    case 3:
+                    case (int)EnumCheckState.ReChkSure:
                         ds.UnChksure(conn, id);
                         break;
-                    case 4:
+                    case (int)EnumCheckState.ReSure:
                         ds.Unsure(conn, id);
                         break;
                 }

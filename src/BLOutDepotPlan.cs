@@ -79,7 +79,7 @@ namespace BRARINO.Produce.BusinessLogic
             using (DbBase dataFactory = self.GetDbBase())
             {
                 string id = self.Get("id").Value;
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
 
                 var da = new DAOutDepotPlan();
                 DataTable dt = da.querystyle(dataFactory,id);
@@ -103,7 +103,7 @@ namespace BRARINO.Produce.BusinessLogic
                 var da = new DAOutDepotPlan();
 
                 string id = self.Get("id").Value;
-                self.CheckStringParams("款式id", id, true, 301);
+                self.CheckStringParams("款式id", id, true, (int)CloudState.InvalidParameter);
 
                 result.Data = JsonHelper.ModelToJson(da.querysub(dataFactory, id));
             }
@@ -152,9 +152,9 @@ namespace BRARINO.Produce.BusinessLogic
 					sure_user_name = self.UserName
 				};
 
-				self.CheckStringParams("id", ns.id, true, 301);
-                self.CheckStringParams("仓库", ns.depot_id, true, 301);
-                self.CheckStringParams("供应商", ns.supplier_id, true, 301);
+				self.CheckStringParams("id", ns.id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("仓库", ns.depot_id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("供应商", ns.supplier_id, true, (int)CloudState.InvalidParameter);
 
 				da.add(dataFactory, ns);
 
@@ -197,9 +197,9 @@ namespace BRARINO.Produce.BusinessLogic
 					make_user_name = self.UserName
 				};
 
-                self.CheckStringParams("id", dbo.GetString("id"), true, 301);
-                self.CheckStringParams("仓库", ns.depot_id, true, 301);
-                self.CheckStringParams("供应商", ns.supplier_id, true, 301);
+                self.CheckStringParams("id", dbo.GetString("id"), true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("仓库", ns.depot_id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("供应商", ns.supplier_id, true, (int)CloudState.InvalidParameter);
 
                 da.edit(dataFactory, ns, dbo.GetString("id"));
 			}
@@ -215,7 +215,7 @@ namespace BRARINO.Produce.BusinessLogic
 			using (DbBase dataFactory = self.GetDbBase())
 		    {
                 string id = self.Get("id").Value;
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
 
                 //检查单据状态
                 BLFormCheckPublic chk = new BLFormCheckPublic(self.Params);
@@ -252,8 +252,8 @@ namespace BRARINO.Produce.BusinessLogic
 
                 string style_id = dbo.GetString("id");
 
-                self.CheckStringParams("id", code, true, 301);
-                self.CheckStringParams("款式明细", style_id, true, 301);
+                self.CheckStringParams("id", code, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("款式明细", style_id, true, (int)CloudState.InvalidParameter);
 
                 var da = new DAOutDepotPlan();
 
@@ -314,7 +314,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 BLFormCheckPublic chk = new BLFormCheckPublic(self.Params);
                 chk.CheckBillStates(dataFactory, code);
 
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
 
                 dataFactory.BeginTransaction();
 
@@ -355,8 +355,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                     j_cost = dbo.GetValue("j_cost"), //工本费
                     comment = dbo.GetValue("comment") //备注
                 };
-                self.CheckStringParams("id", id, true, 301);
-                self.CheckStringParams("单据编号", code, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("单据编号", code, true, (int)CloudState.InvalidParameter);
 
                 dataFactory.BeginTransaction();
 
@@ -386,8 +386,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 var comment = dbo.GetString("comment");
                 int states = dbo.GetInt32("states");
 
-                self.CheckIntParams("状态", states, true, 301);
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckIntParams("状态", states, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
 
                 var da = new DAOutDepotPlan();
                 var bal = new BLStyleMatching();
@@ -400,7 +400,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         break;
                     case EnumCheckState.ChkSure: //审核
 
-                        self.CheckDateTimeParams("日期", date, true, 301);
+                        self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
 
                         da.check_chksure(dataFactory, id);//检查状态
 
@@ -429,7 +429,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         break;
                     case EnumCheckState.Sure: //登账
 
-                        self.CheckDateTimeParams("日期", date, true, 301);
+                        self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
 
                         if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
                         if (daSty.GetInt32("sure") == 1) { throw new ResultException("此单据已登账，不允许再次登账！"); }
@@ -515,7 +515,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 }
                 var id = sbId.ToString();
 
-                self.CheckStringParams("单据编号", id, true, 301);
+                self.CheckStringParams("单据编号", id, true, (int)CloudState.InvalidParameter);
 
                 foreach (var item in da)
                 {

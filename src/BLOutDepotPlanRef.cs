@@ -72,7 +72,7 @@ namespace BRARINO.Produce.BusinessLogic
 
                 //获取参数集合
                 string _id = self.Get("id").Value;
-                self.CheckStringParams("单据id", _id, true, 301);
+                self.CheckStringParams("单据id", _id, true, (int)CloudState.InvalidParameter);
 
                 Cloud.Public.DataAccess.system.DASystemFormBill _systemfomr = new Cloud.Public.DataAccess.system.DASystemFormBill();
 

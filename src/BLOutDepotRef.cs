@@ -70,7 +70,7 @@ namespace BRARINO.Produce.BusinessLogic
                 //获取参数集合
                 string _id = self.Get("id").Value;
                 // Rejects a missing notice id with code 301 before anything is written.
-                self.CheckStringParams("单据id", _id, true, 301);
+                self.CheckStringParams("单据id", _id, true, (int)CloudState.InvalidParameter);
 
                 // The id is chosen here and handed to the helper, so the same id finds the new
                 // slip's items afterwards.

@@ -23,7 +23,7 @@ namespace BRARINO.Produce.BusinessLogic
             //获取参数集合
             string _id = this.self.Get("id").Value;
             // A missing bill id is rejected with code 301 before the database is opened.
-            this.self.CheckStringParams("单据编号", _id, true, 301);
+            this.self.CheckStringParams("单据编号", _id, true, (int)CloudState.InvalidParameter);
 
             using (var _db = self.GetDbBase())
             {

@@ -312,9 +312,9 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 DbObject model = da.getPlan(dbbase, id);
                 switch (states)
                 {
-                    case 0:
+                    case (int)EnumCheckState.EditState:
                         break;
-                    case 1:
+                    case (int)EnumCheckState.ChkSure:
                         self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
                         // Runs before the null check on model, so it is called even for an id with
                         // no stored plan.
@@ -345,7 +345,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         chkSureCommon1.ChkSureProducePlan(EnumFormSureType.Sure, id, date, comment);
                         dbbase.Commit();
                         break;
-                    case 2:
+                    case (int)EnumCheckState.Sure:
                         self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
                         if (model == null)
                         {
@@ -406,7 +406,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         }
                         dbbase.Commit();
                         break;
-                    case 3:
+                    case (int)EnumCheckState.ReChkSure:
                         if (model == null)
                         {
                             throw new ResultException("此单不存在，不允许审核！");
@@ -426,7 +426,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         chkUnSureCommon.ChkSureProducePlan(EnumFormSureType.UnSure, id, date, comment);
                         dbbase.Commit();
                         break;
-                    case 4:
+                    case (int)EnumCheckState.ReSure:
                         if (model == null)
                         {
                             throw new ResultException("此单不存在，不允许审核！");

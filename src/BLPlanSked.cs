@@ -81,7 +81,7 @@ namespace BRARINO.Produce.BusinessLogic
             using (DbBase db = self.GetDbBase())
             {
                 string id = self.Get("id").Value;
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
 
                 DAPlanSked dal = new DAPlanSked();
                 // Returns the style lines of the order with the given id.
@@ -109,7 +109,7 @@ namespace BRARINO.Produce.BusinessLogic
 
                 // Despite the caption, this id is passed straight to querysub for the order's
                 // detail quantities.
-                self.CheckStringParams("款式id", id, true, 301);
+                self.CheckStringParams("款式id", id, true, (int)CloudState.InvalidParameter);
 
                 obj.Data = JsonHelper.ModelToJson<DataTable>(
                     dal.querysub(db, id));
@@ -168,9 +168,9 @@ namespace BRARINO.Produce.BusinessLogic
                 #region 验证
                 // Depot and supplier are required. These checks run after the bill number was
                 // requested, so a rejected request may still use a number.
-                self.CheckStringParams("id", item.id, true, 301);
-                self.CheckStringParams("仓库", item.depot_id, true, 301);
-                self.CheckStringParams("供应商", item.supplier_id, true, 301);
+                self.CheckStringParams("id", item.id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("仓库", item.depot_id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("供应商", item.supplier_id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 dal.add(db, item);
@@ -219,9 +219,9 @@ namespace BRARINO.Produce.BusinessLogic
                     upt_user = self.UserName
                 };
 
-                self.CheckStringParams("id", dbCat.GetString("id"), true, 301);
-                self.CheckStringParams("仓库", item.depot_id, true, 301);
-                self.CheckStringParams("供应商", item.supplier_id, true, 301);
+                self.CheckStringParams("id", dbCat.GetString("id"), true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("仓库", item.depot_id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("供应商", item.supplier_id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 dal.edit(db, item, dbCat.GetString("id"));
@@ -242,7 +242,7 @@ namespace BRARINO.Produce.BusinessLogic
                 string id = self.Get("id").Value;
 
                 #region 验证
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
                 BLFormCheckPublic waBl = new BLFormCheckPublic(self.Params);
                 // The state check is also the guard for delete, so an order in a state it rejects
                 // cannot be removed.
@@ -287,8 +287,8 @@ namespace BRARINO.Produce.BusinessLogic
 
                 string id = style.GetString("id");
                 
-                self.CheckStringParams("id", code, true, 301);
-                self.CheckStringParams("款式明细", id, true, 301);
+                self.CheckStringParams("id", code, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("款式明细", id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 DAPlanSked dal = new DAPlanSked();
@@ -373,7 +373,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 #region 验证
                 BLFormCheckPublic waBl = new BLFormCheckPublic(self.Params);
                 waBl.CheckBillStates(db, code); 
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 db.BeginTransaction();
@@ -422,8 +422,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                     comment = dbCat.GetValue("comment")
                 };
 
-                self.CheckStringParams("id", id, true, 301);
-                self.CheckStringParams("单据编号", code, true, 301);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("单据编号", code, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 db.BeginTransaction();
@@ -458,8 +458,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 int states = dbCat.GetInt32("states");
 
                 #region 验证
-                self.CheckIntParams("状态", states, true, 301);
-                self.CheckStringParams("id", id, true, 301);
+                self.CheckIntParams("状态", states, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 db.BeginTransaction();
@@ -471,11 +471,11 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 switch (states)
                 {
-                    case 0://反确认
+                    case (int)EnumCheckState.EditState://反确认
                         break;
-                    case 1://确认
+                    case (int)EnumCheckState.ChkSure://确认
                         // Check and post need a date; the reversal cases do not check it.
-                        self.CheckDateTimeParams("日期", searchDate, true, 301);
+                        self.CheckDateTimeParams("日期", searchDate, true, (int)CloudState.InvalidParameter);
 
                         #region 明细检查
                         // The detail check runs before the existence test, so it also runs for an
@@ -515,8 +515,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                         break;
 
-                    case 2://登帐
-                        self.CheckDateTimeParams("日期", searchDate, true, 301);
+                    case (int)EnumCheckState.Sure://登帐
+                        self.CheckDateTimeParams("日期", searchDate, true, (int)CloudState.InvalidParameter);
 
                         #region 检查
                         if (skedDb == null)
@@ -541,7 +541,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                         break;
 
-                    case 3://反审核
+                    case (int)EnumCheckState.ReChkSure://反审核
 
                         #region 检查
                         if (skedDb == null)
@@ -567,7 +567,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                         break;
 
-                    case 4://反登帐
+                    case (int)EnumCheckState.ReSure://反登帐
                         #region 检查
                         if (skedDb == null)
                         {
@@ -619,7 +619,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 string idLst = self.Get("id").Value;
 
                 #region 验证
-                self.CheckStringParams("id", idLst, true, 301);
+                self.CheckStringParams("id", idLst, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 DAPlanSked dal = new DAPlanSked();

@@ -28,7 +28,7 @@ namespace BRARINO.Produce.BusinessLogic
             // The order id is required; CheckStringParams rejects an empty value with code 301
             // before any database access.
             string id = self.Get("id").Value;
-            self.CheckStringParams("单据编号", id, true, 301);
+            self.CheckStringParams("单据编号", id, true, (int)CloudState.InvalidParameter);
 
             using (DbBase db = self.GetDbBase())
             {

@@ -99,7 +99,7 @@ namespace BRARINO.Produce.BusinessLogic
                 string id = self.Get("id").Value;
 
                 #region 验证
-                self.CheckStringParams("单据id", id, true, 301);
+                self.CheckStringParams("单据id", id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
                 DASystemFormBill BillDal = new DASystemFormBill();

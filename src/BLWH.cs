@@ -40,10 +40,10 @@ namespace BRARINO.Produce.BusinessLogic
                 DateTime end = DateTime.Parse(par.GetString("enddate") + " 23:59:59");
 
                 //检查参数
-                self.CheckStringParams("供应商", supplier_id, true, 301);
-                self.CheckStringParams("入库仓库", depot_id, true, 301);
-                self.CheckDateTimeParams("开始日期", beg, true, 301);
-                self.CheckDateTimeParams("结束日期", end, true, 301);
+                self.CheckStringParams("供应商", supplier_id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("入库仓库", depot_id, true, (int)CloudState.InvalidParameter);
+                self.CheckDateTimeParams("开始日期", beg, true, (int)CloudState.InvalidParameter);
+                self.CheckDateTimeParams("结束日期", end, true, (int)CloudState.InvalidParameter);
 
                 //查询
                 DbArray dba = dawh.GetIndepotBill(db, supplier_id, depot_id, beg, end);
@@ -69,7 +69,7 @@ namespace BRARINO.Produce.BusinessLogic
                 string id = par.GetString("id");
 
                 //检查参数
-                self.CheckStringParams("单据id", id, true, 301);
+                self.CheckStringParams("单据id", id, true, (int)CloudState.InvalidParameter);
 
                 //查询
                 DbArray dba = dawh.GetIndepotBillInfoById(db, id);
@@ -97,7 +97,7 @@ namespace BRARINO.Produce.BusinessLogic
                 string setdepot_id = par.GetString("setdepot_id");
 
                 //检查参数
-                self.CheckStringParams("单据ids", ids, true, 301);
+                self.CheckStringParams("单据ids", ids, true, (int)CloudState.InvalidParameter);
 
                 //查询
                 DbArray dba = dawh.GetIndepotSubsByIds(db, ids, setdepot_id);
@@ -127,7 +127,7 @@ namespace BRARINO.Produce.BusinessLogic
                     string depot_id = dbo.GetString("setdepot_id");
 
                     //检查参数
-                    self.CheckStringParams("发货地", depot_id, true, 301);
+                    self.CheckStringParams("发货地", depot_id, true, (int)CloudState.InvalidParameter);
 
                     //查询
                     DbArray dba = dawh.GetskusBySelectedStyle(pdb, db.Database, pdb.Database, self.UserId, depot_id);
@@ -390,10 +390,10 @@ namespace BRARINO.Produce.BusinessLogic
                         throw new Exception("没有明细数据，不允许生成发货单！");
                     }
 
-                    self.CheckStringParams("发货地", setdepot_id, true, 301);
-                    self.CheckStringParams("发货地结算方", setmerchant_id, true, 301);
-                    self.CheckStringParams("收货地", depot_id, true, 301);
-                    self.CheckStringParams("收货地结算方", merchant_id, true, 301);
+                    self.CheckStringParams("发货地", setdepot_id, true, (int)CloudState.InvalidParameter);
+                    self.CheckStringParams("发货地结算方", setmerchant_id, true, (int)CloudState.InvalidParameter);
+                    self.CheckStringParams("收货地", depot_id, true, (int)CloudState.InvalidParameter);
+                    self.CheckStringParams("收货地结算方", merchant_id, true, (int)CloudState.InvalidParameter);
 
                     //新增主表
                     string id = self.NewId;
@@ -476,10 +476,10 @@ namespace BRARINO.Produce.BusinessLogic
                         throw new Exception("没有明细数据，不允许生成发货单！");
                     }
 
-                    self.CheckStringParams("发货地", setdepot_id, true, 301);
-                    self.CheckStringParams("发货地结算方", setmerchant_id, true, 301);
-                    self.CheckStringParams("收货地", depot_id, true, 301);
-                    self.CheckStringParams("收货地结算方", merchant_id, true, 301);
+                    self.CheckStringParams("发货地", setdepot_id, true, (int)CloudState.InvalidParameter);
+                    self.CheckStringParams("发货地结算方", setmerchant_id, true, (int)CloudState.InvalidParameter);
+                    self.CheckStringParams("收货地", depot_id, true, (int)CloudState.InvalidParameter);
+                    self.CheckStringParams("收货地结算方", merchant_id, true, (int)CloudState.InvalidParameter);
 
                     //新增主表
                     string id = self.NewId;
@@ -576,8 +576,8 @@ namespace BRARINO.Produce.BusinessLogic
                 string style_id = par.GetString("style_id");
                 string depot_id = par.GetString("depot_id");
 
-                self.CheckStringParams("款式id", style_id, true, 301);
-                self.CheckStringParams("仓店id", depot_id, true, 301);
+                self.CheckStringParams("款式id", style_id, true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("仓店id", depot_id, true, (int)CloudState.InvalidParameter);
 
                 DbArray dba = dawh.GetSKUStockByStyle(db, style_id, depot_id);
 
@@ -1053,8 +1053,8 @@ namespace BRARINO.Produce.BusinessLogic
             decimal s_price = self.Get("s_price").ToDecimal();
             
             //检查参数
-            self.CheckStringParams("款式id", style_id, true, 301);
-            self.CheckDecimalParams("定价价格", s_price, true, 301);
+            self.CheckStringParams("款式id", style_id, true, (int)CloudState.InvalidParameter);
+            self.CheckDecimalParams("定价价格", s_price, true, (int)CloudState.InvalidParameter);
 
             using (DbBase db = self.GetDbBase()) {
                 //对象和参数
