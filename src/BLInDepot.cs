@@ -405,7 +405,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 {
                     throw new ResultException("单据不存在，不允许此操作！");
                 }
-                if (dt.GetInt32("sure") == 0)
+                if (dt.GetInt32("sure") == (int)EnumSure.NoSure)
                 {
                     throw new ResultException("单据没有登帐，不允许此操作！");
                 }

@@ -340,7 +340,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             throw new ResultException("此单不存在，不允许审核！");
                         }
-                        else if (make.GetInt32("chk_sure") == 1)
+                        else if (make.GetInt32("chk_sure") == (int)EnumChkSuere.Sure)
                         {
                             throw new ResultException("此单据已审核，不允许再次审核！");
                         }
@@ -370,11 +370,11 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             throw new ResultException("此单不存在，不允许审核！");
                         }
-                        else if (make.GetInt32("sure") == 1)
+                        else if (make.GetInt32("sure") == (int)EnumSure.Sure)
                         {
                             throw new ResultException("此单据已登账，不允许再次登账！");
                         }
-                        else if (make.GetInt32("chk_sure") == 0)
+                        else if (make.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure)
                         {
                             throw new ResultException("此单据没有审核，不允许登账！");
                         }
@@ -411,11 +411,11 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             throw new ResultException("此单不存在，不允许审核！");
                         }
-                        else if (make.GetInt32("chk_sure") == 0)
+                        else if (make.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure)
                         {
                             throw new ResultException("此单据没有审核，不允许反审核！");
                         }
-                        else if (make.GetInt32("sure") == 1)
+                        else if (make.GetInt32("sure") == (int)EnumSure.Sure)
                         {
                             throw new ResultException("此单据已登帐，不允许反审核！");
                         }
@@ -429,7 +429,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             throw new ResultException("此单不存在，不允许审核！");
                         }
-                        else if (make.GetInt32("sure") == 0)
+                        else if (make.GetInt32("sure") == (int)EnumSure.NoSure)
                         {
                             throw new ResultException("此单据没有登账，不允许反登账！");
                         }

@@ -62,7 +62,7 @@ namespace BRARINO.Produce.BusinessLogic
                 if (data.IsEmpty())
                     throw new ResultException("单据不存在，不允许此操作！");
 
-                if (data.GetInt32("sure") == 0)
+                if (data.GetInt32("sure") == (int)EnumSure.NoSure)
                     throw new ResultException("单据没有登帐，不允许此操作！");
 
                 BLFormCheckDomain blDepotLock = new BLFormCheckDomain();

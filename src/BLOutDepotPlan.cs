@@ -405,7 +405,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         da.check_chksure(dataFactory, id);//检查状态
 
                         if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("chk_sure") == 1) { throw new ResultException("此单据已审核，不允许再次审核！"); }
+                        if (daSty.GetInt32("chk_sure") == (int)EnumChkSuere.Sure) { throw new ResultException("此单据已审核，不允许再次审核！"); }
 
                         //更新配色配码明细
                         if (self.SystemParams.GetBoolean("P1002034"))
@@ -432,8 +432,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
 
                         if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("sure") == 1) { throw new ResultException("此单据已登账，不允许再次登账！"); }
-                        if (daSty.GetInt32("chk_sure") == 0) { throw new ResultException("此单据没有审核，不允许登账！"); }
+                        if (daSty.GetInt32("sure") == (int)EnumSure.Sure) { throw new ResultException("此单据已登账，不允许再次登账！"); }
+                        if (daSty.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure) { throw new ResultException("此单据没有审核，不允许登账！"); }
 
                         dataFactory.BeginTransaction();
 
@@ -466,8 +466,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                     case EnumCheckState.ReChkSure: //反审核
 
                         if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("chk_sure") == 0) { throw new ResultException("此单据没有审核，不允许反审核！"); }
-                        if (daSty.GetInt32("sure") == 1) { throw new ResultException("此单据已登帐，不允许反审核！"); }
+                        if (daSty.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure) { throw new ResultException("此单据没有审核，不允许反审核！"); }
+                        if (daSty.GetInt32("sure") == (int)EnumSure.Sure) { throw new ResultException("此单据已登帐，不允许反审核！"); }
 
                         BLFormSureDomain blfd1 = new BLFormSureDomain(self.Params, dataFactory);
                         blfd1.ChkSureOutdepotPlan(EnumFormSureType.st_ReChkSure, id, date, comment);
@@ -476,7 +476,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                     case EnumCheckState.ReSure: //反登账
 
                         if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("sure") == 0) { throw new ResultException("此单据没有登账，不允许反登账！"); }
+                        if (daSty.GetInt32("sure") == (int)EnumSure.NoSure) { throw new ResultException("此单据没有登账，不允许反登账！"); }
 
                         if (dataFactory.ExistsSql(@"SELECT 1 FROM dbo.u_outdepot a WHERE a.cz_id=@id", new { id = id }))
                         {

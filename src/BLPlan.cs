@@ -323,7 +323,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             throw new ResultException("此单不存在，不允许审核！");
                         }
-                        if (model.GetInt32("chk_sure") == 1)
+                        if (model.GetInt32("chk_sure") == (int)EnumChkSuere.Sure)
                         {
                             throw new ResultException("此单据已审核，不允许再次审核！");
                         }
@@ -351,13 +351,13 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             throw new ResultException("此单不存在，不允许审核！");
                         }
-                        if (model.GetInt32("sure") == 1)
+                        if (model.GetInt32("sure") == (int)EnumSure.Sure)
                         {
                             throw new ResultException("此单据已登账，不允许再次登账！");
                         }
                         // Posting requires a prior approval; both flags are read from the model
                         // loaded before the switch.
-                        if (model.GetInt32("chk_sure") == 0)
+                        if (model.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure)
                         {
                             throw new ResultException("此单据没有审核，不允许登账！");
                         }
@@ -382,7 +382,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                                 throw new ResultException("此制单不存在，不允许审核！");
                             }
                             comment = "P1003002自动登账";
-                            if (makeObj.GetInt32("chk_sure") == 1)
+                            if (makeObj.GetInt32("chk_sure") == (int)EnumChkSuere.Sure)
                             {
                                 throw new ResultException("此单据已审核，不允许再次审核！");
                             }
@@ -393,11 +393,11 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                             // Reloaded because approval changed chk_sure; the stale copy would
                             // fail the posting check.
                             makeObj = da.GetMake(dbbase, makeCode);
-                            if (makeObj.GetInt32("sure") == 1)
+                            if (makeObj.GetInt32("sure") == (int)EnumSure.Sure)
                             {
                                 throw new ResultException("此单据已登账，不允许再次登账！");
                             }
-                            if (makeObj.GetInt32("chk_sure") == 0)
+                            if (makeObj.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure)
                             {
                                 throw new ResultException("此单据没有审核，不允许登账！");
                             }
@@ -413,11 +413,11 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         }
                         // Reverse approval needs an approved bill that is not yet posted; a posted
                         // bill must be reversed from posting first.
-                        if (model.GetInt32("chk_sure") == 0)
+                        if (model.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure)
                         {
                             throw new ResultException("此单据没有审核，不允许反审核！");
                         }
-                        if (model.GetInt32("sure") == 1)
+                        if (model.GetInt32("sure") == (int)EnumSure.Sure)
                         {
                             throw new ResultException("此单据已登帐，不允许反审核！");
                         }
@@ -431,7 +431,7 @@ nums,y_nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             throw new ResultException("此单不存在，不允许审核！");
                         }
-                        if (model.GetInt32("sure") == 0)
+                        if (model.GetInt32("sure") == (int)EnumSure.NoSure)
                         {
                             throw new ResultException("此单据没有登账，不允许反登账！");
                         }

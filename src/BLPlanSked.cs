@@ -487,7 +487,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                             throw new ResultException("此单不存在，不允许审核！");
                         }
 
-                        if (skedDb.GetInt32("chk_sure") == 1)
+                        if (skedDb.GetInt32("chk_sure") == (int)EnumChkSuere.Sure)
                         {
                             throw new ResultException("此单据已审核，不允许再次审核！");
                         }
@@ -524,13 +524,13 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                             throw new ResultException("此单不存在，不允许审核！");
                         }
 
-                        if (skedDb.GetInt32("sure") == 1)
+                        if (skedDb.GetInt32("sure") == (int)EnumSure.Sure)
                         {
                             throw new ResultException("此单据已登账，不允许再次登账！");
                         }
 
                         // Posting requires a checked, unposted order.
-                        if (skedDb.GetInt32("chk_sure") == 0)
+                        if (skedDb.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure)
                         {
                             throw new ResultException("此单据没有审核，不允许登账！");
                         }
@@ -549,14 +549,14 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                             throw new ResultException("此单不存在，不允许审核！");
                         }
 
-                        if (skedDb.GetInt32("chk_sure") == 0)
+                        if (skedDb.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure)
                         {
                             throw new ResultException("此单据没有审核，不允许反审核！");
                         }
 
                         // A check cannot be reversed while the order is posted; the posting has to
                         // be reversed first.
-                        if (skedDb.GetInt32("sure") == 1)
+                        if (skedDb.GetInt32("sure") == (int)EnumSure.Sure)
                         {
                             throw new ResultException("此单据已登帐，不允许反审核！");
                         }
@@ -574,7 +574,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                             throw new ResultException("此单不存在，不允许审核！");
                         }
 
-                        if (skedDb.GetInt32("sure") == 0)
+                        if (skedDb.GetInt32("sure") == (int)EnumSure.NoSure)
                         {
                             throw new ResultException("此单据没有登账，不允许反登账！");
                         }
