@@ -236,7 +236,7 @@ namespace BRARINO.Produce.BusinessLogic
 delete from u_indepotsub where code = @code and style_code=@id;");
                 //插入款式信息
                 sql.AppendLine(@"insert into u_indepotstyle(id,code,boxid,style_id,x_price,discount,s_price,nums,j_price,j_cost,comment)
-values(@id,@code,@boxid,@style_id,@x_price,@discount,@s_price,@nums,@j_price,@j_cost,@comment);"); ;
+values(@id,@code,@boxid,@style_id,@x_price,@discount,@s_price,@nums,@j_price,@j_cost,@comment);");
                 foreach (DbObject item in subs)
                 {
                     if (item.GetString("clothing_id").Equals("0") || item.GetString("clothing_id").Equals(""))
@@ -400,17 +400,17 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 var da = new DAInDepot();
                 var id = self.Get("id").Value;
                 var states = self.Get("states").AsInt32;
-                var dt = da.getItem(db, id);
-                if (dt.IsEmpty())
+                var item = da.getItem(db, id);
+                if (item.IsEmpty())
                 {
                     throw new ResultException("单据不存在，不允许此操作！");
                 }
-                if (dt.GetInt32("sure") == (int)EnumSure.NoSure)
+                if (item.GetInt32("sure") == (int)EnumSure.NoSure)
                 {
                     throw new ResultException("单据没有登帐，不允许此操作！");
                 }
                 var _BLFormCheckDomain = new BLFormCheckDomain();
-                if (_BLFormCheckDomain.CheckDepotLock(db, dt.GetString("depot_id"), dt.GetDateTime("sure_date")))
+                if (_BLFormCheckDomain.CheckDepotLock(db, item.GetString("depot_id"), item.GetDateTime("sure_date")))
                 {
                     throw new ResultException("收货地已锁帐，不允许此操作！");
                 }
@@ -825,7 +825,7 @@ where a.styleid=@styleid;
                     users = this.self.UserId,
                     usertxt = this.self.UserName
                 };
-                var price = out_price == 0 ? 0 : in_price / out_price;//折扣
+                var discount = out_price == 0 ? 0 : in_price / out_price;//折扣
                 var uuid1 = this.self.NewId;
                 var sty = new
                 {
@@ -836,17 +836,17 @@ where a.styleid=@styleid;
                     nums = znums,
                     j_price = in_price,
                     x_price = out_price,
-                    discount = price,
+                    discount,
                     s_price = in_price,
                     f_x_price = in_price
                 };
                 foreach (var item in subs)
                 {
-                    var sizeid = item.GetString("clothing_id");
+                    var clothing_id = item.GetString("clothing_id");
                     var nums = item.GetInt32("nums");
                     sql.Append($@"
 INSERT INTO u_indepotplansub(id,code,style_code,clothing_id,nums,j_cost,j_price,x_price,discount,s_price)
-VALUES(dbo.func_newid(),'{uuid}','{uuid1}','{sizeid.Replace("'", "''")}',{nums},{in_price},{out_price},{out_price},{price},{in_price})
+VALUES(dbo.func_newid(),'{uuid}','{uuid1}','{clothing_id.Replace("'", "''")}',{nums},{in_price},{out_price},{out_price},{discount},{in_price})
 ");
                 }
                 var _BLRefreshSummary = new BLRefreshSummary();

@@ -362,8 +362,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             self.Params.Set("filter_ref_sub", "True");
                             string newid = self.NewId;
-                            var cls1 = new BLFromRefPubilc();
-                            cls1.IndepotRefIndepotPlan(db, newid, id, self);
+                            var blFromRef = new BLFromRefPubilc();
+                            blFromRef.IndepotRefIndepotPlan(db, newid, id, self);
                         }
                         #endregion
                         break;

@@ -15,12 +15,12 @@ namespace BRARINO.Produce.BusinessLogic
         [Cloud.Public.ApiAttr("business.produce.indent.planfields.ref", "参照界面到货通知单表格列")]
         public Cloud.Public.CloudDataEntity GetRefPlanFields()
         {
-            var le = new Cloud.Public.DataAccess.fields.DAFieldsRefbill();
-            var mf = new Cloud.Public.DataAccess.fields.DAMemTableFields();
+            var refbillFields = new Cloud.Public.DataAccess.fields.DAFieldsRefbill();
+            var memFields = new Cloud.Public.DataAccess.fields.DAMemTableFields();
             var ret = new Cloud.Public.CloudDataEntity();
-            var retab = le.GetInDepotFromPlan();
+            var retab = refbillFields.GetInDepotFromPlan();
             ret.Data = Cloud.Public.JsonHelper.ModelToJson(retab);
-            ret.Fields = mf.GetRefProductFields();
+            ret.Fields = memFields.GetRefProductFields();
             return ret;
         }
 

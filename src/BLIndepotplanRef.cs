@@ -20,11 +20,11 @@ namespace BRARINO.Produce.BusinessLogic
         {
             // The field list and the selectable header columns are fetched without a database
             // connection.
-            var le = new Cloud.Public.DataAccess.fields.DAFieldsRefbill();
-            var mf = new Cloud.Public.DataAccess.fields.DAMemTableFields();
+            var refbillFields = new Cloud.Public.DataAccess.fields.DAFieldsRefbill();
+            var memFields = new Cloud.Public.DataAccess.fields.DAMemTableFields();
             var ret = new Cloud.Public.CloudDataEntity();
-            ret.Fields = mf.GetRefProductFields();
-            var retab = le.GetInDepotPlanFromMake();
+            ret.Fields = memFields.GetRefProductFields();
+            var retab = refbillFields.GetInDepotPlanFromMake();
             ret.Data = Cloud.Public.JsonHelper.ModelToJson(retab);
             return ret;
         }

@@ -95,7 +95,7 @@ namespace BRARINO.Produce.BusinessLogic
 
                 // The code value comes from the form numbering service, keyed on the
                 // client-supplied id. That code is what the caller gets back as Data.
-                var mtqMake = new
+                var make = new
                 {
                     id = dbJson.GetString("id"),
                     states = dbJson.GetValue("states"),
@@ -121,12 +121,12 @@ namespace BRARINO.Produce.BusinessLogic
                 };
 
 
-                this.self.CheckStringParams("单据编号", mtqMake.id, true, ExceptionLevel.Throw);
-                this.self.CheckStringParams("仓库", mtqMake.depot_id, true, ExceptionLevel.Throw);
-                this.self.CheckStringParams("供应商", mtqMake.supplier_id, true, ExceptionLevel.Throw);
+                this.self.CheckStringParams("单据编号", make.id, true, ExceptionLevel.Throw);
+                this.self.CheckStringParams("仓库", make.depot_id, true, ExceptionLevel.Throw);
+                this.self.CheckStringParams("供应商", make.supplier_id, true, ExceptionLevel.Throw);
 
-                dbMake.add(dbBase, mtqMake);
-                dataReturn.Data = mtqMake.code;
+                dbMake.add(dbBase, make);
+                dataReturn.Data = make.code;
             }
             return dataReturn;
         }
@@ -145,7 +145,7 @@ namespace BRARINO.Produce.BusinessLogic
                 // approved or posted is rejected before anything is written.
                 blCheckBill.CheckBillStates(dbBase, id);
 
-                var mtqMake = new
+                var make = new
                 {
                     bill = dbJson.GetValue("bill"),
                     selltype = dbJson.GetValue("selltype"),
@@ -161,10 +161,10 @@ namespace BRARINO.Produce.BusinessLogic
                 };
 
                 this.self.CheckStringParams("单据编号", dbJson.GetString("id"), true, ExceptionLevel.Throw);
-                this.self.CheckStringParams("仓库", mtqMake.depot_id, true, ExceptionLevel.Throw);
-                this.self.CheckStringParams("供应商", mtqMake.supplier_id, true, ExceptionLevel.Throw);
+                this.self.CheckStringParams("仓库", make.depot_id, true, ExceptionLevel.Throw);
+                this.self.CheckStringParams("供应商", make.supplier_id, true, ExceptionLevel.Throw);
 
-                dbMake.edit(dbBase, mtqMake, dbJson.GetString("id"));
+                dbMake.edit(dbBase, make, dbJson.GetString("id"));
             }
         }
 
@@ -285,7 +285,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 BLFormCheckPublic blCheckBill = new BLFormCheckPublic(this.self.Params);
                 blCheckBill.CheckBillStates(dbBase, code);
 
-                var mtqMakstyle = new
+                var makeStyle = new
                 {
                     x_price = dbJson.GetValue("x_price"),
                     discount = dbJson.GetValue("discount"),
@@ -299,7 +299,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 this.self.CheckStringParams("单据编号", code, true, ExceptionLevel.Throw);
                 dbBase.BeginTransaction();
 
-                dbMake.editsub(dbBase, mtqMakstyle, id, code);
+                dbMake.editsub(dbBase, makeStyle, id, code);
                 dbMake.updatesummany(dbBase, code);
                 dbBase.Commit();
             }

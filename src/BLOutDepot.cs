@@ -151,8 +151,8 @@ namespace BRARINO.Produce.BusinessLogic
                 }
 
                 dao.update_u_finan_price(dbase, self_guid, id);
-                BLRefreshSummary s = new BLRefreshSummary();
-                s.RefreshOutdepot(dbase, id);
+                BLRefreshSummary refreshSummary = new BLRefreshSummary();
+                refreshSummary.RefreshOutdepot(dbase, id);
                 dbase.Commit();
 
                 DbObject main_data = self.Get("main_data").AsDbObject;

@@ -390,8 +390,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
 
                 var da = new DAOutDepotPlan();
-                var bal = new BLStyleMatching();
-                var daSty = da.check_status(dataFactory, id);
+                var blStyleMatching = new BLStyleMatching();
+                var bill = da.check_status(dataFactory, id);
                                 
                 switch ((EnumCheckState)states)
                 {
@@ -404,13 +404,13 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                         da.check_chksure(dataFactory, id);//检查状态
 
-                        if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("chk_sure") == (int)EnumChkSuere.Sure) { throw new ResultException("此单据已审核，不允许再次审核！"); }
+                        if (bill == null) { throw new ResultException("此单不存在，不允许审核！"); }
+                        if (bill.GetInt32("chk_sure") == (int)EnumChkSuere.Sure) { throw new ResultException("此单据已审核，不允许再次审核！"); }
 
                         //更新配色配码明细
                         if (self.SystemParams.GetBoolean("P1002034"))
                         {
-                            bal.dpSaveSub(dataFactory, self.Params.MenuId, id);
+                            blStyleMatching.dpSaveSub(dataFactory, self.Params.MenuId, id);
 							
                             var mod_price = new BLStylePriceRefreshPublic(self.Params);
                             mod_price.RefreshPricePublic(dataFactory, id, self.Params.MenuId);
@@ -431,9 +431,9 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                         self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
 
-                        if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("sure") == (int)EnumSure.Sure) { throw new ResultException("此单据已登账，不允许再次登账！"); }
-                        if (daSty.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure) { throw new ResultException("此单据没有审核，不允许登账！"); }
+                        if (bill == null) { throw new ResultException("此单不存在，不允许审核！"); }
+                        if (bill.GetInt32("sure") == (int)EnumSure.Sure) { throw new ResultException("此单据已登账，不允许再次登账！"); }
+                        if (bill.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure) { throw new ResultException("此单据没有审核，不允许登账！"); }
 
                         dataFactory.BeginTransaction();
 
@@ -456,7 +456,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         {
                             var paramsHelper = new Cloud.Public.BusinessLogic.tools.PostHelper();
 
-                            paramsHelper.AddItem("id", daSty.GetString("id"));
+                            paramsHelper.AddItem("id", bill.GetString("id"));
 
                             paramsHelper.Invoke(self, "business.outdepotplan.datasync.purchaseout");
 
@@ -465,9 +465,9 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         break;
                     case EnumCheckState.ReChkSure: //反审核
 
-                        if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure) { throw new ResultException("此单据没有审核，不允许反审核！"); }
-                        if (daSty.GetInt32("sure") == (int)EnumSure.Sure) { throw new ResultException("此单据已登帐，不允许反审核！"); }
+                        if (bill == null) { throw new ResultException("此单不存在，不允许审核！"); }
+                        if (bill.GetInt32("chk_sure") == (int)EnumChkSuere.NoSure) { throw new ResultException("此单据没有审核，不允许反审核！"); }
+                        if (bill.GetInt32("sure") == (int)EnumSure.Sure) { throw new ResultException("此单据已登帐，不允许反审核！"); }
 
                         BLFormSureDomain blfd1 = new BLFormSureDomain(self.Params, dataFactory);
                         blfd1.ChkSureOutdepotPlan(EnumFormSureType.st_ReChkSure, id, date, comment);
@@ -475,8 +475,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         break;
                     case EnumCheckState.ReSure: //反登账
 
-                        if (daSty == null) { throw new ResultException("此单不存在，不允许审核！"); }
-                        if (daSty.GetInt32("sure") == (int)EnumSure.NoSure) { throw new ResultException("此单据没有登账，不允许反登账！"); }
+                        if (bill == null) { throw new ResultException("此单不存在，不允许审核！"); }
+                        if (bill.GetInt32("sure") == (int)EnumSure.NoSure) { throw new ResultException("此单据没有登账，不允许反登账！"); }
 
                         if (dataFactory.ExistsSql(@"SELECT 1 FROM dbo.u_outdepot a WHERE a.cz_id=@id", new { id = id }))
                         {
@@ -505,10 +505,10 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
         {
             using (DbBase dataFactory = self.GetDbBase())
             {
-                DbArray da = JsonHelper.JsonToDbArray(self.Get("id").Value);
+                DbArray dba = JsonHelper.JsonToDbArray(self.Get("id").Value);
 
                 var sbId = new StringBuilder();
-                foreach (DbObject item in da)
+                foreach (DbObject item in dba)
                 {
                     if (sbId.Length > 0) { sbId.Append("','"); }
                     sbId.Append((item.GetString("id") ?? string.Empty).Replace("'", "''"));
@@ -517,7 +517,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 self.CheckStringParams("单据编号", id, true, (int)CloudState.InvalidParameter);
 
-                foreach (var item in da)
+                foreach (var item in dba)
                 {
                     //检查单据状态
                     BLFormCheckPublic chk = new BLFormCheckPublic(self.Params);

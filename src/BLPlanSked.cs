@@ -133,30 +133,30 @@ namespace BRARINO.Produce.BusinessLogic
             {
                 DAPlanSked dal = new DAPlanSked();
 
-                DbObject dbCat = self.GetDbObject;
+                DbObject para = self.GetDbObject;
 
                 DASystemFormBill billDal = new DASystemFormBill();
 
-                string id = dbCat.GetString("id");
+                string id = para.GetString("id");
 
                 var item = new
                 {
                     id = id,
-                    states = dbCat.GetValue("states"),
+                    states = para.GetValue("states"),
                     code = billDal.GetID(db, EnumFormType.NS_PLANSKED, self.UserId, id),
-                    bill = dbCat.GetValue("bill"),
-                    cz_id = dbCat.GetValue("cz_id"),
-                    cz_code = dbCat.GetValue("cz_code"),
-                    selltype = dbCat.GetValue("selltype"),
-                    salestype = dbCat.GetValue("salestype"),
-                    d_type = dbCat.GetValue("d_type"),
-                    merchant_id = dbCat.GetString("merchant_id"),
-                    depot_id = dbCat.GetString("depot_id"),
-                    supplier_id = dbCat.GetString("supplier_id"),
-                    set_date = dbCat.GetValue("set_date"),
-                    get_date = dbCat.GetValue("get_date"),
+                    bill = para.GetValue("bill"),
+                    cz_id = para.GetValue("cz_id"),
+                    cz_code = para.GetValue("cz_code"),
+                    selltype = para.GetValue("selltype"),
+                    salestype = para.GetValue("salestype"),
+                    d_type = para.GetValue("d_type"),
+                    merchant_id = para.GetString("merchant_id"),
+                    depot_id = para.GetString("depot_id"),
+                    supplier_id = para.GetString("supplier_id"),
+                    set_date = para.GetValue("set_date"),
+                    get_date = para.GetValue("get_date"),
                     b_date = self.GetDate,
-                    comment = dbCat.GetValue("comment"),
+                    comment = para.GetValue("comment"),
                     chk_sure = 0,
                     sure = 0,
                     znums = 0,
@@ -194,37 +194,37 @@ namespace BRARINO.Produce.BusinessLogic
             {
                 DAPlanSked dal = new DAPlanSked();
 
-                DbObject dbCat = self.GetDbObject;
+                DbObject para = self.GetDbObject;
 
                 #region 验证
-                string id = dbCat.GetString("id");
-                BLFormCheckPublic waBl = new BLFormCheckPublic(self.Params);
+                string id = para.GetString("id");
+                BLFormCheckPublic blStatesCheck = new BLFormCheckPublic(self.Params);
                 // CheckBillStates runs first, so an order in a state it rejects cannot be edited.
-                waBl.CheckBillStates(db, id);
+                blStatesCheck.CheckBillStates(db, id);
 
                 // Only header fields change here; states, bill number, source order and audit
                 // flags are left as they are.
                 var item = new
                 {
-                    bill = dbCat.GetValue("bill"),
-                    selltype = dbCat.GetValue("selltype"),
-                    salestype = dbCat.GetValue("salestype"),
-                    merchant_id = dbCat.GetString("merchant_id"),
-                    depot_id = dbCat.GetString("depot_id"),
-                    supplier_id = dbCat.GetString("supplier_id"),
-                    set_date = dbCat.GetValue("set_date"),
-                    get_date = dbCat.GetValue("get_date"),
-                    comment = dbCat.GetValue("comment"),
+                    bill = para.GetValue("bill"),
+                    selltype = para.GetValue("selltype"),
+                    salestype = para.GetValue("salestype"),
+                    merchant_id = para.GetString("merchant_id"),
+                    depot_id = para.GetString("depot_id"),
+                    supplier_id = para.GetString("supplier_id"),
+                    set_date = para.GetValue("set_date"),
+                    get_date = para.GetValue("get_date"),
+                    comment = para.GetValue("comment"),
                     upt_date = self.GetDate,
                     upt_user = self.UserName
                 };
 
-                self.CheckStringParams("id", dbCat.GetString("id"), true, (int)CloudState.InvalidParameter);
+                self.CheckStringParams("id", para.GetString("id"), true, (int)CloudState.InvalidParameter);
                 self.CheckStringParams("仓库", item.depot_id, true, (int)CloudState.InvalidParameter);
                 self.CheckStringParams("供应商", item.supplier_id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
-                dal.edit(db, item, dbCat.GetString("id"));
+                dal.edit(db, item, para.GetString("id"));
             }
         }
         #endregion
@@ -243,10 +243,10 @@ namespace BRARINO.Produce.BusinessLogic
 
                 #region 验证
                 self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
-                BLFormCheckPublic waBl = new BLFormCheckPublic(self.Params);
+                BLFormCheckPublic blStatesCheck = new BLFormCheckPublic(self.Params);
                 // The state check is also the guard for delete, so an order in a state it rejects
                 // cannot be removed.
-                waBl.CheckBillStates(db, id);
+                blStatesCheck.CheckBillStates(db, id);
                 #endregion
 
                 DAPlanSked dal = new DAPlanSked();
@@ -281,9 +281,9 @@ namespace BRARINO.Produce.BusinessLogic
                 string code = self.Get("code").Value;
 
                 #region 验证
-                BLFormCheckPublic waBl = new BLFormCheckPublic(self.Params);
+                BLFormCheckPublic blStatesCheck = new BLFormCheckPublic(self.Params);
                 // The state check uses the order code before the code is checked for emptiness.
-                waBl.CheckBillStates(db, code); 
+                blStatesCheck.CheckBillStates(db, code); 
 
                 string id = style.GetString("id");
                 
@@ -371,8 +371,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 string code = self.Get("code").Value;
 
                 #region 验证
-                BLFormCheckPublic waBl = new BLFormCheckPublic(self.Params);
-                waBl.CheckBillStates(db, code); 
+                BLFormCheckPublic blStatesCheck = new BLFormCheckPublic(self.Params);
+                blStatesCheck.CheckBillStates(db, code); 
                 self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
                 #endregion
 
@@ -401,25 +401,25 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
             {
                 DAPlanSked dal = new DAPlanSked();
 
-                DbObject dbCat = self.GetDbObject;
+                DbObject para = self.GetDbObject;
 
-                string id = dbCat.GetString("id");
+                string id = para.GetString("id");
 
                 string code = self.Get("code").Value;
 
                 #region 验证
-                BLFormCheckPublic waBl = new BLFormCheckPublic(self.Params);
-                waBl.CheckBillStates(db, code);
+                BLFormCheckPublic blStatesCheck = new BLFormCheckPublic(self.Params);
+                blStatesCheck.CheckBillStates(db, code);
                 // Only prices, discount and comment are editable; quantities change through
                 // SaveSub.
-                var plan = new
+                var item = new
                 {
-                    x_price = dbCat.GetValue("x_price"),
-                    discount = dbCat.GetValue("discount"),
-                    s_price = dbCat.GetValue("s_price"),
-                    j_price = dbCat.GetValue("j_price"),
-                    j_cost = dbCat.GetValue("j_cost"),
-                    comment = dbCat.GetValue("comment")
+                    x_price = para.GetValue("x_price"),
+                    discount = para.GetValue("discount"),
+                    s_price = para.GetValue("s_price"),
+                    j_price = para.GetValue("j_price"),
+                    j_cost = para.GetValue("j_cost"),
+                    comment = para.GetValue("comment")
                 };
 
                 self.CheckStringParams("id", id, true, (int)CloudState.InvalidParameter);
@@ -428,7 +428,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
 
                 db.BeginTransaction();
 
-                dal.editsub(db, plan, id, code);
+                dal.editsub(db, item, id, code);
                 // Totals are recomputed because price changes alter the amount sums.
                 dal.updatesummany(db, code);
 
@@ -450,12 +450,12 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
             // check, 4 reverses the posting. Any other value only commits the empty transaction.
             using (DbBase db = self.GetDbBase())
             {
-                DbObject dbCat = self.GetDbObject;
+                DbObject para = self.GetDbObject;
 
-                string id = dbCat.GetString("id");
-                DateTime searchDate = dbCat.GetDateTime("date");
-                string comment = dbCat.GetString("comment");
-                int states = dbCat.GetInt32("states");
+                string id = para.GetString("id");
+                DateTime date = para.GetDateTime("date");
+                string comment = para.GetString("comment");
+                int states = para.GetInt32("states");
 
                 #region 验证
                 self.CheckIntParams("状态", states, true, (int)CloudState.InvalidParameter);
@@ -475,7 +475,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         break;
                     case (int)EnumCheckState.ChkSure://确认
                         // Check and post need a date; the reversal cases do not check it.
-                        self.CheckDateTimeParams("日期", searchDate, true, (int)CloudState.InvalidParameter);
+                        self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
 
                         #region 明细检查
                         // The detail check runs before the existence test, so it also runs for an
@@ -505,18 +505,18 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                             BLStylePriceRefreshPublic styleRefreshBl = new BLStylePriceRefreshPublic(self.Params);
                             styleRefreshBl.RefreshPricePublic(db, id, self.Params.MenuId);
 
-                            BLRefreshSummary baSD = new BLRefreshSummary();
-                            baSD.RefreshPlansked(db, id);
+                            BLRefreshSummary refreshSummary = new BLRefreshSummary();
+                            refreshSummary.RefreshPlansked(db, id);
                         }
                         #endregion
                         
                         BLFormSureDomain skedBl = new BLFormSureDomain(self.Params, db);
-                        skedBl.ChkSureProducePlanSked(EnumFormSureType.CHECK, id, searchDate, comment);
+                        skedBl.ChkSureProducePlanSked(EnumFormSureType.CHECK, id, date, comment);
 
                         break;
 
                     case (int)EnumCheckState.Sure://登帐
-                        self.CheckDateTimeParams("日期", searchDate, true, (int)CloudState.InvalidParameter);
+                        self.CheckDateTimeParams("日期", date, true, (int)CloudState.InvalidParameter);
 
                         #region 检查
                         if (skedDb == null)
@@ -537,7 +537,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         #endregion 
 
                         BLFormSureDomain saveBl = new BLFormSureDomain(self.Params, db);
-                        saveBl.ChkSureProducePlanSked(EnumFormSureType.SURE, id, searchDate, comment);
+                        saveBl.ChkSureProducePlanSked(EnumFormSureType.SURE, id, date, comment);
 
                         break;
 
@@ -563,7 +563,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         #endregion 
 
                         BLFormSureDomain unchkBl = new BLFormSureDomain(self.Params, db);
-                        unchkBl.ChkSureProducePlanSked(EnumFormSureType.UNCHK, id, searchDate, comment);
+                        unchkBl.ChkSureProducePlanSked(EnumFormSureType.UNCHK, id, date, comment);
 
                         break;
 
@@ -590,7 +590,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                         #endregion 
 
                         BLFormSureDomain unsaveBl = new BLFormSureDomain(self.Params, db);
-                        unsaveBl.ChkSureProducePlanSked(EnumFormSureType.UNSAVE, id, searchDate, comment);
+                        unsaveBl.ChkSureProducePlanSked(EnumFormSureType.UNSAVE, id, date, comment);
 
                         break;
                 }

@@ -113,7 +113,7 @@ namespace BRARINO.Produce.BusinessLogic
 
                 // The bill number is taken from the cutting-order form type, the same type
                 // Add uses.
-                string boxId = BillDal.GetID(db, EnumFormType.NS_PLANSKED, self.UserId, plan);
+                string billCode = BillDal.GetID(db, EnumFormType.NS_PLANSKED, self.UserId, plan);
 
                 #region 商品裁床单主表
                 // The header starts unchecked and unposted (chk_sure = 0, sure = 0). Merchant,
@@ -122,7 +122,7 @@ namespace BRARINO.Produce.BusinessLogic
                 {
                     id = plan,
                     states = 0,
-                    code = boxId,
+                    code = billCode,
                     cz_id = dbMake.GetValue("id"),
                     cz_code = dbMake.GetValue("code"),
                     bill = 0,

@@ -409,7 +409,7 @@ namespace BRARINO.Produce.BusinessLogic
                         string boxid = DateTime.Now.ToString("yyMMdd");
                         boxid = dawh.getBoxid(db, boxid);
 
-                        var m = new
+                        var row_stylebox = new
                         {
                             id,
                             states = 0,                         //状态
@@ -425,7 +425,7 @@ namespace BRARINO.Produce.BusinessLogic
                             cr_date = self.GetDate              //制单日期
                         };
 
-                        dawh.addstylebox(db, m);
+                        dawh.addstylebox(db, row_stylebox);
                     }
 
                     //新增sub表数据
@@ -490,7 +490,7 @@ namespace BRARINO.Produce.BusinessLogic
 
                     // The bill is created as already checked and sure (states 2, chk_sure 1, sure
                     // 1). Totals start at 0 and are filled in by RefreshSell below.
-                    var row1 = new
+                    var row_sell = new
                     {
                         id,
                         states = 2,
@@ -518,22 +518,22 @@ namespace BRARINO.Produce.BusinessLogic
                         cr_user = self.UserId,
                         cr_name = self.UserName
                     };
-                    dawh.addsell(db, row1);
+                    dawh.addsell(db, row_sell);
 
                     BLStylePriceRefreshPublic blsrp;
                     BLFormSureDomain fsd;
                     foreach (DbObject style in styles)
                     {
-                        var row2 = new { id = style.GetString("id"), code = id, boxid = style.GetString("boxid"), style_id = style.GetString("style_id") };
-                        dawh.addsellstyle(db, row2);
+                        var row_sellstyle = new { id = style.GetString("id"), code = id, boxid = style.GetString("boxid"), style_id = style.GetString("style_id") };
+                        dawh.addsellstyle(db, row_sellstyle);
 
                         //款下所有颜色库存都有记录
                         foreach (DbObject item in subs)
                         {
-                            if (row2.id == item.GetString("style_code"))
+                            if (row_sellstyle.id == item.GetString("style_code"))
                             {
-                                var row3 = new { id = item.GetString("id"), code = id, style_code = item.GetString("style_code"), clothing_id = item.GetString("clothing_id"), nums = item.GetInt32("nums") };
-                                dawh.addsellsub(db, row3.id, row3.code, row3.style_code, row3.clothing_id, row3.nums, row2.style_id);
+                                var row_sellsub = new { id = item.GetString("id"), code = id, style_code = item.GetString("style_code"), clothing_id = item.GetString("clothing_id"), nums = item.GetInt32("nums") };
+                                dawh.addsellsub(db, row_sellsub.id, row_sellsub.code, row_sellsub.style_code, row_sellsub.clothing_id, row_sellsub.nums, row_sellstyle.style_id);
                             }
                         }
                     }
@@ -1064,7 +1064,7 @@ namespace BRARINO.Produce.BusinessLogic
                 StringBuilder strSql = new StringBuilder();
                 string id = self.NewId;
                 string code = dasfb.GetID(db,EnumFormType.PRICEFOLLOW,self.UserId,id);
-                string name = self.UserId;
+                string userid = self.UserId;
                 string username = self.UserName;
                 string merchant_id = self.Merchant_Id;
 
@@ -1107,7 +1107,7 @@ VALUES(1,s.depot_id,s.style_id,s.color_id,'1990-01-01','2099-01-01',s.j_price,s.
                 db.BeginTransaction();
 
                 //按款正价定价
-                db.Execute(strSql.ToString(), new { id, code, userid = name, username, merchant_id, style_id, s_price });
+                db.Execute(strSql.ToString(), new { id, code, userid, username, merchant_id, style_id, s_price });
 
                 db.Commit();
             }
